@@ -76,7 +76,7 @@ public static class EdgeTtsSpeech
             var inputPlain = SpeechScriptSegments.PreparePlainForSingleVoice(plain, languageTag);
             await SynthesizeCoreAsync(inputPlain, languageTag, studyLesson, wavPath, ct).ConfigureAwait(false);
             await Task.Run(() => NormalizeWavToPcm16(wavPath), ct).ConfigureAwait(false);
-            A.i.A($"Edge TTS OK → {wavPath} ({new FileInfo(wavPath).Length} bytes)");
+            DebugLog.Info($"Edge TTS OK → {wavPath} ({new FileInfo(wavPath).Length} bytes)");
         }
         catch (OperationCanceledException)
         {
@@ -90,7 +90,7 @@ public static class EdgeTtsSpeech
         }
         catch (Exception ex)
         {
-            A.i.A("Edge TTS failed.", ex);
+            DebugLog.Error("Edge TTS failed.", ex);
             throw new SpeechTtsException(NetworkUtils.TtsUnavailableMessage());
         }
         finally
@@ -134,7 +134,7 @@ public static class EdgeTtsSpeech
         {
             // Normalization is best effort. On failure the file SayIt wrote is kept as it is and
             // no exception reaches the caller.
-            A.i.A("Edge WAV normalize skipped: " + ex.Message);
+            DebugLog.Info("Edge WAV normalize skipped: " + ex.Message);
         }
     }
 
@@ -172,7 +172,7 @@ public static class EdgeTtsSpeech
         var prosodyRate = EdgeTtsVoices.ProsodyRate(studyLesson, languageTag);
         var configWav = GetWavConfig(voiceName, prosodyRate, studyLesson);
         var configMp3 = GetMp3Config(voiceName, prosodyRate, studyLesson);
-        A.i.A($"Edge TTS start: voice={voiceName}, rate={prosodyRate}, study={studyLesson}, chars={plain.Length}");
+        DebugLog.Info($"Edge TTS start: voice={voiceName}, rate={prosodyRate}, study={studyLesson}, chars={plain.Length}");
 
         var payload = BuildSpeechPayload(plain, languageTag, prosodyRate, studyLesson);
         // This plain form is used by both fallbacks, so they never send SSML even when the first
@@ -182,14 +182,14 @@ public static class EdgeTtsSpeech
         if (await TrySaveWavAsync(payload, wavPath, configWav, ct).ConfigureAwait(false))
             return;
 
-        A.i.A("Edge TTS empty — retrying plain with tech tokens.");
+        DebugLog.Info("Edge TTS empty — retrying plain with tech tokens.");
         if (await TrySaveWavAsync(stripped, wavPath, configWav, ct).ConfigureAwait(false))
             return;
 
-        A.i.A("Edge direct WAV empty — falling back to MP3 → PCM16.");
+        DebugLog.Info("Edge direct WAV empty — falling back to MP3 → PCM16.");
         if (!await TrySaveViaMp3Async(stripped, wavPath, configMp3, ct).ConfigureAwait(false))
         {
-            A.i.A("Edge TTS produced no usable WAV.");
+            DebugLog.Info("Edge TTS produced no usable WAV.");
             throw new SpeechTtsException(NetworkUtils.TtsUnavailableMessage());
         }
     }
@@ -273,15 +273,15 @@ public static class EdgeTtsSpeech
                 lock (prewarmedLanguages)
                     prewarmedLanguages.Add(languageTag);
 
-                A.i.A($"Edge TTS prewarm OK ({languageTag}, voice={voiceName}).");
+                DebugLog.Info($"Edge TTS prewarm OK ({languageTag}, voice={voiceName}).");
             }
             catch (OperationCanceledException)
             {
-                A.i.A("Edge TTS prewarm cancelled (" + languageTag + ").");
+                DebugLog.Info("Edge TTS prewarm cancelled (" + languageTag + ").");
             }
             catch (Exception ex)
             {
-                A.i.A("Edge TTS prewarm skipped (" + languageTag + "): " + ex.Message);
+                DebugLog.Info("Edge TTS prewarm skipped (" + languageTag + "): " + ex.Message);
             }
         }
         finally
@@ -406,7 +406,7 @@ public static class EdgeTtsSpeech
             if (await speakGate.WaitAsync(TimeSpan.FromSeconds(30), ct).ConfigureAwait(false))
                 speakGate.Release();
             else
-                A.i.A("Edge TTS WaitUntilIdle timed out — continuing anyway.");
+                DebugLog.Info("Edge TTS WaitUntilIdle timed out — continuing anyway.");
         }
         catch (OperationCanceledException)
         {

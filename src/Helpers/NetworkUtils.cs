@@ -56,7 +56,7 @@ public static class NetworkUtils
         }
         catch (Exception ex)
         {
-            BellaLio.App.Diagnostics.Logger.Warn("No-internet dialog skipped: " + ex.Message);
+            DebugLog.Info("No-internet dialog skipped: " + ex.Message);
         }
     }
 
@@ -87,7 +87,7 @@ public static class NetworkUtils
         }
         catch (Exception ex)
         {
-            BellaLio.App.Diagnostics.Logger.Warn("TTS error dialog skipped: " + ex.Message);
+            DebugLog.Info("TTS error dialog skipped: " + ex.Message);
         }
     }
 }

@@ -16,7 +16,7 @@ public static class StudyTalkSpeech
         var msg = BuildAvatarMessage(displayMarkdown, session, serverSsml, fallbackPlain);
         if (!CanSpeak(msg))
         {
-            BellaLio.Diagnostics.DiagLog.Write("Study avatar speak skipped: no speakable SSML/plain.");
+            DebugLog.Info("Study avatar speak skipped: no speakable SSML/plain.");
             return;
         }
 
@@ -43,14 +43,14 @@ public static class StudyTalkSpeech
         }
         catch (OperationCanceledException)
         {
-            BellaLio.Diagnostics.DiagLog.Write("Study avatar speak timed out or was cancelled.");
+            DebugLog.Info("Study avatar speak timed out or was cancelled.");
             // Playback is stopped on timeout or failure so that no half-spoken audio keeps
             // running. Errors from stopping are ignored.
             try { await AppServices.Speech.StopAssistantPlaybackAsync().ConfigureAwait(false); } catch { }
         }
         catch (Exception ex)
         {
-            BellaLio.Diagnostics.DiagLog.Write("Study avatar speak failed.", ex);
+            DebugLog.Error("Study avatar speak failed.", ex);
             try { await AppServices.Speech.StopAssistantPlaybackAsync().ConfigureAwait(false); } catch { }
         }
         finally

@@ -56,7 +56,7 @@ namespace BellaLio.App.Helpers
 			}
 			catch (Exception ex)
 			{
-				global::A.i.A("Unity WAV → AndroidTTSToFile failed: " + ex.Message);
+				DebugLog.Info("Unity WAV → AndroidTTSToFile failed: " + ex.Message);
 			}
 			// The file receiver is tried first; the plain receiver is only tried when the first
 			// send threw or gave no path.
@@ -68,7 +68,7 @@ namespace BellaLio.App.Helpers
 				}
 				catch (Exception ex)
 				{
-					global::A.i.A("Unity WAV → AndroidTTSReceiver failed: " + ex.Message);
+					DebugLog.Info("Unity WAV → AndroidTTSReceiver failed: " + ex.Message);
 				}
 			}
 			if (ipcPath == null)
@@ -121,7 +121,7 @@ namespace BellaLio.App.Helpers
 			// state.
 			AppServices.Speech.ToggleUserPause();
 			TogglePauseResume();
-			global::A.i.A(AppServices.Speech.IsUserPaused ? "Face pause — pipeline gated, Unity TogglePauseResume sent." : "Face resume — pipeline open, Unity TogglePauseResume sent.");
+			DebugLog.Info(AppServices.Speech.IsUserPaused ? "Face pause — pipeline gated, Unity TogglePauseResume sent." : "Face resume — pipeline open, Unity TogglePauseResume sent.");
 		}
 	}
 }

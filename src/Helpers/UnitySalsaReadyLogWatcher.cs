@@ -108,7 +108,7 @@ public static class UnitySalsaReadyLogWatcher
                 var hit = FindSalsaReadyMarker(playerDirectory, logSince, ipcPath, ipcBaselineBytes);
                 if (hit != null)
                 {
-                    BellaLioLog.Info("SALSA ready in log: " + hit);
+                    DebugLog.Info("SALSA ready in log: " + hit);
                     return true;
                 }
             }
@@ -118,7 +118,7 @@ public static class UnitySalsaReadyLogWatcher
                 // does not flood the log.
                 if (DateTimeOffset.UtcNow - lastScanError > TimeSpan.FromSeconds(2))
                 {
-                    BellaLioLog.Info("SALSA log scan retry: " + ex.Message);
+                    DebugLog.Info("SALSA log scan retry: " + ex.Message);
                     lastScanError = DateTimeOffset.UtcNow;
                 }
             }
@@ -127,7 +127,7 @@ public static class UnitySalsaReadyLogWatcher
             await Task.Delay(50, ct);
         }
 
-        BellaLioLog.Info($"SALSA ready timed out after {maxWait.TotalSeconds:0}s (baseline={ipcBaselineBytes}).");
+        DebugLog.Info($"SALSA ready timed out after {maxWait.TotalSeconds:0}s (baseline={ipcBaselineBytes}).");
         return false;
     }
 

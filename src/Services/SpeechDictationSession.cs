@@ -44,11 +44,11 @@ public sealed class SpeechDictationSession
         }
         catch (SpeechSetupRequiredException ex)
         {
-            App.Log.Info("STT prewarm skipped: " + ex.Message);
+            DebugLog.Info("STT prewarm skipped: " + ex.Message);
         }
         catch (Exception ex)
         {
-            App.Log.Info("STT prewarm failed: " + ex.Message);
+            DebugLog.Info("STT prewarm failed: " + ex.Message);
         }
     }
 
@@ -87,7 +87,7 @@ public sealed class SpeechDictationSession
             ListeningStateChanged?.Invoke(true);
             NotifyText();
             await _recognizer.ContinuousRecognitionSession.StartAsync().AsTask(ct);
-            App.Log.Info("STT listening (" + LanguageTag + ")");
+            DebugLog.Info("STT listening (" + LanguageTag + ")");
         }
         catch (Exception ex) when (SpeechSetupRequiredException.TryWrap(ex, out var setup))
         {
@@ -156,7 +156,7 @@ public sealed class SpeechDictationSession
         }
         catch (Exception ex)
         {
-            App.Log.Info("SpeechRecognizer ctor failed for " + tag, ex);
+            DebugLog.Error("SpeechRecognizer ctor failed for " + tag, ex);
             throw new SpeechSetupRequiredException(
                 "Could not open " + SpeechLanguageSupport.DisplayName(tag) + " speech recognition.",
                 "ms-settings:regionlanguage",
@@ -172,7 +172,7 @@ public sealed class SpeechDictationSession
         {
             // The failed recognizer is disposed here because it was never stored in _recognizer.
             r.Dispose();
-            App.Log.Info($"STT compile failed for {tag}: {compile.Status}");
+            DebugLog.Info($"STT compile failed for {tag}: {compile.Status}");
             throw new SpeechSetupRequiredException(
                 $"{SpeechLanguageSupport.DisplayName(tag)} dictation isn't available ({compile.Status}).",
                 compile.Status == SpeechRecognitionResultStatus.TopicLanguageNotSupported
@@ -188,7 +188,7 @@ public sealed class SpeechDictationSession
         // A new recognizer has no handlers yet, so AttachHandlers must subscribe again on the next
         // start.
         _handlersAttached = false;
-        App.Log.Info("STT prewarmed for " + tag);
+        DebugLog.Info("STT prewarmed for " + tag);
     }
 
     void AttachHandlers()
@@ -215,7 +215,7 @@ public sealed class SpeechDictationSession
         var text = args.Hypothesis.Text?.Trim() ?? "";
         if (string.IsNullOrEmpty(text)) return;
 
-        App.Log.Info("STT partial: " + text);
+        DebugLog.Info("STT partial: " + text);
         _partial = text;
         NotifyText();
     }
@@ -225,14 +225,14 @@ public sealed class SpeechDictationSession
     {
         if (args.Result.Status != SpeechRecognitionResultStatus.Success)
         {
-            App.Log.Info($"STT result status: {args.Result.Status}");
+            DebugLog.Info($"STT result status: {args.Result.Status}");
             return;
         }
 
         var text = args.Result.Text?.Trim() ?? "";
         if (string.IsNullOrEmpty(text)) return;
 
-        App.Log.Info("STT final: " + text);
+        DebugLog.Info("STT final: " + text);
         // Clears the hypothesis when the final text matches, extends or revises it, so it is not
         // shown twice; the final is committed either way.
         if (!string.IsNullOrWhiteSpace(_partial) &&
@@ -251,7 +251,7 @@ public sealed class SpeechDictationSession
         SpeechContinuousRecognitionCompletedEventArgs args)
     {
         if (args.Status != SpeechRecognitionResultStatus.Success)
-            App.Log.Info($"STT session completed: {args.Status}");
+            DebugLog.Info($"STT session completed: {args.Status}");
 
         // Windows ends the capture session after each utterance / short silence.
         // While the user still wants to dictate, start again with the same warm recognizer.
@@ -280,11 +280,11 @@ public sealed class SpeechDictationSession
                 return;
 
             await _recognizer.ContinuousRecognitionSession.StartAsync().AsTask();
-            App.Log.Info("STT session auto-restarted");
+            DebugLog.Info("STT session auto-restarted");
         }
         catch (Exception ex)
         {
-            App.Log.Info("STT auto-restart failed", ex);
+            DebugLog.Error("STT auto-restart failed", ex);
             // Cleared first so no further Completed event tries another restart.
             _userWantsListening = false;
             try

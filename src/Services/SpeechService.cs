@@ -42,7 +42,7 @@ public sealed class SpeechService
     private void RaiseSpeakingStateChanged()
     {
         try { SpeakingStateChanged?.Invoke(); }
-        catch (Exception ex) { AppServices.Log.Info("SpeakingStateChanged handler failed: " + ex.GetType().Name + " — " + ex.Message); }
+        catch (Exception ex) { DebugLog.Info("SpeakingStateChanged handler failed: " + ex.GetType().Name + " — " + ex.Message); }
     }
 
     /// <summary>STT tag for dictation (TTS language follows the assistant reply text).</summary>
@@ -68,7 +68,7 @@ public sealed class SpeechService
 
         _inputLanguageTag = normalized;
         Dictation.LanguageTag = normalized;
-        AppServices.Log.Info("STT language set: " + normalized);
+        DebugLog.Info("STT language set: " + normalized);
         // Prewarm is fire-and-forget; a failure there does not reach the caller.
         _ = Dictation.PrewarmAsync();
     }
@@ -109,7 +109,7 @@ public sealed class SpeechService
         // with a fresh source.
         try { _synthCts?.Cancel(); } catch { }
 
-        AppServices.Log.Info("TTS user pause — chunk pipeline frozen.");
+        DebugLog.Info("TTS user pause — chunk pipeline frozen.");
 
         try
         {
@@ -144,7 +144,7 @@ public sealed class SpeechService
 
         tcs?.TrySetResult();
 
-        AppServices.Log.Info("TTS user resume — continuing chunks.");
+        DebugLog.Info("TTS user resume — continuing chunks.");
 
         try
         {
@@ -252,7 +252,7 @@ public sealed class SpeechService
     {
         var studyLesson = IsStudyLessonMessage(talkMessage);
         var languageTag = ResolveSpeechLanguage(plain, talkMessage, studyLesson);
-        AppServices.Log.Info($"TTS language from text: {languageTag} (study={studyLesson})");
+        DebugLog.Info($"TTS language from text: {languageTag} (study={studyLesson})");
 
         if (talkMessage == null)
         {
@@ -260,7 +260,7 @@ public sealed class SpeechService
             plain ??= "";
             if (string.IsNullOrEmpty(plain))
             {
-                AppServices.Log.Info("SpeakToFile skipped: empty text.");
+                DebugLog.Info("SpeakToFile skipped: empty text.");
                 return;
             }
 
@@ -272,7 +272,7 @@ public sealed class SpeechService
             plain = TalkWithAiResponses.SpokenPlainForTts(talkMessage);
             if (string.IsNullOrEmpty(plain))
             {
-                AppServices.Log.Info("SpeakToFile skipped: empty talk message.");
+                DebugLog.Info("SpeakToFile skipped: empty talk message.");
                 return;
             }
         }
@@ -285,7 +285,7 @@ public sealed class SpeechService
         plain = TalkWithAiResponses.PreparePlainForTts(ssmlSource);
         if (string.IsNullOrEmpty(plain))
         {
-            AppServices.Log.Info("SpeakToFile skipped: no plain text for TTS.");
+            DebugLog.Info("SpeakToFile skipped: no plain text for TTS.");
             return;
         }
 
@@ -310,7 +310,7 @@ public sealed class SpeechService
         // Release the Unity mouse capture before speaking starts.
         try { UnityAvatarBridge.ReleaseUnityMouseCaptureOnly(); } catch { }
 
-        AppServices.Log.Info($"SpeakToFile start → {AppServices.Unity.PlayerDirectory}");
+        DebugLog.Info($"SpeakToFile start → {AppServices.Unity.PlayerDirectory}");
 
         try
         {
@@ -321,11 +321,11 @@ public sealed class SpeechService
                 : TtsSpeakChunks.SplitForSequentialSpeak(plain);
             if (chunks.Count == 0)
             {
-                AppServices.Log.Info("SpeakToFile skipped: no chunks after split.");
+                DebugLog.Info("SpeakToFile skipped: no chunks after split.");
                 return;
             }
 
-            AppServices.Log.Info(chunks.Count <= 1
+            DebugLog.Info(chunks.Count <= 1
                 ? avatarIpc
                     ? "SpeakToFile single utterance (Unity session — short / no chunking)."
                     : "SpeakToFile single utterance (short text — no chunking)."
@@ -397,7 +397,7 @@ public sealed class SpeechService
                 // chunks are skipped.
                 if (string.IsNullOrEmpty(wavPath) || !File.Exists(wavPath) || new FileInfo(wavPath).Length < 48)
                 {
-                    AppServices.Log.Info($"SpeakToFile chunk {i + 1}/{chunks.Count} — invalid WAV, skipping.");
+                    DebugLog.Info($"SpeakToFile chunk {i + 1}/{chunks.Count} — invalid WAV, skipping.");
                     if (i == 0)
                         throw new SpeechTtsException(NetworkUtils.TtsUnavailableMessage());
                     continue;
@@ -410,7 +410,7 @@ public sealed class SpeechService
                 if (!isEdge)
                     WavPostProcessor.ProcessForUnity(wavPath);
 
-                AppServices.Log.Info($"WAV ready chunk {i + 1}/{chunks.Count}: {wavPath} ({new FileInfo(wavPath).Length} bytes)");
+                DebugLog.Info($"WAV ready chunk {i + 1}/{chunks.Count}: {wavPath} ({new FileInfo(wavPath).Length} bytes)");
 
                 Task<(string? wavPath, bool isEdge)>? prefetch = null;
                 // Chunk 1 was already started before the loop. For each later chunk i, chunk i+1
@@ -440,7 +440,7 @@ public sealed class SpeechService
                     && await UnityAvatarAudio.DeliverWavToUnityAsync(fileUri, playbackCt);
                 if (unityAccepted)
                 {
-                    AppServices.Log.Info($"Unity accepted WAV chunk {i + 1}/{chunks.Count}.");
+                    DebugLog.Info($"Unity accepted WAV chunk {i + 1}/{chunks.Count}.");
                     if (i == 0)
                     {
                         try { UnityAvatarBridge.OnAssistantWavPlaybackStarted(); } catch { }
@@ -457,7 +457,7 @@ public sealed class SpeechService
                 }
                 else
                 {
-                    AppServices.Log.Info("Unity IPC not confirmed — playing WAV locally.");
+                    DebugLog.Info("Unity IPC not confirmed — playing WAV locally.");
                     if (i == 0)
                     {
                         try { UnityAvatarBridge.OnAssistantWavPlaybackStarted(); } catch { }
@@ -477,17 +477,17 @@ public sealed class SpeechService
         }
         catch (OperationCanceledException)
         {
-            AppServices.Log.Info("SpeakToFile cancelled.");
+            DebugLog.Info("SpeakToFile cancelled.");
         }
         catch (SpeechTtsException ex)
         {
-            AppServices.Log.Info("SpeakToFile TTS unavailable.", ex);
+            DebugLog.Error("SpeakToFile TTS unavailable.", ex);
             if (!UnityAvatarBridge.LockTalkChromeInput)
                 _ = NetworkUtils.ShowTtsErrorMessageAsync(ex.Message);
         }
         catch (Exception ex)
         {
-            AppServices.Log.Info("SpeakToFile failed.", ex);
+            DebugLog.Error("SpeakToFile failed.", ex);
         }
         finally
         {
@@ -723,7 +723,7 @@ public sealed class SpeechService
 
             if (attempt < maxAttempts)
             {
-                AppServices.Log.Info(
+                DebugLog.Info(
                     $"TTS chunk synth attempt {attempt}/{maxAttempts} failed — retrying in {attempt * 400}ms.");
                 try
                 {
@@ -855,7 +855,7 @@ public sealed class SpeechService
         }
         catch (Exception ex)
         {
-            AppServices.Log.Info($"Edge TTS failed ({languageTag}): {ex.GetType().Name} — {ex.Message}");
+            DebugLog.Info($"Edge TTS failed ({languageTag}): {ex.GetType().Name} — {ex.Message}");
             return null;
         }
     }
@@ -909,7 +909,7 @@ public sealed class SpeechService
             {
                 // Fallback order is message SSML, then plain-text SSML, then the text API.
                 // Cancellation is caught here too and logged as a failure.
-                AppServices.Log.Info($"Windows SSML failed ({appliedTag}), retrying plain. ({ssmlEx.Message})");
+                DebugLog.Info($"Windows SSML failed ({appliedTag}), retrying plain. ({ssmlEx.Message})");
                 try
                 {
                     var safeSsml = WindowsTalkSsml.ForPlain(plain ?? "", appliedTag);
@@ -919,7 +919,7 @@ public sealed class SpeechService
                 }
                 catch (Exception plainEx)
                 {
-                    AppServices.Log.Info($"Windows plain SSML failed ({appliedTag}), retrying text API. ({plainEx.Message})");
+                    DebugLog.Info($"Windows plain SSML failed ({appliedTag}), retrying text API. ({plainEx.Message})");
                     using var stream = await synth.SynthesizeTextToStreamAsync(plain ?? "").AsTask(ct).ConfigureAwait(false);
                     await using var fs = File.Create(wavPath);
                     await stream.AsStreamForRead().CopyToAsync(fs, ct).ConfigureAwait(false);
@@ -930,7 +930,7 @@ public sealed class SpeechService
         }
         catch (Exception ex)
         {
-            AppServices.Log.Info($"Windows TTS failed ({languageTag}): {ex.GetType().Name} — {ex.Message}");
+            DebugLog.Info($"Windows TTS failed ({languageTag}): {ex.GetType().Name} — {ex.Message}");
             return null;
         }
     }

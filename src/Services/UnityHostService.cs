@@ -294,7 +294,7 @@ public sealed class UnityHostService
     {
         try
         {
-            AppLog.Instance.Write("Unity prewarm: starting hidden cold boot.");
+            DebugLog.Info("Unity prewarm: starting hidden cold boot.");
             // This goes through the gate, so a prewarm and a user launch never start the player
             // twice.
             await LaunchTalkModeAsync("actraa").ConfigureAwait(false);
@@ -320,11 +320,11 @@ public sealed class UnityHostService
                 _salsaReadyTask = System.Threading.Tasks.Task.FromResult(true);
             }
 
-            AppLog.Instance.Write("Unity prewarm: ready (hidden).");
+            DebugLog.Info("Unity prewarm: ready (hidden).");
         }
         catch (Exception ex)
         {
-            AppLog.Instance.Write("Unity prewarm failed: " + ex.Message);
+            DebugLog.Info("Unity prewarm failed: " + ex.Message);
             // Clearing the cached task lets the next EnsurePrewarmAsync retry instead of returning
             // the same failed task.
             _prewarmTask = null;
@@ -523,7 +523,7 @@ public sealed class UnityHostService
         // A warm start whose readiness is already known returns at once without reading the log.
         if (LastLaunchWasWarmStart && IsSalsaReady)
         {
-            AppLog.Instance.Write("Avatar ready: warm start (Unity already running).");
+            DebugLog.Info("Avatar ready: warm start (Unity already running).");
             return;
         }
 
@@ -557,7 +557,7 @@ public sealed class UnityHostService
             var watcherTask = _salsaReadyTask;
             if (watcherTask is { IsCompletedSuccessfully: true, Result: true })
             {
-                AppLog.Instance.Write("Avatar ready: SALSA log watcher.");
+                DebugLog.Info("Avatar ready: SALSA log watcher.");
                 return;
             }
 
@@ -567,7 +567,7 @@ public sealed class UnityHostService
                 baselineByteOffset: baseline);
             if (marker is not null)
             {
-                AppLog.Instance.Write("Avatar ready: SALSA in log — " + marker);
+                DebugLog.Info("Avatar ready: SALSA in log — " + marker);
                 return;
             }
 
@@ -582,11 +582,11 @@ public sealed class UnityHostService
             baselineByteOffset: baseline);
         if (finalMarker is not null)
         {
-            AppLog.Instance.Write("Avatar ready: SALSA in log — " + finalMarker);
+            DebugLog.Info("Avatar ready: SALSA in log — " + finalMarker);
         }
         else
         {
-            AppLog.Instance.Write("Avatar ready: timed out — dismissing overlay anyway.");
+            DebugLog.Info("Avatar ready: timed out — dismissing overlay anyway.");
         }
     }
 
@@ -1042,7 +1042,7 @@ public sealed class UnityHostService
 
                     proc.Kill(entireProcessTree: true);
                     proc.WaitForExit(2000);
-                    AppLog.Instance.Write($"Killed orphan Unity player (pid {proc.Id}).");
+                    DebugLog.Info($"Killed orphan Unity player (pid {proc.Id}).");
                 }
                 catch
                 {

@@ -309,7 +309,7 @@ public sealed partial class StudyTalkPhaseHost : UserControl
                 }
                 catch (Exception codeEx)
                 {
-                    AppLog.Info($"Practice coder panel skipped: {codeEx.GetType().Name} — {codeEx.Message}");
+                    DebugLog.Info($"Practice coder panel skipped: {codeEx.GetType().Name} — {codeEx.Message}");
                     ShowLessonMarkdown(speakText);
                 }
             }
@@ -395,7 +395,7 @@ public sealed partial class StudyTalkPhaseHost : UserControl
         }
         catch (Exception ex)
         {
-            AppLog.Info("Study avatar speak skipped: " + ex.GetType().Name + " — " + ex.Message);
+            DebugLog.Info("Study avatar speak skipped: " + ex.GetType().Name + " — " + ex.Message);
         }
         finally
         {
@@ -435,7 +435,7 @@ public sealed partial class StudyTalkPhaseHost : UserControl
         }
         catch (Exception ex)
         {
-            AppLog.Info($"Study phase speak after settle skipped: {ex.Message}");
+            DebugLog.Info($"Study phase speak after settle skipped: {ex.Message}");
             if (generation == _loadGeneration && _controller != null)
             {
                 try
@@ -444,7 +444,7 @@ public sealed partial class StudyTalkPhaseHost : UserControl
                 }
                 catch (Exception retryEx)
                 {
-                    AppLog.Info($"Study phase speak retry skipped: {retryEx.Message}");
+                    DebugLog.Info($"Study phase speak retry skipped: {retryEx.Message}");
                 }
             }
         }
@@ -674,7 +674,7 @@ public sealed partial class StudyTalkPhaseHost : UserControl
         }
         catch (Exception ex)
         {
-            AppLog.Info($"Study explain follow-scroll skipped: {ex.Message}");
+            DebugLog.Info($"Study explain follow-scroll skipped: {ex.Message}");
         }
     }
 
