@@ -15,7 +15,7 @@ namespace BellaLio.App {
         {
             this.InitializeComponent();
             this.Title = global::BellaLio.App.Helpers.AppBranding.WindowTitle;
-            global::Microsoft.UI.Windowing.AppWindow appWindow = global::Microsoft.UI.Windowing.AppWindow.GetFromWindowId(global::Microsoft.UI.Win32Interop.GetWindowIdFromWindow(global::WinRT.Interop.WindowNative.GetWindowHandle(this)));
+            global::Microsoft.UI.Windowing.AppWindow appWindow = this.AppWindow;
             appWindow.Resize(new global::Windows.Graphics.SizeInt32(1280, 800));
             global::BellaLio.App.Helpers.AppBranding.ApplyWindowIcon(appWindow);
             _rootFrame = new global::Microsoft.UI.Xaml.Controls.Frame
@@ -65,7 +65,13 @@ namespace BellaLio.App {
         }
         public void CompleteStartup()
         {
+            // A saved session signs the user back in (its AuthStateChanged routes to HomePage); the
+            // version gate then runs in the background and blocks the app only if it requires an update.
+            global::BellaLio.App.Services.AppServices.Auth.TryRestoreSession();
             ApplyNavigationForAuth();
+            _ = global::BellaLio.App.Services.AppServices.Version.CheckForceUpdateRequiredAsync().ContinueWith(
+                static t => { if (t.Result is { } info) global::BellaLio.App.Services.ForceUpdateCoordinator.Handle(info); },
+                global::System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion);
         }
         /// <summary>
         /// Replaces any earlier message instead of stacking text blocks.

@@ -98,7 +98,7 @@ public static class SpeechSetupDialog
             }
             catch (Exception dialogEx)
             {
-                Helpers.Diag.Log("Speech setup dialog skipped: " + dialogEx.Message);
+                DebugLog.Info("Speech setup dialog skipped: " + dialogEx.Message);
             }
         });
     }

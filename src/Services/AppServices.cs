@@ -1,3 +1,5 @@
+using BellaLio.App.Helpers;
+
 namespace BellaLio.App.Services;
 
 /// <summary>
@@ -20,5 +22,6 @@ public static class AppServices
     public static TestApiService TestApi { get; } = new(Api);
     public static StudentDashboardSyncService DashboardSync { get; } = new(Api);
     public static StudentDashboardLockService DashboardLock { get; } = new(Config, Auth);
-    public static UiDispatcher Dispatcher { get; } = new();
+    public static AppVersionService Version { get; } = new(Config);
+    public static AppDispatcher Dispatcher { get; } = new();
 }

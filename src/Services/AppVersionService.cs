@@ -15,6 +15,10 @@ public sealed class AppVersionService
     private const int _versionCode = 23;
     private const string _versionName = "1.0.23";
 
+    /// <summary>The compiled-in build, as the version gate reports it.</summary>
+    public static string Current => _versionName;
+    public static int CurrentVersionCode => _versionCode;
+
     private readonly AppConfig _config;
     private readonly HttpClient _http;
 

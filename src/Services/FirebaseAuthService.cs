@@ -480,7 +480,10 @@ public sealed class FirebaseAuthService
         if (_user is null) return;
         Directory.CreateDirectory(Path.GetDirectoryName(SessionPath())!);
         var plain = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(_user));
-        var cipher = ProtectedData.Protect(plain, optionalEntropy: null, scope: DataProtectionScope.CurrentUser);
+        byte[] cipher;
+        // DPAPI exists on Windows only; elsewhere the session stays in memory and is not written.
+        try { cipher = ProtectedData.Protect(plain, optionalEntropy: null, scope: DataProtectionScope.CurrentUser); }
+        catch (PlatformNotSupportedException) { return; }
         var env = new EncryptedSessionEnvelope { V = 1, Data = Convert.ToBase64String(cipher) };
         File.WriteAllText(SessionPath(), JsonSerializer.Serialize(env));
     }

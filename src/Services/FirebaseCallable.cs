@@ -24,8 +24,8 @@ internal static class FirebaseCallable
         if (string.IsNullOrEmpty(project))
             return null;
 
-        // Callable endpoint in us-central1.
-        var url = $"https://us-central1-{project}.cloudfunctions.net/{functionName}";
+        // Callable endpoint; the default host is the us-central1 one.
+        var url = $"{config.Firebase.FunctionsBaseUrl.Replace("{projectId}", project).TrimEnd('/')}/{functionName}";
         // The callable protocol expects arguments wrapped in a top-level "data" object.
         var postBody = JsonSerializer.Serialize(new { data });
         using var req = new HttpRequestMessage(HttpMethod.Post, url);

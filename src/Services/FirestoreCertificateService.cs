@@ -155,7 +155,7 @@ public sealed class FirestoreCertificateService
 
         // Firestore REST GET on the default database; a 404 means the document is absent and is
         // mapped to null. Other failures throw.
-        var url = $"https://firestore.googleapis.com/v1/projects/{projectId}/databases/(default)/documents/{docPath}";
+        var url = $"{_config.Firebase.FirestoreBaseUrl.TrimEnd('/')}/v1/projects/{projectId}/databases/(default)/documents/{docPath}";
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
@@ -184,7 +184,7 @@ public sealed class FirestoreCertificateService
         var parent = lastSlash < 0 ? docPath : docPath[..lastSlash];
         var documentId = lastSlash < 0 ? docPath : docPath[(lastSlash + 1)..];
 
-        var url = $"https://firestore.googleapis.com/v1/projects/{projectId}/databases/(default)/documents/{parent}?documentId={Uri.EscapeDataString(documentId)}";
+        var url = $"{_config.Firebase.FirestoreBaseUrl.TrimEnd('/')}/v1/projects/{projectId}/databases/(default)/documents/{parent}?documentId={Uri.EscapeDataString(documentId)}";
         var body = new { fields };
 
         using var req = new HttpRequestMessage(HttpMethod.Post, url)

@@ -55,7 +55,7 @@ internal static class FirestoreUsers
         if (string.IsNullOrWhiteSpace(projectId))
             return null;
 
-        var url = $"https://firestore.googleapis.com/v1/projects/{projectId}/databases/(default)/documents/users/{uid}";
+        var url = $"{config.Firebase.FirestoreBaseUrl.TrimEnd('/')}/v1/projects/{projectId}/databases/(default)/documents/users/{uid}";
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
@@ -121,7 +121,7 @@ internal static class FirestoreUsers
         CancellationToken ct)
     {
         var projectId = config.Firebase.ProjectId;
-        var url = $"https://firestore.googleapis.com/v1/projects/{projectId}/databases/(default)/documents/users/{uid}";
+        var url = $"{config.Firebase.FirestoreBaseUrl.TrimEnd('/')}/v1/projects/{projectId}/databases/(default)/documents/users/{uid}";
         using var get = new HttpRequestMessage(HttpMethod.Get, url);
         get.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var res = await Http.SendAsync(get, ct);
@@ -180,7 +180,7 @@ internal static class FirestoreUsers
         // Each key becomes one updateMask.fieldPaths parameter, so fields left out of the
         // dictionary are kept untouched on the server.
         var mask = string.Join("&", fields.Keys.Select(k => "updateMask.fieldPaths=" + Uri.EscapeDataString(k)));
-        var url = $"https://firestore.googleapis.com/v1/projects/{projectId}/databases/(default)/documents/{docPath}?{mask}";
+        var url = $"{config.Firebase.FirestoreBaseUrl.TrimEnd('/')}/v1/projects/{projectId}/databases/(default)/documents/{docPath}?{mask}";
 
         var body = new { fields };
         using var req = new HttpRequestMessage(HttpMethod.Patch, url)
@@ -196,7 +196,7 @@ internal static class FirestoreUsers
         if (!res.IsSuccessStatusCode)
         {
             // Document may not exist yet — create it.
-            var createUrl = $"https://firestore.googleapis.com/v1/projects/{projectId}/databases/(default)/documents/users?documentId={Uri.EscapeDataString(docPath.Split('/').Last())}";
+            var createUrl = $"{config.Firebase.FirestoreBaseUrl.TrimEnd('/')}/v1/projects/{projectId}/databases/(default)/documents/users?documentId={Uri.EscapeDataString(docPath.Split('/').Last())}";
             using var create = new HttpRequestMessage(HttpMethod.Post, createUrl);
             create.Content = new StringContent(
                 System.Text.Json.JsonSerializer.Serialize(body),

@@ -268,19 +268,19 @@ public sealed partial class AuthPage : Page
     private async void ContactSupport_Click(object sender, RoutedEventArgs e)
     {
         await Windows.System.Launcher.LaunchUriAsync(
-            new Uri("https://edu.contoso.example/contact.html"));
+            new Uri(WebLinks.Contact));
     }
 
     private async void OpenPrivacyPolicy_Click(Microsoft.UI.Xaml.Documents.Hyperlink sender,
         Microsoft.UI.Xaml.Documents.HyperlinkClickEventArgs args)
     {
-        await Windows.System.Launcher.LaunchUriAsync(new Uri("https://contoso.example/pages/info.html#privacy"));
+        await Windows.System.Launcher.LaunchUriAsync(new Uri(WebLinks.PrivacyPolicy));
     }
 
     private async void OpenTermsOfService_Click(Microsoft.UI.Xaml.Documents.Hyperlink sender,
         Microsoft.UI.Xaml.Documents.HyperlinkClickEventArgs args)
     {
-        await Windows.System.Launcher.LaunchUriAsync(new Uri("https://contoso.example/pages/info.html#terms"));
+        await Windows.System.Launcher.LaunchUriAsync(new Uri(WebLinks.TermsOfService));
     }
 
     private async void Reset_Click(object sender, RoutedEventArgs e)
