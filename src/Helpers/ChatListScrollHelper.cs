@@ -185,7 +185,7 @@ public static class ChatListScrollHelper
                 break;
             }
 
-            await ActionFlow.RunOnUIThreadAsync(() =>
+            await Extensions.AsyncJoinableTaskFactoryExtension.RunOnUiThreadAsync(() =>
             {
                 // Token and pause are checked again on the UI thread, since either can change
                 // while the dispatch is queued.

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using BellaLio.App.Services;
 
 namespace BellaLio.App.Helpers;
 
@@ -64,22 +65,37 @@ public static class ChatMessageImages
         return HardBlockUrlPatterns.Any(u.Contains);
     }
 
+    /// <summary>
+    /// Up to three displayable URLs. <paramref name="allowRelativeApiPath"/> resolves paths the
+    /// API returns relative to itself against the API base URL; <paramref name="requireSpecificTopic"/>
+    /// drops image-search thumbnails, which are often off-topic.
+    /// </summary>
     public static IReadOnlyList<string> FilterDisplayable(
         IEnumerable<string> urls,
-        bool enabled = ReferenceImagesEnabled) =>
-        enabled ? FilterCore(urls, maxItems: 3) : Array.Empty<string>();
+        bool enabled = ReferenceImagesEnabled,
+        bool allowRelativeApiPath = false,
+        bool requireSpecificTopic = false) =>
+        enabled ? FilterCore(urls, maxItems: 3, allowRelativeApiPath, requireSpecificTopic, false) : Array.Empty<string>();
 
     /// <summary>Response promo strip — top ranked raster URLs, up to <paramref name="max"/>.</summary>
     public static IReadOnlyList<string> FilterDisplayableCandidates(
         IEnumerable<string> urls,
         int max = 6,
-        bool enabled = ReferenceImagesEnabled) =>
-        enabled ? FilterCore(urls, maxItems: max) : Array.Empty<string>();
+        bool enabled = ReferenceImagesEnabled,
+        bool allowRelativeApiPath = false,
+        bool prioritizeLandscape = false) =>
+        enabled ? FilterCore(urls, maxItems: max, allowRelativeApiPath, false, prioritizeLandscape) : Array.Empty<string>();
 
-    private static List<string> FilterCore(IEnumerable<string> urls, int maxItems)
+    private static List<string> FilterCore(
+        IEnumerable<string> urls,
+        int maxItems,
+        bool allowRelativeApiPath,
+        bool requireSpecificTopic,
+        bool prioritizeLandscape)
     {
         var list = urls.Select(NormalizeUrl)
             .Where(u => u.Length > 0)
+            .Select(u => allowRelativeApiPath ? ResolveRelativeApiPath(u) : u)
             .ToList();
         if (list.Count == 0)
             return new List<string>();
@@ -92,10 +108,34 @@ public static class ChatMessageImages
                             || !NonImagePageRegex.IsMatch(u.ToLowerInvariant())))
             .Where(u => !IsHardBlocked(u))
             .Where(u => !IsStockOrJunkImage(u))
+            .Where(u => !requireSpecificTopic || !IsGoogleCseThumbnail(u))
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .OrderByDescending(Score)
+            .OrderByDescending(u => Score(u) + (prioritizeLandscape ? LandscapeScore(u) : 0))
             .Take(Math.Max(1, maxItems))
             .ToList();
+    }
+
+    /// <summary>"/image-bytes.php?…" or "image-bytes.php?…" becomes an absolute URL on the API host.</summary>
+    private static string ResolveRelativeApiPath(string url)
+    {
+        if (url.StartsWith("http", StringComparison.OrdinalIgnoreCase) || url.Contains("://", StringComparison.Ordinal))
+            return url;
+        return AppServices.Config.ApiBaseUrl.TrimEnd('/') + "/" + url.TrimStart('/');
+    }
+
+    private static readonly Regex SizeInUrlRegex = new(
+        @"(?:[?&](?:w|width)=(?<w>\d{2,5}).*?[?&](?:h|height)=(?<h>\d{2,5}))|(?:\b(?<w>\d{3,5})x(?<h>\d{3,5})\b)",
+        RegexOptions.Compiled | RegexOptions.IgnoreCase);
+
+    /// <summary>Favours URLs whose size hints (w/h parameters or "1280x720") are wider than tall.</summary>
+    private static int LandscapeScore(string url)
+    {
+        var m = SizeInUrlRegex.Match(url);
+        if (!m.Success
+            || !int.TryParse(m.Groups["w"].Value, out var w)
+            || !int.TryParse(m.Groups["h"].Value, out var h))
+            return 0;
+        return w > h ? 30 : w < h ? -30 : 0;
     }
 
     /// <summary>Higher = more likely a real photo/diagram (known host + file extension).</summary>

@@ -7,5 +7,13 @@ public enum MarkdownDisplayMode
 {
     Assistant,
     StudyLesson,
-    Raw
+    Raw,
+    /// <summary>Assistant chat replies: runs the assistant markdown cleanup before rendering.</summary>
+    AssistantChat,
+    /// <summary>User chat text: rendered as typed.</summary>
+    Chat,
+    /// <summary>Rendered as given, with line endings unified.</summary>
+    Default,
+    /// <summary>Assistant lines in a lesson's introduction/doubt thread.</summary>
+    IntroductionAssistant
 }

@@ -78,12 +78,12 @@ public static class RecallGuruChatUi
         switch (rg.State)
         {
             case RecallGuruState.ShowingText showing when !string.IsNullOrWhiteSpace(showing.Passage):
-                panel.Apply(showing.Passage, showing.SecondsLeft, showing.TotalSeconds, hideTimer: false);
+                panel.Apply(showing.Passage, showing.SecondsLeft, showing.TotalSeconds, hidden: false);
                 break;
             case RecallGuruState.AwaitingRecall awaiting when !string.IsNullOrWhiteSpace(awaiting.Passage):
                 // While waiting for the recall, the passage is still passed in but the countdown
                 // is hidden and shown as zero.
-                panel.Apply(awaiting.Passage, 0, awaiting.TotalSeconds, hideTimer: true);
+                panel.Apply(awaiting.Passage, 0, awaiting.TotalSeconds, hidden: true);
                 break;
             default:
                 // All other states, or an empty passage, hide the panel.
