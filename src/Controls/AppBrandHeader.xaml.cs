@@ -12,6 +12,7 @@ public sealed partial class AppBrandHeader : UserControl
 {
     private string _title = "";
     private readonly TextBlock _titleBlock;
+    private readonly StackPanel _brandRow;
 
     public string Title
     {
@@ -25,6 +26,20 @@ public sealed partial class AppBrandHeader : UserControl
     }
 
     public bool GoHomeOnBack { get; set; }
+
+    /// <summary>
+    /// Caps the width of the logo and title row; the title gets what the 32 px logo and 8 px gap
+    /// leave, and a longer title ends in an ellipsis.
+    /// </summary>
+    public double BrandMaxWidth
+    {
+        get => _brandRow.MaxWidth;
+        set
+        {
+            _brandRow.MaxWidth = value;
+            _titleBlock.MaxWidth = Math.Max(0, value - 40);
+        }
+    }
 
     public Action? BackAction { get; set; }
 
@@ -107,7 +122,7 @@ public sealed partial class AppBrandHeader : UserControl
             ApplyTitle();
         };
 
-        var titleRow = new StackPanel
+        var titleRow = _brandRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Center,

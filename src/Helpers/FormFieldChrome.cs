@@ -43,7 +43,7 @@ public static class FormFieldChrome
     /// </summary>
     static readonly SolidColorBrush TransparentBorder = new(Windows.UI.Color.FromArgb(0, 0, 0, 0));
 
-    public static T ApplyLight<T>(T box) where T : Control
+    public static T ApplyLight<T>(this T box) where T : Control
     {
         // These keys are template resources that the control reads per visual state, so each state
         // needs its own entry or it falls back to the theme.

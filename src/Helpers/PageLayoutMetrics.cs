@@ -30,14 +30,15 @@ public static class PageLayoutMetrics
     }
 
     /// <summary>Available width inside the shell (viewport minus padding and optional sidebar).</summary>
-    public static double ContentWidth(double viewportWidth, bool sidebarVisible, double sidebarWidth = 320)
+    public static double ContentWidth(double viewportWidth, bool sidebarVisible = false, double sidebarWidth = 320,
+        double minWidth = MinContentWidth)
     {
         // Example: a 1200 wide viewport with the sidebar shown gives 1200 - 64 - 320 = 816, just
-        // enough for two columns; never below 320.
+        // enough for two columns; never below minWidth (320 unless given).
         double width = viewportWidth - (HorizontalPadding * 2);
         if (sidebarVisible)
             width -= sidebarWidth;
-        return Math.Max(width, MinContentWidth);
+        return Math.Max(width, minWidth);
     }
 
     public static double PageMaxWidth(double viewportWidth, PageWidthRole role = PageWidthRole.Studio)

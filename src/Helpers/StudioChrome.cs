@@ -104,6 +104,17 @@ public static class StudioChrome
             Margin = new Thickness(0, 0, 0, PageLayoutMetrics.Scale(12, contentWidth))
         };
 
+    /// <summary>Body text in ink; bold gives the semibold weight used for card titles.</summary>
+    public static TextBlock Body(string text, double size = 14, bool bold = false) =>
+        new()
+        {
+            Text = text,
+            FontSize = size,
+            FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
+            Foreground = new SolidColorBrush(Ink),
+            TextWrapping = TextWrapping.Wrap
+        };
+
     public static FrameworkElement SelectTile(string glyph, string title, string subtitle, bool selected,
         Color iconBg, RoutedEventHandler click, double contentWidth = 1200)
     {

@@ -213,6 +213,13 @@ public sealed class ToolStepUi
         }
     }
 
+    /// <summary>Enables or disables the CTA and paints it to match.</summary>
+    public void ApplyCtaState(Button btn, bool enabled)
+    {
+        btn.IsEnabled = enabled;
+        ApplyCtaVisualState(btn, enabled);
+    }
+
     public static void BindCtaToInput(ToolStepUi ui, Button cta, params TextBox[] inputs)
         => ToolButtonFactory.BindCtaEnabled(ui, cta, inputs);
 

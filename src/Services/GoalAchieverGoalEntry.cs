@@ -13,6 +13,13 @@ public sealed class GoalAchieverGoalEntry
     public long CreatedAtMillis { get; set; }
     public long UpdatedAtMillis { get; set; }
 
+    /// <summary>
+    /// The checklist with its ticks as JSON, e.g. [{"item":"Read daily","done":true}]; a flag
+    /// missing for an item counts as not done.
+    /// </summary>
+    public string ChecklistJson => JsonSerializer.Serialize(ChecklistItems.Select((item, i) =>
+        new { item, done = i < CompletedFlags.Count && CompletedFlags[i] }));
+
     public int CompletionPercent
     {
         get

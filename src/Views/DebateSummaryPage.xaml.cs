@@ -26,7 +26,7 @@ public sealed partial class DebateSummaryPage : Page
     {
         InitializeComponent();
         _shell = (MainWindow)App.MainWindowInstance;
-        BrandHeader.Apply("Debate complete", showGo: true);
+        BrandHeader.Apply("Debate complete", goHomeOnBack: true);
     }
 
     protected override void OnNavigatedTo(NavigationEventArgs e)

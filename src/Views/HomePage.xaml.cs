@@ -181,7 +181,7 @@ public sealed partial class HomePage : Page
 
     private void UpdateResponsiveLayout(double width)
     {
-        var contentWidth = PageLayoutMetrics.ContentWidth(width, includeDrawer: false);
+        var contentWidth = PageLayoutMetrics.ContentWidth(width, sidebarVisible: false);
         ApplyTopSectionLayout(contentWidth);
         UpdateHeroHeights(contentWidth);
         BuildAppsGrid(contentWidth);

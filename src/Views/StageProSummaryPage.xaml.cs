@@ -40,7 +40,7 @@ public sealed partial class StageProSummaryPage : Page
         InitializeComponent();
         // Cached so the Home and Practice again buttons can navigate through the main window.
         _shell = (MainWindow)App.MainWindowInstance!;
-        BrandHeader.Apply("Practice complete", showTabs: true);
+        BrandHeader.Apply("Practice complete", goHomeOnBack: true);
     }
     protected override void OnNavigatedTo(NavigationEventArgs e)
     {

@@ -216,7 +216,7 @@ public sealed partial class ToolFlowPage : Page
         var question = ui.CreateInput(
             "How has transformer architecture evolved for NLP tasks since BERT?",
             multiline: true,
-            minHeight: 88);
+            height: 88);
         question.Text = _researchQuestion;
         // The question is stored as typed, with no trimming. The field box below is trimmed on
         // every change.
@@ -371,6 +371,23 @@ public sealed partial class ToolFlowPage : Page
     private string ResearchLaunchLabel()
     {
         return "Continue";
+    }
+
+    /// <summary>
+    /// Moves on to the model step with the question as the session topic; the field and depth
+    /// travel with the launch. A blank question keeps the learner on the studio.
+    /// </summary>
+    private void LaunchResearchTrace()
+    {
+        var question = _researchQuestion.Trim();
+        if (question.Length == 0)
+        {
+            UiNotice.ShowError(this, "Enter a research question to continue.");
+            return;
+        }
+
+        _topic = question;
+        NextStep();
     }
 
     private Microsoft.UI.Xaml.Controls.Button CreateResearchDepthChoiceCard(

@@ -7,7 +7,6 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using BellaLio.App.Navigation;
 using BellaLio.App.Helpers;
 using BellaLio.App.Models;
 using BellaLio.App.Copy;
@@ -17,6 +16,16 @@ namespace BellaLio.App.Views;
 
 public sealed partial class ToolFlowPage : Page
 {
+    /// <summary>History ids recorded beside the tool's own id.</summary>
+    private static class Activity
+    {
+        /// <summary>The goal tracker's record of a finished plan, tied to the stored goal id.</summary>
+        public const string TrackerToolId = "goal_tracker";
+    }
+
+    /// <summary>Set once the submitted goal run has been handed to the history.</summary>
+    private bool _tracked;
+
     private void BuildGoalPlanStep()
     {
         var ui = new ToolStepUi(_config);

@@ -134,7 +134,7 @@ namespace BellaLio.App.Views
                     InputBindingKey = "topic",
                     GenerateStepLabel = string.Empty,
                     EngineScenarioId = "stagepro-live",
-                    Steps = new List<ToolStepDef>(_config.Steps),
+                    Steps = new List<ToolFlowStepKind>(_config.Steps),
                     GenerateOptions = new Dictionary<string, object>(_config.GenerateOptions),
                 };
                 Navigation.NavigateToolFlow(preview, $"StagePro · {DisplayRole(_stageProRole)}", ctx);
@@ -169,6 +169,44 @@ namespace BellaLio.App.Views
                 stacked.Children.Add(recentCard);
                 StepHost.Children.Add(stacked);
             }
+        }
+
+        /// <summary>The role chip's label for a role id; other roles show as stored.</summary>
+        private static string DisplayRole(string role) => role switch
+        {
+            "Examiner" => "Tough Examiner",
+            "Panel" => "Multi-Member Board",
+            _ => role,
+        };
+
+        /// <summary>
+        /// The live session the start button opens: the avatar talk page for the first talk model
+        /// this tool offers, and the start payload with topic, scenario, panel role and duration
+        /// (the same fields LaunchSessionAsync sends for StagePro).
+        /// </summary>
+        private (ToolUnityNav Talk, Dictionary<string, string> Payload) BuildStageProContext()
+        {
+            var model = ToolFlows.ModelsFor(_config.ModelFilter)[0];
+            var topic = _topic ?? "";
+            var talk = new ToolUnityNav
+            {
+                ToolRouteId = _config.Id,
+                UnityMode = TalkModeHelper.NormalizeUnityMode(model.UnityMode) ?? "actraa",
+                Model = TalkModeHelper.NormalizeTalkModel(model.Id) ?? model.Id,
+                Topic = topic,
+            };
+            var payload = new Dictionary<string, string>
+            {
+                ["topic"] = topic,
+                ["model"] = model.Id,
+                ["selected_steps"] = "",
+                ["bridge_language"] = _bridgeLanguage,
+                ["language"] = _language,
+                ["scenario"] = _stageProScenario,
+                ["ai_role"] = _stageProRole,
+                ["duration"] = _stageProDuration,
+            };
+            return (talk, payload);
         }
 
         /// <summary>

@@ -10,6 +10,9 @@ namespace BellaLio.App.Views;
 
 public sealed partial class ToolFlowPage
 {
+    /// <summary>Step a back move should return to; -1 means none is marked.</summary>
+    private int BackStepIndex { get; set; } = -1;
+
     private void BuildDebateStep()
     {
         var ui = new ToolStepUi(_config);
@@ -31,7 +34,7 @@ public sealed partial class ToolFlowPage
         });
 
         form.Children.Add(ui.FieldLabel("Topic *"));
-        var topic = ui.CreateInput("Enter your debate topic...", multiline: true, minHeight: 110);
+        var topic = ui.CreateInput("Enter your debate topic...", multiline: true, height: 110);
         // Restores a previously entered topic when this step is rebuilt or revisited.
         if (!string.IsNullOrWhiteSpace(_topic))
         {
@@ -94,7 +97,7 @@ public sealed partial class ToolFlowPage
         var cards = new StackPanel { Spacing = 12 };
         cards.Children.Add(ui.BuildNamedInfoCard(
             "About Debate Master",
-            aside.Description,
+            aside.Features,
             ToolTheme.InfoCardBackground(_config.DisplayName),
             ToolTheme.InfoCardBorder(_config.DisplayName),
             false));
@@ -175,7 +178,7 @@ public sealed partial class ToolFlowPage
         var ctaBrush = ToolTheme.CtaBrush(_config.DisplayName);
         StepHost.Children.Add(new TextBlock
         {
-            Text = learnLang ? "ðŸ“š Learning Plan" : "ðŸ“š Syllabus",
+            Text = learnLang ? "📚 Learning Plan" : "📚 Syllabus",
             FontSize = 22,
             FontWeight = Microsoft.UI.Text.FontWeights.Bold,
             Foreground = new SolidColorBrush(ToolTheme.PrimaryText)
@@ -224,7 +227,7 @@ public sealed partial class ToolFlowPage
             {
                 stack.Children.Add(new TextBlock
                 {
-                    Text = "â€¢ " + sub.TrimStart('-', '*', ' '),
+                    Text = "• " + sub.TrimStart('-', '*', ' '),
                     TextWrapping = TextWrapping.Wrap,
                     Foreground = new SolidColorBrush(ToolTheme.PrimaryText),
                     Margin = new Thickness(8, 0, 0, 0)
@@ -388,7 +391,7 @@ public sealed partial class ToolFlowPage
                 // Rebuilding is what shows or hides the citation style picker for the new type.
                 RenderStep();
             },
-            wrap: false);
+            autoScroll: false);
 
         form.Children.Add(typeChips);
 

@@ -82,6 +82,62 @@ public sealed partial class ToolFlowPage : Page
     }
 
     /// <summary>
+    /// One past brief: question, field, depth and time. Clicking it puts the brief back into the
+    /// form (question, field and depth selection) and moves focus to the launch button.
+    /// </summary>
+    private UIElement BuildResearchHistoryRow(ResearchHistoryEntry row, TextBox question, TextBox fieldBox,
+        List<Button> depthButtons, Windows.UI.Color accent, SolidColorBrush accentBrush, Brush soft, Button launchBtn)
+    {
+        var meta = string.Join(" · ", new[] { row.Field, row.Depth, ToolHistoryStore.FormatHistoryTime(row.SavedAtMillis) }
+            .Where(s => !string.IsNullOrWhiteSpace(s)));
+        var content = new StackPanel { Spacing = 2 };
+        content.Children.Add(new TextBlock
+        {
+            Text = row.Title,
+            FontSize = 13,
+            FontWeight = FontWeights.SemiBold,
+            TextWrapping = TextWrapping.Wrap,
+            MaxLines = 2,
+            Foreground = new SolidColorBrush(StudioChrome.Ink)
+        });
+        content.Children.Add(new TextBlock
+        {
+            Text = meta,
+            FontSize = 11,
+            TextWrapping = TextWrapping.Wrap,
+            Foreground = new SolidColorBrush(StudioChrome.Muted)
+        });
+
+        var btn = new Button
+        {
+            Content = content,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Left,
+            Padding = new Thickness(14, 10, 14, 10),
+            CornerRadius = new CornerRadius(12),
+            Background = new SolidColorBrush(Colors.White),
+            BorderBrush = new SolidColorBrush(StudioChrome.CardBorder),
+            BorderThickness = new Thickness(1)
+        };
+        btn.Click += (_, _) =>
+        {
+            // Setting the boxes' text runs their TextChanged handlers, which store the values.
+            question.Text = row.Title;
+            fieldBox.Text = row.Field ?? "";
+            // A depth no card offers leaves the current selection as it is.
+            if (depthButtons.Any(b => string.Equals(b.Tag as string, row.Depth, StringComparison.OrdinalIgnoreCase)))
+            {
+                _researchDepth = row.Depth;
+                foreach (var card in depthButtons)
+                    StyleResearchDepthCard(card, string.Equals(card.Tag as string, row.Depth, StringComparison.OrdinalIgnoreCase),
+                        accent, accentBrush, soft);
+            }
+            launchBtn.Focus(FocusState.Programmatic);
+        };
+        return btn;
+    }
+
+    /// <summary>
     /// First supervisor step: only the title is required; the pasted work may stay empty.
     /// </summary>
     private void BuildSupervisorWorkStep()
