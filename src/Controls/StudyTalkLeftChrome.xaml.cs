@@ -151,8 +151,8 @@ public sealed partial class StudyTalkLeftChrome : UserControl
         // The listening and speaking flags are fixed here. Only the phase status and bold flag
         // vary the result.
         var (text, bold) = TalkInstructionHelper.Resolve(
-            listeningActive: false,
-            ttsActive: true,
+            chatLoading: false,
+            windowsLayout: true,
             _phaseStatus,
             _phaseBold);
         InstructionText.Text = text;
@@ -180,9 +180,9 @@ public sealed partial class StudyTalkLeftChrome : UserControl
         {
             AppServices.Speech.ApplySpeechLanguage(tag);
             SpeechPreferences.SaveLanguageTag(tag);
-            // An unknown tag gives a default option whose Name is null, so the raw tag is shown
+            // An unknown tag gives a default option whose Label is null, so the raw tag is shown
             // instead.
-            var name = SpeechLanguages.Options.FirstOrDefault(o => string.Equals(o.Tag, tag, StringComparison.OrdinalIgnoreCase)).Name;
+            var name = SpeechLanguages.Options.FirstOrDefault(o => string.Equals(o.Tag, tag, StringComparison.OrdinalIgnoreCase)).Label;
             SetLanguageLabel(string.IsNullOrEmpty(name) ? tag : name);
             _ = EdgeTtsSpeech.PrewarmAsync(tag);
         });

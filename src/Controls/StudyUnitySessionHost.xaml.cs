@@ -438,7 +438,7 @@ public sealed partial class StudyUnitySessionHost : UserControl
         });
     }
 
-    private void OnStatusTextChanged(string text) => StudyLeftChrome.SetInstruction(text, speaking: false);
+    private void OnStatusTextChanged(string text) => StudyLeftChrome.SetInstruction(text, bold: false);
 
     private void OnFirstLoadedForSession(object sender, RoutedEventArgs e)
     {

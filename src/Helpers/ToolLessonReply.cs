@@ -38,7 +38,7 @@ public static class ToolLessonReply
             // SSML, then the response's own SSML field.
             var spoken = new[] { voice?.SpokenSsml, study.SpokenSsml, response.SpokenSsml }
                 .FirstOrDefault(StudyTalkSsml.HasSpeakableContent);
-            parsed = new TalkWithAiResponses.ToolConversationReply(display, spoken);
+            parsed = new TalkWithAiResponses.ToolConversationReply(display, spoken, voice?.SpokenDisplayText);
         }
         else
         {

@@ -94,7 +94,7 @@ namespace BellaLio.App.Helpers
 			foreach (string text in array)
 			{
 				// Stop goes to both receivers, since either may be the one playing.
-				_ = AppServices.Unity.SendMessageAsync(receiverName: text, methodName: StopPlaybackMethod, message: "");
+				_ = AppServices.Unity.SendMessageAsync(text, StopPlaybackMethod, "");
 			}
 			try
 			{

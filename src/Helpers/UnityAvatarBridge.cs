@@ -105,13 +105,13 @@ namespace BellaLio.App.Helpers
 			}
 			else if (num)
 			{
-				AppServices.Unity.SetTalkChromeInputMode(talkChromeActive: true);
+				AppServices.Unity.SetTalkChromeInputMode(chromeActive: true);
 				AppServices.Unity.ReleaseMouseCaptureOnly();
 				UnityAvatarAudio.RequestUserTapPauseOrResume();
 			}
 			else
 			{
-				AppServices.Unity.SetTalkChromeInputMode(talkChromeActive: false);
+				AppServices.Unity.SetTalkChromeInputMode(chromeActive: false);
 				AppServices.Unity.ReleaseMouseCaptureOnly();
 				// A click is forwarded only when both coordinates are given.
 				if (clickX.HasValue)
@@ -134,7 +134,7 @@ namespace BellaLio.App.Helpers
 			}
 			else
 			{
-				AppServices.Unity.SetTalkChromeInputMode(talkChromeActive: true);
+				AppServices.Unity.SetTalkChromeInputMode(chromeActive: true);
 			}
 		}
 

@@ -564,7 +564,7 @@ public sealed class UnityHostService
             var marker = UnitySalsaReadyLogWatcher.FindSalsaReadyMarker(
                 playerDir,
                 since,
-                baselineByteOffset: baseline);
+                ipcBaselineBytes: baseline);
             if (marker is not null)
             {
                 DebugLog.Info("Avatar ready: SALSA in log — " + marker);
@@ -579,7 +579,7 @@ public sealed class UnityHostService
         var finalMarker = UnitySalsaReadyLogWatcher.FindSalsaReadyMarker(
             playerDir,
             since,
-            baselineByteOffset: baseline);
+            ipcBaselineBytes: baseline);
         if (finalMarker is not null)
         {
             DebugLog.Info("Avatar ready: SALSA in log — " + finalMarker);
@@ -609,7 +609,7 @@ public sealed class UnityHostService
                 playerDir,
                 since,
                 maxWait,
-                baselineByteOffset: baseline,
+                ipcBaselineBytes: baseline,
                 cts.Token),
             cts.Token);
     }

@@ -290,7 +290,7 @@ public sealed partial class UnityTalkPage : Page
             await UnityTalkSpeechCoordinator.MarkReadyAndSpeakAsync();
 
             if (_isToolMode)
-                await UnityTalkSpeechCoordinator.RetryPendingSpeechAsync(attempts: 6, intervalMs: 450);
+                await UnityTalkSpeechCoordinator.RetryPendingSpeechAsync(maxAttempts: 6, delayMs: 450);
         }
         catch (Exception ex)
         {
