@@ -82,7 +82,7 @@ namespace BellaLio.App.Controls
             // Saved work wins over starter code; a whitespace-only save counts as nothing saved,
             // so the fence body or the preset starter is used instead.
             var code = string.IsNullOrWhiteSpace(saved)
-                ? (starter ?? CoderLanguagePresets.StarterCode(_language))
+                ? (starter ?? CoderLanguagePresets.StarterCode(_language, null))
                 : saved;
             EditorBox.Text = CoderLanguagePresets.EnsurePracticeCommandComments(code, _language);
 
@@ -167,7 +167,7 @@ namespace BellaLio.App.Controls
             if (!string.IsNullOrWhiteSpace(saved))
                 EditorBox.Text = saved;
             else if (string.IsNullOrWhiteSpace(EditorBox.Text) || LooksLikeWrongLangStarter(EditorBox.Text))
-                EditorBox.Text = CoderLanguagePresets.StarterCode(_language);
+                EditorBox.Text = CoderLanguagePresets.StarterCode(_language, null);
 
             RunOutput.Text = "";
             RunOutputPanel.Visibility = Visibility.Collapsed;

@@ -230,7 +230,7 @@ public static class StudyCodingTopicDetect
         };
     }
 
-    public static (string? TagHint, string Code)? ExtractFirstCodeFence(string? markdown)
+    public static (string? Language, string CodeInner)? ExtractFirstCodeFence(string? markdown)
     {
         if (string.IsNullOrWhiteSpace(markdown))
         {

@@ -309,7 +309,6 @@ public sealed class StudyLessonController
             reply.DisplayText,
             _session,
             reply.SpokenSsml,
-            plain,
-            ignoreTalkModeGate: true).ConfigureAwait(false);
+            plain).ConfigureAwait(false);
     }
 }

@@ -9,6 +9,7 @@ public enum StudyLessonPhase
     Practice,
     Doubt,
     Summary,
+    Talk,
     Test,
     Result
 }

@@ -27,7 +27,7 @@ public sealed partial class MyBookHomePage : Page
     {
         InitializeComponent();
         _shell = (MainWindow)App.MainWindowInstance!;
-        BrandHeader.Apply("MyBook", compact: true);
+        BrandHeader.Apply("MyBook", goHomeOnBack: true);
         PageHost.SizeChanged += (_, _) =>
         {
             ContentPanel.MaxWidth = PageLayoutMetrics.PageMaxWidth(
@@ -94,7 +94,7 @@ public sealed partial class MyBookHomePage : Page
             PageHost.ActualWidth > 0 ? PageHost.ActualWidth : 1200);
         var useTwoCol = PageLayoutHost.UseTwoColumns(contentWidth);
 
-        var hero = _ui.BuildHero("Board textbooks — class, board, and subject", compactChrome: useTwoCol);
+        var hero = _ui.BuildHero("Board textbooks — class, board, and subject", alignLeft: useTwoCol);
         var form = _ui.BeginForm();
         form.Children.Add(_ui.FieldLabel("Class"));
         var standardBox = _ui.CreatePicker(SyllabusPathConfig.Standards, _standard, v => _standard = v);
@@ -189,7 +189,7 @@ public sealed partial class MyBookHomePage : Page
             ContentPanel.Children.Add(PageLayoutHost.BuildTwoColumn(
                 left: PageLayoutHost.VerticalStack(hero, formCard),
                 right: PageLayoutHost.VerticalStack(subjectsBlock, universityBlock, aboutBlock),
-                leftStar: 0.8, rightStar: 1.2));
+                leftWeight: 0.8, rightWeight: 1.2));
         }
         else
         {

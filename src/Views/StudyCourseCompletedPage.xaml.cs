@@ -132,7 +132,7 @@ public sealed partial class StudyCourseCompletedPage : Page
             {
                 var completed = session.CompletedPointIndices.Count;
                 _certificate = await AppServices.Certificates.IssueCertificateAsync(
-                    tool, sessionId: session.Id, courseTopic: session.Topic, courseLanguage: session.Language,
+                    tool, sessionId: session.Id, courseTitle: session.Topic, language: session.Language,
                     studentName: AppServices.Auth.CurrentUser?.Email?.Split('@')[0] ?? "Student",
                     totalTopics: session.Points.Count, completedTopics: completed);
             }

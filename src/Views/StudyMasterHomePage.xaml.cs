@@ -96,7 +96,7 @@ public sealed partial class StudyMasterHomePage : Page
             26,
             PageLayoutMetrics.ContentWidth(
                 PageHost.ActualWidth > 0 ? PageHost.ActualWidth : 1200d,
-                isSplit: false,
+                sidebarVisible: false,
                 minWidth: 320)));
 
         var cardBody = new StackPanel { Spacing = 18 };
@@ -294,7 +294,7 @@ public sealed partial class StudyMasterHomePage : Page
         // Only some suggestions get the extra "Bridge" badge. StyleTopicChip recognises that badge
         // as the Border child inside the row.
         var showBridge = CourseTopicSuggestions.UsesBridgeLanguageChip(topic);
-        var visual = CourseTopicSuggestions.VisualFor(topic);
+        (string Glyph, global::Windows.UI.Color Color, global::Windows.UI.Color Soft) visual = CourseTopicSuggestions.VisualFor(topic);
         var panel = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -395,7 +395,7 @@ public sealed partial class StudyMasterHomePage : Page
         // chip simply never counts as selected.
         var topic = chip.Tag as string ?? "";
         var selected = IsTopicSelected(topic);
-        var visual = CourseTopicSuggestions.VisualFor(topic);
+        (string Glyph, global::Windows.UI.Color Color, global::Windows.UI.Color Soft) visual = CourseTopicSuggestions.VisualFor(topic);
         var fill = selected
             ? visual.Color
             : CourseTopicSuggestions.ChipFill(visual.Color);
@@ -652,7 +652,7 @@ public sealed partial class StudyMasterHomePage : Page
             ? (int)Math.Round(100.0 * doneCount / totalPoints)
             : 0;
 
-        var visual = CourseTopicSuggestions.VisualFor(item.Topic);
+        (string Glyph, global::Windows.UI.Color Color, global::Windows.UI.Color Soft) visual = CourseTopicSuggestions.VisualFor(item.Topic);
 
         // A lesson count is preferred. Without points, the saved preview is used, and failing that
         // the language.

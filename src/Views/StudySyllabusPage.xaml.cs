@@ -212,7 +212,7 @@ public sealed partial class StudySyllabusPage : Page
 
             // A chapter with no sub-topics besides itself becomes a single selectable row and
             // still consumes one index.
-            if (topics.Count <= 1)
+            if (topics.All(s => s == chapter))
             {
                 var idx = topicIndex;
                 var completed = _session.CompletedPointIndices.Contains(idx);
