@@ -8,7 +8,7 @@ namespace BellaLio.App.Helpers;
 
 public static class TeachersArtifactUi
 {
-    public static (MarkdownTextPresenter Preview, TextBox Editor) Attach(
+    public static (MarkdownTextPresenter preview, TextBox editor) Attach(
         Panel host,
         ToolStepUi ui,
         string? content,

@@ -130,7 +130,7 @@ public sealed partial class CareerLaunchPage : Page
                 CareerLaunchSessionStore.PdfTemplate = t;
                 Render();
             },
-            stacked: false));
+            autoScroll: false));
 
         var loadSample = new Button
         {
@@ -179,7 +179,7 @@ public sealed partial class CareerLaunchPage : Page
                 _interviewType = t;
                 Render();
             },
-            stacked: false));
+            autoScroll: false));
 
         _interviewBtn = _ui.CreateCta("Start mock interview (Talk with AI)", true);
         _interviewBtn.Margin = new Thickness(0, 8, 0, 0);

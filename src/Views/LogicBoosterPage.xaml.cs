@@ -230,7 +230,7 @@ public sealed partial class LogicBoosterPage : Page
         var optionsPanel = BuildOptionsPanel();
         var workspacePanel = BuildWorkspacePanel();
 
-        var body = !twoCol
+        Microsoft.UI.Xaml.UIElement body = !twoCol
             ? PageLayoutHost.VerticalStack(workspacePanel, BuildQuestsPanel())
             : PageLayoutHost.BuildTwoColumn(workspacePanel, BuildQuestsPanel(), 1.35, 0.65);
 

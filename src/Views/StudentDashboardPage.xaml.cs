@@ -78,7 +78,7 @@ public sealed partial class StudentDashboardPage : Page
     {
         InitializeComponent();
         _shell = (MainWindow)App.MainWindowInstance;
-        BrandHeader.Apply("Student Dashboard", showProfile: true);
+        BrandHeader.Apply("Student Dashboard", goHomeOnBack: true);
         // The gate check starts on Loaded without being awaited. The dashboard content loads only
         // after the gate reaches Open.
         Loaded += (_, _) => _ = StartGateAsync();
@@ -674,7 +674,7 @@ public sealed partial class StudentDashboardPage : Page
                 var card = DashboardUiBuilder.BuildListCard(
                     topic,
                     $"{review.SourceLabel ?? "Recall"} · last {review.LastAccuracy}%",
-                    warning: false);
+                    subtle: false);
                 var button = new Button
                 {
                     HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -793,7 +793,7 @@ public sealed partial class StudentDashboardPage : Page
                     _expandedToolId = nextId;
                     RenderTab();
                 },
-                build: body => render(body, data)));
+                renderContent: body => render(body, data)));
     }
 
     private static void RenderChatActivity(StackPanel panel, StudentDashboardSnapshot data)
@@ -1202,7 +1202,7 @@ public sealed partial class StudentDashboardPage : Page
                     captured.CourseTitle,
                     $"{captured.ToolType} · {captured.TotalTopics} topics · {StudentDashboardRepository.FormatDate(captured.IssuedAtMillis)}",
                     onClick: () => _ = EmailCertificateAsync(captured),
-                    iconGlyph: "\uE7C0"));
+                    trailingGlyph: "\uE7C0"));
         }
     }
 
@@ -1217,7 +1217,7 @@ public sealed partial class StudentDashboardPage : Page
                     captured.CourseTitle,
                     $"{captured.ToolType} · issued {StudentDashboardRepository.FormatDate(captured.IssuedAtMillis)}",
                     onClick: () => _ = EmailCertificateAsync(captured),
-                    iconGlyph: "\uE7C0"));
+                    trailingGlyph: "\uE7C0"));
         }
         return panel;
     }
@@ -1316,7 +1316,7 @@ public sealed partial class StudentDashboardPage : Page
                         expanded.Add(index);
                     RenderTab();
                 },
-                onToggleAll: () =>
+                onExpandAllToggle: () =>
                 {
                     // Sections are parsed from the report captured when this tab was rendered. If
                     // every section is expanded, all collapse. Otherwise all expand.

@@ -50,8 +50,7 @@ public sealed partial class TeachersHomePage : Page
         var ctx = TeachersSessionStore.Current;
 
         ContentPanel.Children.Add(_ui.BuildHero(
-            "Plan units, lessons, worksheets, and assessments — export PDFs",
-            showEndSession: false));
+            "Plan units, lessons, worksheets, and assessments — export PDFs"));
 
         ContentPanel.Children.Add(BuildTeachersHubGrid());
 
@@ -144,7 +143,7 @@ public sealed partial class TeachersHomePage : Page
 
         // The unit plan card goes through StartFlow, which reports a missing subject itself; the
         // other three use GoIfReady, which falls back to StartFlow when the subject is blank.
-        var hubCards = new[]
+        var hubCards = new (string Title, string Desc, string Glyph, Action OnClick)[]
         {
             ("Unit plan", "Create and manage unit plans aligned with your curriculum.", "\uE8A5", () => StartFlow()),
             ("Lesson plan", "Design engaging lesson plans for effective teaching.", "\uE82D", () => GoIfReady(() => _shell.GoTeachersLesson())),

@@ -24,7 +24,7 @@ public sealed partial class TeachersUnitPlanPage : Page
     {
         InitializeComponent();
         _shell = (MainWindow)App.MainWindowInstance;
-        BrandHeader.Apply("Unit plan", onBack: () => Back_Click(this, new RoutedEventArgs()));
+        BrandHeader.Apply("Unit plan", backAction: () => Back_Click(this, new RoutedEventArgs()));
         // Rendering waits for Loaded so the session store is read each time the page is shown, not
         // only once at construction.
         Loaded += (_, _) => Render();

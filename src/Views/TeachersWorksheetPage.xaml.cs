@@ -23,7 +23,7 @@ public sealed partial class TeachersWorksheetPage : Page
     {
         InitializeComponent();
         _shell = (MainWindow)App.MainWindowInstance;
-        BrandHeader.Apply("Worksheet", onBack: () => Back_Click(this, new RoutedEventArgs()));
+        BrandHeader.Apply("Worksheet", backAction: () => Back_Click(this, new RoutedEventArgs()));
         Loaded += (_, _) => Render();
     }
 

@@ -24,7 +24,7 @@ public sealed partial class TestExamPage : Page
     {
         InitializeComponent();
         _shell = (MainWindow)App.MainWindowInstance!;
-        HeaderTitle.Apply("Exam", showBack: false, onBack: () => Back_Click(this, new RoutedEventArgs()));
+        HeaderTitle.Apply("Exam", goHomeOnBack: false, backAction: () => Back_Click(this, new RoutedEventArgs()));
         Unloaded += (_, _) => StopExamTimer();
         SizeChanged += (_, e) =>
         {

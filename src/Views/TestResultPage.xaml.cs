@@ -23,7 +23,7 @@ public sealed partial class TestResultPage : Page
     {
         InitializeComponent();
         _shell = (MainWindow)App.MainWindowInstance!;
-        BrandHeader.Apply("Results", showBack: false);
+        BrandHeader.Apply("Results", goHomeOnBack: false);
         SizeChanged += (_, e) =>
         {
             var w = Math.Clamp(e.NewSize.Width - 32, 320, 720);
@@ -86,7 +86,7 @@ public sealed partial class TestResultPage : Page
             _reviseTarget = _dashboard.LoadSnapshot().WeakTopics.FirstOrDefault();
         }
 
-        TestExamUiBuilder.RenderResult(ResultPanel, session, showStudentTips: false);
+        TestExamUiBuilder.RenderResult(ResultPanel, session);
         NextBtn.Content = session.StudySessionId != null ? "Next topic" : "Start New Test";
 
         // Same percent formula as the study branch: MaxScore falls back to TotalMarks, and the
