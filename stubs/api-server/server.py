@@ -930,12 +930,26 @@ class Handler(BaseHTTPRequestHandler):
     def base_url(self):
         return f"http://{self.headers.get('Host') or f'127.0.0.1:{self.server.server_port}'}"
 
+    def read_chunked(self):
+        """HttpClient sends JsonContent bodies chunked (no Content-Length)."""
+        body = b""
+        while True:
+            size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
+            if size == 0:
+                while self.rfile.readline() not in (b"\r\n", b"\n", b""):
+                    pass
+                return body
+            body += self.rfile.read(size)
+            self.rfile.readline()
+
     def dispatch(self):
         parts = urlsplit(self.path)
         self.path_only = unquote(parts.path)
         self.query = parse_qs(parts.query)
         length = int(self.headers.get("Content-Length") or 0)
         self.raw = self.rfile.read(length) if length else b""
+        if "chunked" in (self.headers.get("Transfer-Encoding") or "").lower():
+            self.raw = self.read_chunked()
         self.method = self.command
         status, body = 404, {"detail": "not_found"}
         try:
