@@ -268,19 +268,19 @@ public sealed partial class AuthPage : Page
     private async void ContactSupport_Click(object sender, RoutedEventArgs e)
     {
         await Windows.System.Launcher.LaunchUriAsync(
-            new Uri(WebLinks.Contact));
+            new Uri("https://edu.contoso.example/contact.html"));
     }
 
     private async void OpenPrivacyPolicy_Click(Microsoft.UI.Xaml.Documents.Hyperlink sender,
         Microsoft.UI.Xaml.Documents.HyperlinkClickEventArgs args)
     {
-        await Windows.System.Launcher.LaunchUriAsync(new Uri(WebLinks.PrivacyPolicy));
+        await Windows.System.Launcher.LaunchUriAsync(new Uri("https://contoso.example/pages/info.html#privacy"));
     }
 
     private async void OpenTermsOfService_Click(Microsoft.UI.Xaml.Documents.Hyperlink sender,
         Microsoft.UI.Xaml.Documents.HyperlinkClickEventArgs args)
     {
-        await Windows.System.Launcher.LaunchUriAsync(new Uri(WebLinks.TermsOfService));
+        await Windows.System.Launcher.LaunchUriAsync(new Uri("https://contoso.example/pages/info.html#terms"));
     }
 
     private async void Reset_Click(object sender, RoutedEventArgs e)
