@@ -177,13 +177,13 @@ public sealed class StudyLessonController
         TestSessionStore.Create(
             testId,
             topic,
-            qCount,
             10,
+            qCount,
             "mixed",
             _session.Id,
             _nav.PointIndex,
             bridge,
-            level);
+            qCount);
         _shell.GoTestExam(testId);
     }
 

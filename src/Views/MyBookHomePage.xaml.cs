@@ -97,7 +97,7 @@ public sealed partial class MyBookHomePage : Page
         var hero = _ui.BuildHero("Board textbooks — class, board, and subject", alignLeft: useTwoCol);
         var form = _ui.BeginForm();
         form.Children.Add(_ui.FieldLabel("Class"));
-        var standardBox = _ui.CreatePicker(SyllabusPathConfig.Standards, _standard, v => _standard = v);
+        var standardBox = _ui.CreatePicker(SyllabusPathConfig.Standards, _standard);
         standardBox.SelectionChanged += (_, _) =>
         {
             var v = standardBox.SelectedItem?.ToString();
@@ -112,7 +112,7 @@ public sealed partial class MyBookHomePage : Page
         form.Children.Add(_ui.FieldLabel("Board"));
         // The board list depends on the selected class, which is why a class change triggers a
         // full rebuild.
-        var boardBox = _ui.CreatePicker(SyllabusPathConfig.BoardsForStandard(_standard), _board, v => _board = v);
+        var boardBox = _ui.CreatePicker(SyllabusPathConfig.BoardsForStandard(_standard), _board);
         boardBox.SelectionChanged += (_, _) =>
         {
             var v = boardBox.SelectedItem?.ToString();

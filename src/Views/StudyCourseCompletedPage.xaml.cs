@@ -154,6 +154,7 @@ public sealed partial class StudyCourseCompletedPage : Page
             CertHintText.Text = $"Certificate emailed to {emailAddr}. Check your inbox.";
             CertBtn.Content = "Email Certificate Again";
             CertBtn.IsEnabled = true;
+            _shell.GoCourseCertificate(_certificate);
         }
         catch (Exception ex)
         {

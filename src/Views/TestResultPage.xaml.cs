@@ -186,7 +186,7 @@ public sealed partial class TestResultPage : Page
                         TalkWithAiMode = true
                     });
                 }
-                else if (string.Equals(st.LastModel, "Zensanex AI", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(st.LastModel, "Texiq AI", StringComparison.OrdinalIgnoreCase))
                 {
                     st.ResumePointIndex = next;
                     StudySessionStore.Update(st);
