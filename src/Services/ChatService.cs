@@ -190,6 +190,7 @@ public sealed class ChatService
         Messages = new List<ChatMessage>();
         CurrentToolDisplayName = null;
         TalkWithAiMode = true;
+        RecallGuru.Clear(CurrentChatId);
         ClearDebateContext();
         ClearGenericToolContext();
         LandscapeReferenceImages = false;

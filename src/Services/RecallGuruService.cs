@@ -113,9 +113,11 @@ Send a topic below, then choose **Generate text with AI** or **Paste my own stud
 
     public void OnChatSelected(ChatService chat)
     {
-        // Other tools' chats are ignored so their messages never rebuild Guru state.
+        // Selecting any other chat ends a running drill, so its messages are never taken as Guru
+        // replies.
         if (chat.CurrentToolDisplayName != "Recall Guru")
         {
+            Clear(null);
             return;
         }
 

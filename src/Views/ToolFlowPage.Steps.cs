@@ -63,7 +63,11 @@ public sealed partial class ToolFlowPage
 
         void RefreshNextState() => ui.ApplyCtaState(next, !string.IsNullOrWhiteSpace(topic.Text) && !string.IsNullOrWhiteSpace(_side));
 
-        topic.TextChanged += (_, _) => RefreshNextState();
+        topic.TextChanged += (_, _) =>
+        {
+            _topic = topic.Text;
+            RefreshNextState();
+        };
         Grid.SetColumn(proButton, 0);
         Grid.SetColumn(conButton, 1);
         sidePicker.Children.Add(proButton);
