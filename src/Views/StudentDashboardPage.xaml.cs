@@ -698,6 +698,8 @@ public sealed partial class StudentDashboardPage : Page
                     null,
                     DashboardUiBuilder.EmptyHint("Start with Courses, MyBook, or the Test app — your progress will appear here.")));
         }
+
+        ContentPanel.Children.Add(BuildExportUsageCard(data));
     }
 
     private void RenderTools(StudentDashboardSnapshot data)
