@@ -840,8 +840,27 @@ MOODS = [("anx|worr|nervous|panic|scared|fear", "anxious", "Try box breathing: i
          ("happy|good|great|better|calm", "positive", "Notice what helped today, so you can repeat it.")]
 
 
+# The setup step's quick-start exercises (wellness_exercise), each guided one step at a time.
+EXERCISES = {"breathing": ["Breathe in through your nose for a count of 4", "Hold gently for 4",
+                           "Breathe out slowly for 4", "Hold for 4, then repeat for four rounds"],
+             "grounding": ["Name 5 things you can see", "Notice 4 things you can feel", "Listen for 3 sounds",
+                           "Find 2 things you can smell", "Name 1 thing you can taste"],
+             "reframe": ["Write the thought down exactly as it sounds", "Ask what evidence supports it and what doesn't",
+                         "Say what you would tell a friend who had this thought", "Write a kinder, more balanced version"],
+             "gratitude": ["Think of one small thing that went right today", "Name a second one, however small",
+                           "Add a third, and notice what helped each happen"]}
+
+
 def wellness(r):
     msg = r.message() if r.stage != "START" else ""
+    steps = EXERCISES.get(r.p.get("wellness_exercise", "").lower()) if r.stage == "START" else None
+    if steps:
+        mood = r.num("mood", 3, 1, 5)
+        lead = (f"You rated your mood {mood}/5 — thank you for checking in. " if mood <= 2 else
+                f"You rated your mood {mood}/5. ")
+        return {"reply": lead + "Let's take this slowly, together:\n\n"
+                         + "\n".join(f"{i}. {t}." for i, t in enumerate(steps, 1))
+                         + "\n\nTake your time, then tell me how you feel now.", "talk": True}
     if not msg or r.cmd == "/listen" and not r.rest:
         return {"reply": "I'm glad you're here. This is a calm space to talk about whatever is on your mind. "
                          "How are you feeling right now, in a word or two?", "talk": True}
@@ -884,7 +903,7 @@ def goal(r):
     if r.cmd == "/questions":
         g = _clean(r.p.get("topic")) or "your goal"
         qs = [{"question": f"Have you set a deadline for: {g}?", "answerType": "YES_NO", "options": []},
-              {"question": "How much time can you give this each day?", "answerType": "CHOICE",
+              {"question": "How much time can you give this each day?", "answerType": "MCQ",
                "options": ["15 minutes", "30 minutes", "1 hour", "2+ hours"]},
               {"question": f"Have you tried working towards {g} before?", "answerType": "YES_NO", "options": []},
               {"question": "Would a weekly check-in help you stay on track?", "answerType": "YES_NO", "options": []}]
@@ -949,8 +968,8 @@ def researcher(r):
 
 def supervisor(r):
     task = r.topic("your task")
-    sub = r.message() if r.cmd != "/start" else ""
-    if not sub or r.stage == "START":
+    sub = r.message() if r.cmd != "/start" else r.p.get("draft", "").strip()
+    if not sub:
         return {"reply": (f"## Supervisor review — {task}\n\nPaste your submission (draft, plan or answer) and I'll review it"
                           + (f" against this rubric: {r.p['rubric']}" if r.p.get("rubric") else "")
                           + ". I'll point out strengths, issues and next steps."), "talk": True}

@@ -19,6 +19,8 @@ namespace BellaLio.App.Tests;
 internal static class StandIn
 {
     public static string BaseUrl { get; private set; } = "";
+    /// <summary>The password of every account SignInNewUserAsync makes.</summary>
+    public const string Password = "Passw0rd!";
     private static Process? _server;
     private static readonly HttpClient Http = new();
 
@@ -70,7 +72,7 @@ internal static class StandIn
     public static async Task<string> SignInNewUserAsync(string[]? allowedTools = null, bool approve = true)
     {
         var email = $"user{Guid.NewGuid():N}@test.example";
-        const string password = "Passw0rd!";
+        const string password = Password;
         AppServices.Auth.SignOut();
         await AppServices.Auth.SignUpAsync(email, password, fullName: "Test Student", privacyAccepted: true, termsAccepted: true);
         var outbox = await Http.GetFromJsonAsync<JsonObject>($"{BaseUrl}_operator/outbox?email={Uri.EscapeDataString(email)}&kind=verify_email");
@@ -80,6 +82,25 @@ internal static class StandIn
         if (approve)
             await OperatorAsync("access", new { email, approved = true, allowed_tools = allowedTools ?? new[] { "*" } });
         return email;
+    }
+
+    /// <summary>Signs the account in on another device through the web API (confirming the
+    /// e-mailed device code when the server asks for one), which revokes the app's session.</summary>
+    public static async Task SignInOnAnotherDeviceAsync(string email, string deviceName)
+    {
+        var deviceId = "other_" + Guid.NewGuid().ToString("N");
+        var resp = await Http.PostAsJsonAsync($"{BaseUrl}v1/auth/login", new { email, password = Password, device_id = deviceId, device_name = deviceName });
+        var login = JsonNode.Parse(await resp.Content.ReadAsStringAsync())!.AsObject();
+        if (login["otp_required"]?.GetValue<bool>() != true)
+            return;
+        var otp = await OperatorGetAsync($"device-otp?email={Uri.EscapeDataString(email)}");
+        (await Http.PostAsJsonAsync($"{BaseUrl}v1/auth/verify-device-otp", new
+        {
+            otp_token = login["otp_token"]!.GetValue<string>(),
+            otp_code = otp!["code"]!.GetValue<string>(),
+            device_id = deviceId,
+            device_name = deviceName,
+        })).EnsureSuccessStatusCode();
     }
 
     public static async Task<JsonObject?> OperatorAsync(string route, object body)
