@@ -96,8 +96,8 @@ public sealed class ApiService
         var appKey = _config.BellaLioAppApiKey.Trim();
         if (!string.IsNullOrEmpty(appKey))
             msg.Headers.TryAddWithoutValidation("X-BellaLio-App-Key", appKey);
-        msg.Headers.TryAddWithoutValidation("X-BellaLio-App-Version-Code", 23.ToString());
-        msg.Headers.TryAddWithoutValidation("X-BellaLio-App-Version-Name", "1.0.23");
+        msg.Headers.TryAddWithoutValidation("X-BellaLio-App-Version-Code", AppVersionService.CurrentVersionCode.ToString());
+        msg.Headers.TryAddWithoutValidation("X-BellaLio-App-Version-Name", AppVersionService.Current);
         msg.Headers.TryAddWithoutValidation("X-BellaLio-App-Platform", "windows");
         // Guests call without a token; their meter id travels in the params.
         if (!string.IsNullOrEmpty(token))
