@@ -65,6 +65,8 @@ internal static class StandIn
             },
         };
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.local.json"), settings.ToJsonString());
+        // App.OnLaunched points Uno's connectivity check at the API host; the tests have no App.
+        Uno.WinRTFeatureConfiguration.NetworkInformation.ReachabilityHostname = new Uri(BaseUrl).Host;
     }
 
     /// <summary>Signs up a new account, opens its verification link, signs in through the app's
@@ -101,6 +103,31 @@ internal static class StandIn
             device_id = deviceId,
             device_name = deviceName,
         })).EnsureSuccessStatusCode();
+    }
+
+    /// <summary>The payload ToolFlowPage.LaunchSessionAsync builds for a text (Texiq) session.</summary>
+    public static Dictionary<string, string> LaunchPayload(string topic, params (string Key, string Value)[] extra)
+    {
+        var payload = new Dictionary<string, string>
+        {
+            ["topic"] = topic,
+            ["model"] = "Texiq AI",
+            ["selected_steps"] = "",
+            ["bridge_language"] = "English",
+            ["language"] = "English",
+        };
+        foreach (var (key, value) in extra)
+            payload[key] = value;
+        return payload;
+    }
+
+    /// <summary>A fresh approved account signed in, and the chat service in text or talk mode.</summary>
+    public static async Task<ChatService> SignedInChatAsync(bool talk = false)
+    {
+        await SignInNewUserAsync();
+        var chat = AppServices.Chat;
+        chat.TalkWithAiMode = talk;
+        return chat;
     }
 
     public static async Task<JsonObject?> OperatorAsync(string route, object body)

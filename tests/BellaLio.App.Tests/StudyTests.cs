@@ -12,13 +12,6 @@ namespace BellaLio.App.Tests;
 /// </summary>
 public class StudyTests
 {
-    public StudyTests()
-    {
-        // App.OnLaunched points the connectivity check at the API host; the tests have no App.
-        Uno.WinRTFeatureConfiguration.NetworkInformation.ReachabilityHostname =
-            new Uri(AppServices.Config.ApiBaseUrl).Host;
-    }
-
     /// <summary>The lesson page's controller, bound as StudyLessonPage binds it (no window: no navigation).</summary>
     private static StudyLessonController Lesson(int sessionId, int pointIndex, StudyLessonPhase phase)
     {

@@ -15,13 +15,6 @@ namespace BellaLio.App.Tests;
 /// </summary>
 public class TalkTests
 {
-    public TalkTests()
-    {
-        // App.OnLaunched points the connectivity check at the API host; the tests have no App.
-        Uno.WinRTFeatureConfiguration.NetworkInformation.ReachabilityHostname =
-            new Uri(AppServices.Config.ApiBaseUrl).Host;
-    }
-
     [Fact]
     public async Task TalkReplyIsSpokenToAWavThatTheAvatarPlayerPlays()
     {

@@ -14,36 +14,6 @@ namespace BellaLio.App.Tests;
 /// </summary>
 public class ToolsATests
 {
-    public ToolsATests()
-    {
-        // App.OnLaunched points the connectivity check at the API host; the tests have no App.
-        Uno.WinRTFeatureConfiguration.NetworkInformation.ReachabilityHostname =
-            new Uri(AppServices.Config.ApiBaseUrl).Host;
-    }
-
-    /// <summary>The payload ToolFlowPage.LaunchSessionAsync builds for a text (Texiq) session.</summary>
-    private static Dictionary<string, string> LaunchPayload(string topic, params (string Key, string Value)[] extra)
-    {
-        var payload = new Dictionary<string, string>
-        {
-            ["topic"] = topic,
-            ["model"] = "Texiq AI",
-            ["selected_steps"] = "",
-            ["bridge_language"] = "English",
-        };
-        foreach (var (key, value) in extra)
-            payload[key] = value;
-        return payload;
-    }
-
-    private static async Task<ChatService> SignedInChatAsync(bool talk = false)
-    {
-        await StandIn.SignInNewUserAsync();
-        var chat = AppServices.Chat;
-        chat.TalkWithAiMode = talk;
-        return chat;
-    }
-
     private static string Unique(string text) => $"{text} {Guid.NewGuid():N}"[..(text.Length + 9)];
 
     // ── Jobs, run as the pages run them ──
@@ -96,9 +66,9 @@ public class ToolsATests
     [Fact]
     public async Task ResearcherJobShowsTheSurveySectionsOnTheBriefPageAndKeepsTheRunInHistory()
     {
-        var chat = await SignedInChatAsync();
+        var chat = await StandIn.SignedInChatAsync();
         var question = Unique("How do solar panels convert sunlight into electricity?");
-        await chat.StartToolSessionAsync("researcher", LaunchPayload(question,
+        await chat.StartToolSessionAsync("researcher", StandIn.LaunchPayload(question,
             ("research_question", question), ("research_field", "Renewable energy"), ("research_depth", "Survey")));
         Assert.Null(chat.Error);
 
@@ -117,11 +87,11 @@ public class ToolsATests
     [Fact]
     public async Task SupervisorJobReviewsTheDraftGivenAtSetupAndTheReviewPageSplitsItIntoCards()
     {
-        var chat = await SignedInChatAsync();
+        var chat = await StandIn.SignedInChatAsync();
         var task = Unique("History essay");
         const string draft = "The industrial revolution changed how people lived and worked. Factories grew in "
                              + "cities and families moved from farms. Steam engines powered new machines.";
-        await chat.StartToolSessionAsync("supervisor", LaunchPayload(task,
+        await chat.StartToolSessionAsync("supervisor", StandIn.LaunchPayload(task,
             ("draft", draft), ("rubric", "steam engines, conclusion")));
         Assert.Null(chat.Error);
 
@@ -195,7 +165,7 @@ public class ToolsATests
     [Fact]
     public async Task MockInterviewEndsAfterTenAnswersWithFeedbackTheFeedbackPageParses()
     {
-        var chat = await SignedInChatAsync(talk: true);
+        var chat = await StandIn.SignedInChatAsync(talk: true);
         chat.ClearInterviewFeedback();
         // CareerLaunchPage.StartInterviewAsync
         await chat.StartToolSessionAsync("career_launch", new Dictionary<string, string>

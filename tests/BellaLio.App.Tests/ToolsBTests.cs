@@ -12,45 +12,14 @@ namespace BellaLio.App.Tests;
 /// </summary>
 public class ToolsBTests
 {
-    public ToolsBTests()
-    {
-        // App.OnLaunched points the connectivity check at the API host; the tests have no App.
-        Uno.WinRTFeatureConfiguration.NetworkInformation.ReachabilityHostname =
-            new Uri(AppServices.Config.ApiBaseUrl).Host;
-    }
-
-    /// <summary>The payload ToolFlowPage.LaunchSessionAsync builds for a text (Texiq) session.</summary>
-    private static Dictionary<string, string> LaunchPayload(string topic, params (string Key, string Value)[] extra)
-    {
-        var payload = new Dictionary<string, string>
-        {
-            ["topic"] = topic,
-            ["model"] = "Texiq AI",
-            ["selected_steps"] = "",
-            ["bridge_language"] = "English",
-            ["language"] = "English",
-        };
-        foreach (var (key, value) in extra)
-            payload[key] = value;
-        return payload;
-    }
-
-    private static async Task<ChatService> SignedInChatAsync()
-    {
-        await StandIn.SignInNewUserAsync();
-        var chat = AppServices.Chat;
-        chat.TalkWithAiMode = false;
-        return chat;
-    }
-
     // ── Jobs, run as the pages run them ──
 
     [Fact]
     public async Task DebateScoresFiveRoundsAndTheSummaryPageReadsThemBack()
     {
-        var chat = await SignedInChatAsync();
+        var chat = await StandIn.SignedInChatAsync();
         await chat.StartToolSessionAsync("debate_master",
-            LaunchPayload("Homework should be banned", ("side", "Against")));
+            StandIn.LaunchPayload("Homework should be banned", ("side", "Against")));
         Assert.Null(chat.Error);
         Assert.True(chat.IsDebateMasterActive());
         Assert.Contains("Round 1 of 5", chat.DebateHeaderSubtitle);
@@ -95,7 +64,7 @@ public class ToolsBTests
     [Fact]
     public async Task RecallGuruGeneratesAPassageScoresTheRecallAndSchedulesTheReview()
     {
-        var chat = await SignedInChatAsync();
+        var chat = await StandIn.SignedInChatAsync();
         var guru = chat.RecallGuru;
         var topic = "Ocean tides " + Guid.NewGuid().ToString("N")[..6];
         await guru.StartSessionAsync(chat, "Texiq AI");
@@ -126,8 +95,8 @@ public class ToolsBTests
     [Fact]
     public async Task BeMyStaysInRoleAndSummarisesTheSession()
     {
-        var chat = await SignedInChatAsync();
-        await chat.StartToolSessionAsync("be_my", LaunchPayload("University professor"));
+        var chat = await StandIn.SignedInChatAsync();
+        await chat.StartToolSessionAsync("be_my", StandIn.LaunchPayload("University professor"));
         Assert.True(chat.IsBeMyActive());
         Assert.False(GenericToolSessionHelper.IsBeMyOutOfCharacterText(chat.LastAssistantContent, "University professor"));
 
@@ -142,9 +111,9 @@ public class ToolsBTests
     [Fact]
     public async Task ConfidenceBoosterOpensWithALadderTheChatPageCanDraw()
     {
-        var chat = await SignedInChatAsync();
+        var chat = await StandIn.SignedInChatAsync();
         var session = ConfidenceSessionStore.Start("job interview", 3, 4, null);
-        await chat.StartToolSessionAsync("confidence_booster", LaunchPayload("job interview",
+        await chat.StartToolSessionAsync("confidence_booster", StandIn.LaunchPayload("job interview",
             ("ladder_mode", "1"), ("before_confidence", "3"), ("before_calm", "4"),
             ("confidence_session_id", session.Id)));
 
@@ -163,8 +132,8 @@ public class ToolsBTests
     [InlineData("Progress Review", "PROGRESS_REVIEW", "## Progress review — Progress Review")]
     public async Task PersonalityDevelopmentCoachesTheChosenFocus(string focus, string stage, string opening)
     {
-        var chat = await SignedInChatAsync();
-        await chat.StartToolSessionAsync("personality_development", LaunchPayload(focus,
+        var chat = await StandIn.SignedInChatAsync();
+        await chat.StartToolSessionAsync("personality_development", StandIn.LaunchPayload(focus,
             ("focus_area", focus), ("stage", stage),
             ("levels", "Communication=60, Confidence=5, Vocabulary/Expression=5, Emotional control=5, Leadership=5")));
 
@@ -176,12 +145,12 @@ public class ToolsBTests
     [Fact]
     public async Task MentalWellnessRecordsTheMoodAndStartsOnTheChosenExercise()
     {
-        var chat = await SignedInChatAsync();
+        var chat = await StandIn.SignedInChatAsync();
         // ToolFlowPage.LaunchSessionAsync: record the mood, then the preset's prompt is the topic.
         var mood = WellnessMoodStore.Record(2, "breathing");
         var prompt = WellnessExercisePresets.Find("breathing")!.Prompt!;
         await chat.StartToolSessionAsync("depression_control_buddy",
-            LaunchPayload(prompt, ("mood", "2"), ("wellness_exercise", "breathing")));
+            StandIn.LaunchPayload(prompt, ("mood", "2"), ("wellness_exercise", "breathing")));
 
         Assert.True(chat.IsMentalWellnessActive());
         Assert.Equal("Mental Wellness", chat.Sessions.Single(s => s.Id == chat.CurrentChatId).Title);

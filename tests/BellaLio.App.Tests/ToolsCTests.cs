@@ -17,13 +17,6 @@ public class ToolsCTests
     private static readonly string DataDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BellaLio");
 
-    public ToolsCTests()
-    {
-        // App.OnLaunched points the connectivity check at the API host; the tests have no App.
-        Uno.WinRTFeatureConfiguration.NetworkInformation.ReachabilityHostname =
-            new Uri(AppServices.Config.ApiBaseUrl).Host;
-    }
-
     // ------------------------------------------------------------------ Logic Booster
 
     [Fact]
