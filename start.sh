@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p "$HOME/.local/share" "$HOME/Documents"
-[ -d .packages-local ] || dotnet pack stubs/Silk.NET.WebGPU.Extensions.WGPU -o .packages-local
+mkdir -p .packages-local && dotnet pack stubs/Silk.NET.WebGPU.Extensions.WGPU -o .packages-local -nologo -v q
 dotnet build src -nologo -v q
 cp stubs/api-server/appsettings.local.json src/bin/Debug/net10.0/
 python3 stubs/api-server/server.py --port 5180 &
