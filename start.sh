@@ -2,6 +2,7 @@
 # Starts the app under Xvfb with its stand-ins: the stand-in web API / Firebase server
 # (stubs/api-server, port 5180) and, through the settings, the stand-in avatar player.
 # Usage: ./start.sh            (DISPLAY is used when set, else Xvfb is started on :99)
+# The app runs inside its own D-Bus session, where xdg-desktop-portal serves its file picker.
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p "$HOME/.local/share" "$HOME/Documents"
@@ -16,4 +17,4 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
   sleep 1
 fi
-dotnet src/bin/Debug/net10.0/BellaLio.App.dll
+dbus-run-session -- dotnet src/bin/Debug/net10.0/BellaLio.App.dll
