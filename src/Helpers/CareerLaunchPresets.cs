@@ -30,17 +30,13 @@ public static class CareerLaunchPresets
         _ => ResumePdfTemplate.Classic,
     };
 
-    /// <summary>
-    /// Its Experience value is not a plain number, so ValidateOptionalFields rejects this sample as
-    /// it stands.
-    /// </summary>
     public static CareerLaunchData SampleResume() => new()
     {
         FullName = "Alex Rivera",
         Email = "alex.rivera@email.com",
         Phone = "+1 (555) 010-2040",
         TargetRole = "Software Engineer",
-        Experience = "3 years",
+        Experience = "3",
         Education = "B.S. Computer Science — State University (2022)",
         Skills = "C#, Python, SQL, REST APIs, Git, Problem solving, Communication",
         WorkExperience =

@@ -1364,15 +1364,16 @@ public sealed class ChatService
             }
 
             var nameTurnIndex = -1;
-            // Only the first name-like user turn is used. If a launch name already exists, the
-            // loop still records that turn's index but keeps the launch name.
+            // Only the first name-like user turn is looked at. With a launch name it is an answer,
+            // not a name turn, unless it is that name itself (a name taken from a turn earlier in
+            // this chat is kept as the known name).
             for (var i = 0; i < userTurns.Count; i++)
             {
                 if (!LooksLikeCandidateName(userTurns[i]))
                     continue;
-                nameTurnIndex = i;
-                if (extractedName is not null)
+                if (extractedName is not null && userTurns[i] != extractedName)
                     break;
+                nameTurnIndex = i;
                 extractedName = userTurns[i];
                 break;
             }

@@ -94,8 +94,8 @@ public sealed partial class BellaLioCoderPage : Page
                 : _lastGenerateMarkdown;
             RunOutputText.Text = "Ready. Save · Run · AI assist (hints only).";
             _lastRunOutput = "";
-            // Saves the seeded code under the generated project id straight away, so switching
-            // problems or languages and coming back reloads it from the store.
+            // Saves the seeded code under the generated project id straight away, and with it the
+            // pending code that switching problems or languages and coming back reloads.
             SaveCurrent();
             RefreshIdeChrome();
         }
@@ -244,15 +244,16 @@ public sealed partial class BellaLioCoderPage : Page
     private void SaveCurrent()
     {
         CoderProjectStore.Save(_problem.Id, _language, EditorBox.Text);
+        // Every save (Save, Run, AI assist, a switch of problem or language) keeps the pending code
+        // in step with the editor, because LoadEditorForCurrent prefers pending code over the
+        // store for the generated project.
+        if (string.Equals(_problem.Id, GeneratedProjectId, StringComparison.OrdinalIgnoreCase))
+            _pendingIdeCode = EditorBox.Text;
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
         SaveCurrent();
-        // Keeps the pending code in step with the editor, because LoadEditorForCurrent prefers
-        // pending code over the store for the generated project.
-        if (string.Equals(_problem.Id, GeneratedProjectId, StringComparison.OrdinalIgnoreCase))
-            _pendingIdeCode = EditorBox.Text;
         RunOutputText.Text = "Saved locally.";
         RefreshIdeChrome();
     }

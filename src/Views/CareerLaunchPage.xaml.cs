@@ -142,6 +142,30 @@ public sealed partial class CareerLaunchPage : Page
         loadSample.Click += (_, _) => LoadSample();
         form.Children.Add(loadSample);
 
+        var polish = new Button
+        {
+            Content = "Polish resume with AI",
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            Margin = new Thickness(0, 8, 0, 0),
+            Style = (Style)Application.Current.Resources["ToolSideCardButton"],
+        };
+        // The polished sections go back into the fields and the store; a failed polish leaves both
+        // as they were and shows the error.
+        polish.Click += async (_, _) =>
+        {
+            try
+            {
+                var polished = await CareerLaunchResumePolish.PolishAsync(Collect());
+                ApplyDataToFields(polished);
+                CareerLaunchSessionStore.Data = polished.ToDictionary();
+            }
+            catch (Exception ex)
+            {
+                await ShowDialog("Could not polish resume", ApiErrorMessages.FromException(ex));
+            }
+        };
+        form.Children.Add(polish);
+
         var pdfBtn = _ui.CreateCta("Save PDF resume", true);
         pdfBtn.Margin = new Thickness(0, 12, 0, 0);
         // The returned task is discarded. ExportPdfAsync catches its own exceptions and shows them

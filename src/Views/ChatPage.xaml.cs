@@ -673,6 +673,10 @@ public sealed partial class ChatPage : Page
         {
             RecallGuruChipsPanel.Visibility = Visibility.Collapsed;
             InputBar.IsInputLocked = false;
+            // Any other chat gets the plain chat's texts back, replacing those a Recall Guru chat set.
+            InputBar.PlaceholderText = "Type a message…";
+            EmptyTitleText.Text = "What can I help you with?";
+            EmptySubtitleText.Text = "Type a message or tap a suggestion to get started.";
             return;
         }
 
@@ -695,8 +699,8 @@ public sealed partial class ChatPage : Page
                 _ => "Type a message…"
             };
 
-        // Only the topic state replaces the empty-state text; other states leave the existing text
-        // in place.
+        // Only the topic state replaces the empty-state text; other Recall Guru states keep the
+        // text already shown.
         if (state is RecallGuruState.AwaitingRecallTopic)
         {
             EmptyTitleText.Text = "What do you want to recall?";

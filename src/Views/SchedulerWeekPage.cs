@@ -127,9 +127,9 @@ public sealed class SchedulerWeekPage : Page
         }
 
         _weekPanel.Children.Clear();
-        // Days are ordered by plain string comparison of the Day value, not by weekday position;
+        // Days keep the week's own order, the order in which they first appear in the blocks;
         // blocks within a day keep their list order.
-        foreach (var group in nav.Blocks.GroupBy(b => b.Day).OrderBy(g => g.Key))
+        foreach (var group in nav.Blocks.GroupBy(b => b.Day))
         {
             _weekPanel.Children.Add(new TextBlock
             {

@@ -121,6 +121,14 @@ public sealed partial class TeachersHomePage : Page
                     .ToList(),
                 (int index) =>
                 {
+                    // Opens the artifact's own page on the saved session, the way its hub card does.
+                    GoIfReady(artifacts[index].ArtifactType switch
+                    {
+                        "lesson_plan" => _shell.GoTeachersLesson,
+                        "worksheet" => _shell.GoTeachersWorksheet,
+                        "test_paper" => _shell.GoTeachersTestPaper,
+                        _ => _shell.GoTeachersUnitPlan,
+                    });
                 }));
         }
     }

@@ -92,13 +92,12 @@ public sealed partial class TeachersTestPaperPage
         await TeachersExportUi.ShowSavedAsync(XamlRoot, pdfPath, xlsPath);
     }
 
-    private async void Done_Click(object sender, RoutedEventArgs e)
+    private void Done_Click(object sender, RoutedEventArgs e)
     {
         Persist();
-        // ShowDialog returns at once, so the notice is raised and navigation home follows without
-        // waiting for the user.
-        await ShowDialog("Session complete", "Your teaching pack is saved locally. PDF and Excel files are in Documents\\BellaLio\\Teachers.");
         _shell.GoHome();
+        // The notice goes on the page the user lands on, not on this one that is being left.
+        UiNotice.ShowInfo(_shell.RootFrame.Content as FrameworkElement, "Session complete. Your teaching pack is saved locally. PDF and Excel files are in Documents\\BellaLio\\Teachers.");
     }
 
     private void Back_Click(object sender, RoutedEventArgs e) => _shell.GoTeachersWorksheet();

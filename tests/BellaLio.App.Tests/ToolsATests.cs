@@ -145,8 +145,8 @@ public class ToolsATests
     public async Task CareerLaunchPolishesTheResumeAndExportsItAsPdf()
     {
         await StandIn.SignInNewUserAsync();
-        var sample = CareerLaunchPresets.SampleResume();
-        var data = CareerLaunchData.FromDictionary(new Dictionary<string, string>(sample.ToDictionary()) { ["experience"] = "3" });
+        // CareerLaunchPage "Load sample resume": the sample passes the checks "Save PDF resume" runs.
+        var data = CareerLaunchPresets.SampleResume();
         Assert.Null(data.ValidateOptionalFields());
         Assert.True(data.IsReadyForPdf());
 
@@ -199,6 +199,20 @@ public class ToolsATests
         Assert.Equal((parsed.ClarityPercent, parsed.TechnicalPercent, "Alex Rivera"),
             (saved.ClarityPercent, saved.TechnicalPercent, saved.CandidateName));
         chat.TalkWithAiMode = false;
+    }
+
+    [Fact]
+    public async Task WithTheNameGivenAtLaunchAShortFirstAnswerCountsAsAnAnswer()
+    {
+        var chat = await StandIn.SignedInChatAsync();
+        await chat.StartToolSessionAsync("career_launch", new Dictionary<string, string>
+        {
+            ["role"] = "Software Engineer", ["interview_type"] = "HR", ["candidate_name"] = "Alex Rivera",
+        });
+
+        await chat.SendMessageAsync("I fixed a slow report by adding an index.");
+
+        Assert.Contains("Question 2 of 10", chat.LastAssistantContent);
     }
 
     [Fact]
