@@ -320,10 +320,8 @@ public sealed partial class LogicBoosterPage : Page
     private Microsoft.UI.Xaml.Controls.Border BuildQuestsPanel()
     {
         var panel = new StackPanel { Spacing = 12, HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Center };
-        // progress is only 0 or 1, and Math.Max lifts it to at least 1, so the ring always shows
-        // 100.
         var progress = LogicBoosterStreakStore.CurrentStreak > 0 ? 1 : 0;
-        panel.Children.Add(StudioChrome.PercentRing(Math.Max(1, progress) * 100, "Progress"));
+        panel.Children.Add(StudioChrome.PercentRing(progress * 100, "Progress"));
         panel.Children.Add(new TextBlock
         {
             Text = "Daily goals",

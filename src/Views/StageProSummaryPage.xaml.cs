@@ -63,14 +63,13 @@ public sealed partial class StageProSummaryPage : Page
         HomeBtn.Background = new SolidColorBrush(Color.FromArgb(255, 219, 39, 119));
 
         SessionText.Text = $"{nav.Scenario} · {nav.Topic}";
-        // Counts as no activity only when every rating is null or 0 and there are no strengths; a
-        // nonzero MessageCount alone does not stop the page reading as "No practice recorded".
-        var noActivity = nav.ClarityStars is null or 0
+        // Counts as no activity only when there are no student answers, every rating is null or 0
+        // and there are no strengths; a saved round reopened for review carries only its count.
+        var noActivity = nav.MessageCount == 0
+            && nav.ClarityStars is null or 0
             && nav.ConfidenceStars is null or 0
             && nav.ContentStars is null or 0
             && (nav.Strengths is null || nav.Strengths.Count == 0);
-        // With no activity the count is shown as 0 even if MessageCount says otherwise, so the
-        // stats line agrees with the empty scores.
         StatsText.Text = noActivity
             ? $"{nav.AiRole} · {nav.Duration} · 0 student answers"
             : $"{nav.AiRole} · {nav.Duration} · {nav.MessageCount} student answer{(nav.MessageCount == 1 ? "" : "s")}";

@@ -88,8 +88,7 @@ public sealed partial class StudyLessonPage : Page
 
         PageHost.Background = ToolTheme.PageGradient(_session.ApiTool);
         PrimaryActionBtn.Background = ToolTheme.CtaBrush(_session.ApiTool);
-        // Both spellings of the language tool's identifier get the language-course title.
-        HeaderTitle.Title = _session.ApiTool is "LearnLang" or "learn_lang" ? "Language Courses" : "Courses";
+        HeaderTitle.Title = _controller.ToolLabel;
         var lessonHeaderSubtitle = $"{_point.Chapter} → {_point.SubPoint}";
         StudyLessonLayout.BuildHeader(LessonHeaderPanel, _session.ApiTool, _nav.Phase, lessonHeaderSubtitle);
         ApplyLessonCardChrome();

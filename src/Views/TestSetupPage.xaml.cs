@@ -187,10 +187,6 @@ public sealed partial class TestSetupPage : Page
         durationBox.ValueChanged += (_, _) =>
         {
             _durationMinutes = (int)durationBox.Value;
-            // Changing the time resets the question count to the default for that time and format,
-            // discarding any count typed earlier. The questions box is not redrawn, so it keeps
-            // showing the old number until the next Render.
-            _questionCount = DefaultQuestionCount(_durationMinutes, _testTypeId);
         };
 
         var questionsBox = new NumberBox
@@ -315,6 +311,7 @@ public sealed partial class TestSetupPage : Page
             });
         }
 
+        var results = TestResultsStore.Load();
         foreach (var item in history.Take(6))
         {
             var row = new Grid { ColumnSpacing = 10 };
@@ -336,10 +333,19 @@ public sealed partial class TestSetupPage : Page
                 Foreground = new SolidColorBrush(StudioChrome.Muted)
             });
 
-            // TotalMarks is shown as a percent ring, so it is clamped to 0–100; a saved value of
-            // 30 marks shows as 30%.
-            var score = Math.Clamp(item.TotalMarks, 0, 100);
-            var ringGrid = StudioChrome.PercentRing(score, "Score", TestTeal);
+            // The graded result is saved under "test_{id}", where the id is the start time taken a
+            // moment before SavedAt; a test without one shows its marks instead of a score.
+            var result = results.FirstOrDefault(r => r.Topic == item.Topic && r.Key.StartsWith("test_")
+                && long.TryParse(r.Key[5..], out var id) && id <= item.SavedAt && item.SavedAt - id < 5000);
+            FrameworkElement ringGrid = result != null
+                ? StudioChrome.PercentRing((int)Math.Round(result.Score / Math.Max(1.0, result.MaxScore) * 100), "Score", TestTeal)
+                : new TextBlock
+                {
+                    Text = $"{item.TotalMarks} marks",
+                    FontSize = 12,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Foreground = new SolidColorBrush(StudioChrome.Muted)
+                };
             Grid.SetColumn(ringGrid, 1);
 
             row.Children.Add(info);
@@ -392,8 +398,8 @@ public sealed partial class TestSetupPage : Page
             return;
         }
 
-        // The count is clamped again because the recent-test path and the duration handler can set
-        // it outside the 5–50 range.
+        // The count is clamped again because a cleared questions box can set it outside the 5–50
+        // range.
         var marks = Math.Clamp(_questionCount, 5, 50);
         // Each question is worth one mark, so the mark total and the question count are always the
         // same number.

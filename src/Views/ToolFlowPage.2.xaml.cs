@@ -191,10 +191,6 @@ public sealed partial class ToolFlowPage : Page
         var accent = ToolTheme.AccentColor("Researcher");
         var accentBrush = new SolidColorBrush(accent);
         var soft = new SolidColorBrush(UiColor.FromArgb(255, 255, 216, 168));
-        // Any depth other than "Survey" (case-insensitive) is replaced with "Survey" each time
-        // this step is built.
-        if (!string.Equals(_researchDepth, "Survey", StringComparison.OrdinalIgnoreCase))
-            _researchDepth = "Survey";
 
         var briefStack = new StackPanel { Spacing = 14 };
         briefStack.Children.Add(new TextBlock
@@ -497,14 +493,6 @@ public sealed partial class ToolFlowPage : Page
     private static void StyleResearchDepthCard(
         Microsoft.UI.Xaml.Controls.Button btn, bool on, UiColor accent, SolidColorBrush accentBrush, Brush soft)
     {
-        // A card tagged "Deep dive" always keeps the plain one-pixel card border and returns
-        // before the icon is touched, whatever the selection.
-        if (string.Equals(btn.Tag as string, "Deep dive", StringComparison.OrdinalIgnoreCase))
-        {
-            btn.BorderBrush = new SolidColorBrush(StudioChrome.CardBorder);
-            btn.BorderThickness = new Thickness(1);
-            return;
-        }
         // The selected card gets a two-pixel accent border; an unselected one goes back to the
         // one-pixel card border.
         btn.BorderBrush = on ? accentBrush : new SolidColorBrush(StudioChrome.CardBorder);

@@ -339,9 +339,8 @@ namespace BellaLio.App.Views
 
         private void NextStep()
         {
-            // There is no upper bound check here, so RenderStep has to deal with an index past the
-            // last step.
-            _stepIndex++;
+            // Past the last step the flow is over and goes back to its first step.
+            _stepIndex = _stepIndex + 1 < _config!.Steps.Count ? _stepIndex + 1 : 0;
             RenderStep();
         }
 

@@ -162,7 +162,6 @@ public sealed partial class ToolFlowPage : Page
             : _config.DisplayName;
 
         var stagePro = _config.Id == "stagepro";
-        StepTitle.Visibility = stagePro ? Visibility.Collapsed : Visibility.Visible;
         StageProHeaderBar.Visibility = stagePro ? Visibility.Visible : Visibility.Collapsed;
         if (stagePro)
         {
