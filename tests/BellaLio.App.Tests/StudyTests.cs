@@ -185,6 +185,7 @@ public class StudyTests
     [InlineData(StudyLessonPhase.Summary, "### Summary")]
     public async Task EachPhaseAsksForItsOwnContent(StudyLessonPhase phase, string marker)
     {
+        await StandIn.SignInNewUserAsync();
         var id = await NewCourseAsync("Algebra");
         var reply = await Lesson(id, 1, phase).FetchPhaseContentAsync();
         Assert.Contains(marker, reply.DisplayText);
@@ -193,6 +194,7 @@ public class StudyTests
     [Fact]
     public async Task DoubtsKeepTheirThreadUntilTheLearnerMovesToAnotherPoint()
     {
+        await StandIn.SignInNewUserAsync();
         var id = await NewCourseAsync("World History");
         var doubt = Lesson(id, 0, StudyLessonPhase.Doubt);
         await doubt.SendDoubtAsync("Who built the pyramids?");
@@ -209,6 +211,7 @@ public class StudyTests
     [Fact]
     public async Task LessonOutsideTheSyllabusIsNotFound()
     {
+        await StandIn.SignInNewUserAsync();
         var id = await NewCourseAsync("Geometry");
         var lesson = Lesson(id, StudySessionStore.Get(id)!.Points.Count, StudyLessonPhase.Explanation);
         Assert.False(lesson.IsValid);
@@ -218,6 +221,7 @@ public class StudyTests
     [Fact]
     public async Task TopicTestAfterTheSummaryIsSevenQuestionsInTenMinutesForThatPoint()
     {
+        await StandIn.SignInNewUserAsync();
         var id = await NewCourseAsync("Chemistry");
         var lesson = Lesson(id, 2, StudyLessonPhase.Summary);
         var before = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

@@ -107,10 +107,10 @@ public class ToolsCTests
     public void StreakCountsConsecutiveDaysWithASolve(int? lastSolvedDaysAgo, int storedStreak, int shownBefore, int shownAfter)
     {
         var path = Path.Combine(DataDir, "logic_booster_streak.json");
+        Directory.CreateDirectory(DataDir);
         File.Delete(path);
         if (lastSolvedDaysAgo is { } ago)
         {
-            Directory.CreateDirectory(DataDir);
             File.WriteAllText(path, JsonSerializer.Serialize(new
             {
                 Streak = storedStreak,
