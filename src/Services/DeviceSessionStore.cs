@@ -181,15 +181,13 @@ public sealed class DeviceSessionStore
 
 				using var response = await _http.SendAsync(request, ct);
 				// Only a 401 whose body names session_revoked_other_device signs the user out;
-				// other 401s and errors keep the loop polling.
+				// other 401s and errors keep the loop polling, and so does a sign-out the auth
+				// service ignores (the loop ends once the user is signed out).
 				if (response.StatusCode == HttpStatusCode.Unauthorized)
 				{
 					var body = await response.Content.ReadAsStringAsync(ct);
 					if (body.Contains("session_revoked_other_device", StringComparison.OrdinalIgnoreCase))
-					{
 						_auth.SignOutWithMessage(SessionReplacedMessage);
-						break;
-					}
 				}
 			}
 			catch (OperationCanceledException)

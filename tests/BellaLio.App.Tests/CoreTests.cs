@@ -135,6 +135,23 @@ public class CoreTests
         Assert.False(AppServices.ToolAccess.IsPendingApproval);
     }
 
+    [Fact]
+    public async Task TheDeviceWatcherSignsOutAfterAKickIgnoredJustAfterSignIn()
+    {
+        var email = await StandIn.SignInNewUserAsync();
+        // The 60-second window after sign-in is cut to 15 seconds: the watcher's first check (8 s)
+        // falls inside it and is ignored, the next one (28 s) falls after it.
+        typeof(FirebaseAuthService).GetField("_suppressSessionKickUntilMs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .SetValue(AppServices.Auth, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 15_000);
+        await StandIn.SignInOnAnotherDeviceAsync(email, "Phone B");
+
+        for (var i = 0; i < 40 && AppServices.Auth.CurrentUser != null; i++)
+            await Task.Delay(1000);
+
+        Assert.Null(AppServices.Auth.CurrentUser);
+        Assert.Equal(DeviceSessionStore.SessionReplacedMessage, AppServices.Auth.PendingSignOutMessage);
+    }
+
     [Theory]
     [InlineData(-10, true)]
     [InlineData(30, true)]
