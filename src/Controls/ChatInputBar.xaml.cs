@@ -531,7 +531,9 @@ public sealed partial class ChatInputBar : UserControl
             SpeechSetupRequiredException.TryWrap(ex, out var setup);
             var message = setup?.Message ?? ApiErrorMessages.FromException(ex);
             SpeechError?.Invoke(this, message);
-            await SpeechSetupDialog.ShowAsync(ex, MicBtn, XamlRoot);
+            // No placement host: the mic's own small grid would hold the overlay, so the dialog
+            // opens over the window instead.
+            await SpeechSetupDialog.ShowAsync(ex, xamlRoot: XamlRoot);
         }
         finally
         {

@@ -687,8 +687,8 @@ public sealed partial class TalkChatOverlay : UserControl
 
     private void InputBar_SpeechError(object? sender, string message)
     {
-        InstructionText.Text = message;
         ExternalVoiceBar?.ApplyState(BuildVoiceUiState(AppServices.Chat, AppServices.Chat.Messages.Count));
+        ExternalVoiceBar?.ShowInstruction(message, true);
     }
 
     // ── Drawer helpers ─────────────────────────────────────────────

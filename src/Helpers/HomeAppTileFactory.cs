@@ -104,6 +104,8 @@ public static class HomeAppTileFactory
             {
                 Background = new SolidColorBrush(Windows.UI.Color.FromArgb(170, 255, 255, 255)),
                 CornerRadius = new CornerRadius(12),
+                // Keeps the badge clear of the rounded top-right corner, which would clip it.
+                Padding = new Thickness(S(8), S(6), S(8), S(6)),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch,
                 Child = new StackPanel

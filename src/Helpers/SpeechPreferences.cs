@@ -32,7 +32,7 @@ public static class SpeechPreferences
 
     public static void SaveTtsRatePercent(int percent) => Update(p => p.TtsRatePercent = percent);
 
-    /// <summary>On unless the user has turned it off.</summary>
+    /// <summary>Off unless the user has turned it on.</summary>
     public static bool LoadChatAutoScrollEnabled() => Load().ChatAutoScrollEnabled;
 
     public static void SaveChatAutoScrollEnabled(bool enabled) => Update(p => p.ChatAutoScrollEnabled = enabled);
@@ -79,7 +79,7 @@ public static class SpeechPreferences
     {
         public string? LanguageTag { get; set; }
         public int TtsRatePercent { get; set; }
-        public bool ChatAutoScrollEnabled { get; set; } = true;
+        public bool ChatAutoScrollEnabled { get; set; }
         public double? ScrollWordsPerSec { get; set; }
     }
 }

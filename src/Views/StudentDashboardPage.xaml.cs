@@ -78,7 +78,7 @@ public sealed partial class StudentDashboardPage : Page
     {
         InitializeComponent();
         _shell = (MainWindow)App.MainWindowInstance;
-        BrandHeader.Apply("Student Dashboard", goHomeOnBack: true);
+        BrandHeader.Apply("Student Dashboard", backAction: () => Back_Click(this, new RoutedEventArgs()));
         // The gate check starts on Loaded without being awaited. The dashboard content loads only
         // after the gate reaches Open.
         Loaded += (_, _) => _ = StartGateAsync();
