@@ -223,7 +223,7 @@ namespace BellaLio.App.Controls
 
         private async void Ai_Click(object sender, RoutedEventArgs e)
         {
-            // Each assistant button passes its mode ("Explain", "Debug" or "Hint") through its
+            // Each assistant button passes its mode ("explain", "debug" or "hint") through its
             // Tag; clicks before Bind are ignored.
             if (sender is not Button btn || btn.Tag is not string mode) return;
             if (_point == null) return;

@@ -67,10 +67,10 @@ public static class StudyLessonSpeech
         text = System.Text.RegularExpressions.Regex.Replace(text, @"(?m)^\s*[=*_~#\-─—–]{3,}\s*$", "\n");
         text = System.Text.RegularExpressions.Regex.Replace(text, @"(?m)^#{1,6}\s+", "");
         text = System.Text.RegularExpressions.Regex.Replace(text, @"(?m)^>\s?", "");
-        text = System.Text.RegularExpressions.Regex.Replace(text, @"\[([^\]]+)\]\([^)]+\)", "$1");
-        // This image rule runs after the link rule, so "![alt](src)" has already become "!alt" and
-        // never matches here.
+        // The image rule runs before the link rule, which would otherwise turn "![alt](src)" into
+        // "!alt".
         text = System.Text.RegularExpressions.Regex.Replace(text, @"!\[([^\]]*)\]\([^)]+\)", "$1");
+        text = System.Text.RegularExpressions.Regex.Replace(text, @"\[([^\]]+)\]\([^)]+\)", "$1");
         text = System.Text.RegularExpressions.Regex.Replace(text, @"\*\*([^*]+)\*\*", "$1");
         text = System.Text.RegularExpressions.Regex.Replace(text, @"\*([^*]+)\*", "$1");
         text = System.Text.RegularExpressions.Regex.Replace(text, @"__([^_]+)__", "$1");
@@ -80,14 +80,14 @@ public static class StudyLessonSpeech
 
         // Inline code is restored only after markdown stripping, so asterisks or underscores
         // inside code stay spoken as written.
-        for (var i = 0; i < inlineSpeech.Count; i++)
+        for (var i = inlineSpeech.Count - 1; i >= 0; i--)
         {
             text = text.Replace($"{InlineCodePlaceholder}{i}", inlineSpeech[i]);
         }
 
-        // Restoring in index order matters: placeholder 1 is a prefix of placeholder 10, so with
-        // eleven or more blocks the "1" replacement also hits "10" and leaves a trailing "0".
-        for (var i = 0; i < fencedSpeech.Count; i++)
+        // Both restores run from the highest index down: placeholder 1 is a prefix of placeholder
+        // 10, so restoring "1" first would also hit "10" and leave a trailing "0".
+        for (var i = fencedSpeech.Count - 1; i >= 0; i--)
         {
             text = text.Replace($"{CodeBlockPlaceholder}{i}", fencedSpeech[i]);
         }

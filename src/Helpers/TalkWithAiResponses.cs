@@ -1610,8 +1610,8 @@ public static class TalkWithAiResponses
         }
 
         var text = StripImageMetadata(raw.Trim());
-        // Code regions are masked first so the SSML and marker stripping below cannot alter tags
-        // or dashes inside code samples; they are restored before the final instruction-echo pass.
+        // Code regions are masked first so the SSML and marker stripping below cannot alter tags,
+        // dashes or indentation inside code samples; they are restored after the last pass.
         text = ChatMarkdownUtils.ProtectCodeRegions(text, out var codeRegions);
         var previous = "";
         // Replaces speak blocks repeatedly until nothing changes, so a removal that exposes
@@ -1637,8 +1637,8 @@ public static class TalkWithAiResponses
             text = StripSsmlFormatLeak(text);
         }
 
-        text = ChatMarkdownUtils.RestoreCodeRegions(text, codeRegions);
-        return StripSsmlFormatLeak(StripModelInstructionEcho(text)).Trim();
+        text = StripSsmlFormatLeak(StripModelInstructionEcho(text)).Trim();
+        return ChatMarkdownUtils.RestoreCodeRegions(text, codeRegions);
     }
 
     static string StripSsmlKeepLines(string ssml)

@@ -484,7 +484,7 @@ public static class TestExamUiBuilder
         var rights = q.MatchingRight!;
 
         // The existing dictionary is reused when present, so combo changes edit the same instance
-        // that answers holds. A new empty dictionary is stored at once, before anything is chosen.
+        // that answers holds. A new dictionary is stored only once a match is chosen.
         Dictionary<string, int>? dict;
         if (answers.TryGetValue(q.Id, out var existing) && existing is Dictionary<string, int> ex)
             dict = ex;
@@ -493,7 +493,6 @@ public static class TestExamUiBuilder
             // Keys are the left item's index as a string ("0", "1", ...), and values are indices
             // into MatchingRight.
             dict = new Dictionary<string, int>(StringComparer.Ordinal);
-            answers[q.Id] = dict;
         }
 
         var panel = new StackPanel { Spacing = 10, Tag = q.Id };

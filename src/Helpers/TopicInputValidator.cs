@@ -6,11 +6,11 @@ namespace BellaLio.App.Helpers;
 public static class TopicInputValidator
 {
     /// <summary>
-    /// Anchored only at the start, so any topic beginning with these runs is rejected, including
-    /// real words such as "testing" or "abcdef".
+    /// Anchored at both ends, so only a topic that is one of these runs is rejected; a topic that
+    /// merely begins with one, such as "Testing techniques", passes.
     /// </summary>
     private static readonly Regex PlaceholderPattern = new(
-        @"^(?:asdf+|qwer+|zxcv+|hjkl+|1234+|abcd+|xyz+|test+|aaa+|bbb+)",
+        @"^(?:asdf+|qwer+|zxcv+|hjkl+|1234+|abcd+|xyz+|test+|aaa+|bbb+)$",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     public const string FriendlyError =

@@ -522,12 +522,9 @@ Send a topic below, then choose **Generate text with AI** or **Paste my own stud
             var idx = chat.FindLastAssistantMessageIndex(passage);
             if (idx >= 0)
             {
-                // Any earlier score in the chat means the round finished, so the next message
+                // A score after the current passage means the round finished, so the next message
                 // starts a new topic rather than being scored again.
-                var hasAccuracy = chat.Messages.Any(m =>
-                    !string.Equals(m.Role, "user", StringComparison.OrdinalIgnoreCase) &&
-                    RecallGuruLogic.IsAccuracyMessage(m.Content));
-                if (hasAccuracy)
+                if (FindLastAccuracyMessageIndex(chat) > idx)
                 {
                     SetState(new RecallGuruState.AwaitingRecallTopic());
                     return;

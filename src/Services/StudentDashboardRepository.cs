@@ -42,14 +42,15 @@ public sealed class StudentDashboardRepository
         var chatActivity = LoadChatActivity();
 
         // Every test result and every course topic mark counts as one exam. Topic quizzes are also
-        // saved to the test store, so one quiz can be counted twice, once from each source.
-        var totalExams = testResults.Count
+        // saved to the test store; those copies are left out so each quiz counts once.
+        var standaloneTests = testResults.Where(r => r.Source != "study_topic_test").ToList();
+        var totalExams = standaloneTests.Count
             + courses.Sum(c => c.TopicMarks.Count)
             + languageCourses.Sum(c => c.TopicMarks.Count)
             + boardSyllabus.Sum(c => c.TopicMarks.Count);
 
         var subjectScores = new List<int>();
-        subjectScores.AddRange(testResults.Select(r => r.Percent));
+        subjectScores.AddRange(standaloneTests.Select(r => r.Percent));
         foreach (var mark in courses.Concat(languageCourses).Concat(boardSyllabus).SelectMany(c => c.TopicMarks))
             subjectScores.Add(mark.Percent);
 
@@ -76,7 +77,7 @@ public sealed class StudentDashboardRepository
             list.Add(pct);
         }
 
-        foreach (var t in testResults)
+        foreach (var t in standaloneTests)
             AddSubject(t.Topic, t.Percent);
         foreach (var mark in courses.Concat(languageCourses).Concat(boardSyllabus).SelectMany(c => c.TopicMarks))
             AddSubject(mark.Label, mark.Percent);

@@ -177,6 +177,13 @@ public class StudyTests
         Assert.NotEmpty(SyllabusParser.ParsePointsFromJson(json!));
     }
 
+    [Fact]
+    public void MaharashtraHistoryAndPoliticalScienceOpensTheHistoryBook()
+    {
+        var json = SyllabusPathConfig.SyllabusJsonFor("Class 9", "Maharashtra State Board", "History & Political Science")!;
+        Assert.Equal("Sources of History", SyllabusParser.ParsePointsFromJson(json)[0].Chapter);
+    }
+
     // ── Lesson flow rules ──
 
     [Theory]
@@ -274,6 +281,44 @@ public class StudyTests
         Assert.Contains("Complete all topics", ex.Message);
         Assert.Null(await AppServices.Certificates.LoadForSessionAsync("StudyMaster", id));
     }
+
+    [Fact]
+    public async Task PracticeCoderButtonsEachAskForTheirOwnHelp()
+    {
+        await StandIn.SignInNewUserAsync();
+        // StudyPracticeCoderPanel.Ai_Click passes the button's Tag as the mode.
+        var xaml = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../../src/Controls/StudyPracticeCoderPanel.xaml"));
+        var replies = new List<string>();
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(xaml, @"Tag=""(\w+)"" Click=""Ai_Click"""))
+            replies.Add(await CoderAiHelper.AskForLessonAsync(m.Groups[1].Value, "Loops — For loops", "Sum a list", "Python", "total = 0\nfor v in [1, 2]:\n    total += v", ""));
+
+        Assert.Equal(3, replies.Count);
+        Assert.StartsWith("## How this code works", replies[0]);
+        Assert.StartsWith("## Debugging", replies[1]);
+        Assert.StartsWith("**Hint:**", replies[2]);
+    }
+
+    [Fact]
+    public void LessonCodeKeepsItsIndentation()
+    {
+        const string code = "```python\ndef area(r):\n    return 3.14 * r * r\n```";
+        Assert.Contains(code, TalkWithAiResponses.StudyLessonFromRaw("## Practice\n\nStart from this code:\n\n" + code).DisplayText);
+    }
+
+    [Fact]
+    public void LessonSpeechReadsEveryCodeSpanInPlaceAndTheImagesAltText()
+    {
+        var spans = Enumerable.Range(0, 11).Select(i => $"k{i}z").ToList();
+        var md = string.Join(" ", spans.Select(s => $"`{s}` ```{s}```")) + "\n\n![Cell diagram](cell.png)";
+
+        Assert.Equal(string.Join(" ", spans.Select(s => $"{s} {s}")) + " . Cell diagram.", StudyLessonSpeech.MarkdownToPlainForSpeech(md));
+    }
+
+    [Theory]
+    [InlineData("Testing techniques", true)]
+    [InlineData("testttt", false)]
+    public void OnlyATopicThatIsAPlaceholderRunIsRefused(string topic, bool valid) =>
+        Assert.Equal(valid, TopicInputValidator.IsValid(topic, out _));
 
     [Theory]
     [InlineData("Texiq AI", null, true)]

@@ -247,6 +247,26 @@ public class ToolsBTests
         Assert.False(guru.IsActive);
     }
 
+    [Fact]
+    public async Task RecallDrillLeftMidRoundAfterAScoredRoundStillAwaitsTheRecall()
+    {
+        var chat = AppServices.Chat;
+        var guru = chat.RecallGuru;
+        const string passage = "Tides rise twice a day as the moon pulls the sea.";
+        await guru.StartSessionAsync(chat, "Texiq AI");
+        foreach (var text in new[] { "Tides", "paste", passage, "5", passage, "Tides again", "paste", passage, "5" })
+        {
+            await chat.SendMessageAsync(text);
+            guru.SkipMemorizeNow(chat);
+        }
+        Assert.IsType<RecallGuruState.AwaitingRecall>(guru.State);
+
+        var drill = chat.CurrentChatId!;
+        chat.NewChat(null);
+        chat.SelectChat(drill);
+        Assert.IsType<RecallGuruState.AwaitingRecall>(guru.State);
+    }
+
     [Theory]
     [InlineData("default", 30, null)]
     [InlineData("45 seconds please", 45, null)]

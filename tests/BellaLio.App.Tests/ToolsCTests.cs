@@ -407,6 +407,25 @@ public class ToolsCTests
         Assert.Contains($"Scheduler,Term plan,11 blocks,,{today}", csv);
     }
 
+    [Fact]
+    public void DashboardCountsATopicTestOnceThoughItIsAlsoInTheTestStore()
+    {
+        var study = StudySessionStore.Create(new StudySession
+        {
+            ToolRouteId = "study_master",
+            Topic = "Topic test " + Guid.NewGuid().ToString("N")[..6],
+            Points = [new StudyMasterPoint { Chapter = "Cells", SubPoint = "Mitosis" }],
+        });
+        var before = new StudentDashboardRepository().LoadSnapshot();
+
+        // TestResultPage for a test started from a course topic.
+        StudentDashboardRepository.SaveTopicExamMarkFromTest(Session("Mitosis", 59, 100), study, 0, "study_topic_test");
+        var after = new StudentDashboardRepository().LoadSnapshot();
+
+        Assert.Equal(before.TotalExamsTaken + 1, after.TotalExamsTaken);
+        Assert.Single(after.NeedsAttentionSubjects, s => s.Contains("Mitosis"));
+    }
+
     private static TestSession Session(string topic, double score, double max) => new()
     {
         Id = Guid.NewGuid().ToString("N"),

@@ -22,17 +22,17 @@ internal static class SyllabusPathBooksMaharashtra
     }
 
     /// <summary>
-    /// Order matters: maths and science are tested before "history", "geography" and languages, so
-    /// a name such as "Science and Geography" resolves as science.
+    /// Order matters: maths, the history names and science are tested before "geography" and
+    /// languages, so a name such as "Science and Geography" resolves as science.
     /// </summary>
     static string? ResolveBalbharati(int classNum, string subject, string s)
     {
         if (IsMath(s))
             return Math(classNum, subject, s);
-        if (IsScience(s))
-            return Science(classNum, subject, s);
         if (s.Contains("history & political") || s.Contains("history & civics"))
             return History(classNum);
+        if (IsScience(s))
+            return Science(classNum, subject, s);
         if (s.Contains("geography"))
             return Geography(classNum);
         if (s.Contains("english"))
@@ -68,8 +68,8 @@ internal static class SyllabusPathBooksMaharashtra
         s == "math" || s == "statistics" || s.Contains("applied mathematics");
 
     /// <summary>
-    /// A name like "Political Science" also contains "science" and is sent to the science books,
-    /// not history.
+    /// Any name containing "science" matches, so "History & Political Science" is tested for
+    /// before this.
     /// </summary>
     static bool IsScience(string s) =>
         s.Contains("science") || s.Contains("general science") || s.Contains("physics") ||
