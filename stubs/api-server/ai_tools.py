@@ -1001,21 +1001,46 @@ def _clock(minutes):
     return f"{minutes // 60:02d}:{minutes % 60:02d}"
 
 
+def _minutes(h, mm, half):
+    h = int(h) % 24
+    if half:
+        h = h % 12 + (12 if half.lower() == "pm" else 0)
+    return h * 60 + int(mm or 0)
+
+
+def _parse_clock(text, default):
+    """The first "7:15", "7 am" or "19:00" in the text, as minutes after midnight."""
+    for m in re.finditer(r"\b(\d{1,2})(?::(\d{2}))?\s*(am|pm)?\b", text or "", re.I):
+        if m.group(2) or m.group(3):
+            return _minutes(m.group(1), m.group(2), m.group(3))
+    return default
+
+
+def _parse_span(text, default):
+    """A "9-3", "9am to 3pm" or "09:00–15:00" range; a bare end hour before the start is taken as pm."""
+    m = re.search(r"(\d{1,2})(?::(\d{2}))?\s*(am|pm)?\s*(?:-|–|to)\s*(\d{1,2})(?::(\d{2}))?\s*(am|pm)?", text or "", re.I)
+    if not m:
+        return default
+    a, b = _minutes(*m.group(1, 2, 3)), _minutes(*m.group(4, 5, 6))
+    return a, (b + 12 * 60 if b <= a and not m.group(6) else b)
+
+
+def _list(text):
+    return [_clean(x, 60) for x in re.split(r"[,;\n]", text or "") if _clean(x, 60)]
+
+
 def habit(r):
     topic = r.topic("a healthy routine")
-    msg = r.message()
-    wake = 6 * 60 + 30
-    for m in re.finditer(r"\b(\d{1,2})(?::(\d{2}))?\s*(am|pm)?\b", msg if r.stage != "START" else "", re.I):
-        if m.group(2) or m.group(3):
-            h = int(m.group(1)) % 24
-            if m.group(3):
-                h = h % 12 + (12 if m.group(3).lower() == "pm" else 0)
-            wake = h * 60 + int(m.group(2) or 0)
-            break
+    start = r.stage == "START"
+    # The launch form sends wake_time, sleep_time and habit_goals; a later turn may name a new wake time.
+    wake = _parse_clock(r.p.get("wake_time", "") if start else r.message(), 6 * 60 + 30)
+    sleep = _parse_clock(r.p.get("sleep_time", "") if start else "", None)
+    goals = (_list(r.p.get("habit_goals", "")) if start else []) or [topic]
+    wind = (sleep - 30 - wake) % (24 * 60) if sleep is not None else 0
     plan = [(0, "Wake up and drink a glass of water"), (15, "Stretch or light exercise"),
-            (60, f"Focused block: {topic}"), (6 * 60, "Short walk after lunch"),
-            (10 * 60, f"Second practice block: {topic}"), (14 * 60, "Review today and plan tomorrow"),
-            (15 * 60 + 30, "Screens off, wind down for sleep")]
+            (60, f"Focused block: {goals[0]}"), (6 * 60, "Short walk after lunch"),
+            (10 * 60, f"Second practice block: {goals[1 % len(goals)]}"), (14 * 60, "Review today and plan tomorrow"),
+            (wind if 14 * 60 < wind < 20 * 60 else 15 * 60 + 30, "Screens off, wind down for sleep")]
     entries = "\n".join(f"{_clock(wake + off)} | {label}" for off, label in plan)
     return {"reply": (f"## Habit plan: {topic}\n\nA daily rhythm built around your wake-up time of {_clock(wake)}. "
                       f"Tell me a different wake-up time and I'll shift the plan.\n\n[HABIT_ENTRIES]\n{entries}\n[/HABIT_ENTRIES]"),
@@ -1025,14 +1050,32 @@ def habit(r):
 def scheduler(r):
     topic = r.topic("your week")
     items = [x.strip() for x in re.split(r",|;|\band\b|\n", r.message() if r.stage != "START" else topic) if x.strip()] or [topic]
+    # The wizard sends wake_time, sleep_time, classes, study_hours (the study blocks' label) and deadlines.
+    wake = _parse_clock(r.p.get("wake_time", ""), 7 * 60)
+    sleep = _parse_clock(r.p.get("sleep_time", ""), 23 * 60)
+    classes = _clean(r.p.get("classes", ""), 60)
+    c_start, c_end = _parse_span(classes, (9 * 60, 15 * 60))
+    label = _clean(r.p.get("study_hours", ""), 40) or "Study"
+    study = max(wake + 60, c_end + 120) if classes else wake + 60
     days = ["Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday", "Sunday"]
-    md = [f"## Weekly schedule: {_clean(topic, 60)}", ""]
+    md = [f"## Weekly schedule: {_clean(topic, 60)}", "",
+          f"Each day runs from **{_clock(wake)}** (wake up) to **{_clock(sleep)}** (sleep).", ""]
     for k, d in enumerate(days):
         a = items[k % len(items)]
         b = items[(k + 1) % len(items)]
-        md.append(f"- **{d}:** 09:00–10:30 {a}; 16:00–17:00 {b if b != a else 'review'}"
-                  + ("; light day, rest" if d == "Sunday" else ""))
-    md += ["", "Tell me fixed commitments (classes, work hours) and I'll fit the plan around them."]
+        blocks = [f"{_clock(c_start)}–{_clock(c_end)} {classes}"] if classes and k < 5 else []
+        if d == "Sunday":
+            blocks.append(f"{_clock(wake + 120)}–{_clock(wake + 180)} {label}: review the week; light day, rest")
+        else:
+            at = study if k < 5 else wake + 60
+            blocks += [f"{_clock(at)}–{_clock(at + 90)} {label}: {a}",
+                       f"{_clock(at + 105)}–{_clock(at + 150)} {label}: {b if b != a else 'review'}"]
+        md.append(f"- **{d}:** " + "; ".join(blocks + [f"{_clock(sleep - 30)} wind down"]))
+    deadlines = _list(r.p.get("deadlines", ""))
+    if deadlines:
+        md += ["", "### Deadlines and fixed events"] + [f"- {x}: add an extra {label.lower()} block on the two days before it."
+                                                        for x in deadlines]
+    md += ["", "Tell me any other fixed commitments and I'll fit the plan around them."]
     return {"reply": "\n".join(md), "talk": True}
 
 
