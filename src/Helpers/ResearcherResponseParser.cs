@@ -8,11 +8,6 @@ namespace BellaLio.App.Helpers;
 /// </summary>
 public static class ResearcherResponseParser
 {
-    /// <summary>A "#".."######" heading, or a line that is only bold text ("**Key findings**").</summary>
-    private static readonly Regex HeadingLine = new(
-        @"^\s*(?:#{1,6}\s+(?<t>.+?)\s*#*\s*|\*\*(?<t>[^*]+?)\*\*:?\s*)$",
-        RegexOptions.Compiled);
-
     private static readonly Regex BulletLine = new(@"^\s*(?:[-*•+]|\d+[.)])\s+(?<t>.+)$", RegexOptions.Compiled);
 
     /// <summary>Titles a Survey (quick brief) keeps: the overview, the findings and the summary.</summary>
@@ -31,42 +26,10 @@ public static class ResearcherResponseParser
     /// Text before the first heading becomes an "In brief" section; a reply with no headings is one
     /// "Research brief" section. Sections with an empty body are dropped.
     /// </summary>
-    public static List<ResearchBriefSection> Parse(string? markdown)
-    {
-        var sections = new List<ResearchBriefSection>();
-        var lines = (markdown ?? "").Replace("\r\n", "\n").Split('\n');
-        string? title = null;
-        var body = new List<string>();
-        var sawHeading = false;
-
-        void Flush()
-        {
-            var text = string.Join("\n", body).Trim();
-            if (text.Length > 0)
-                sections.Add(new ResearchBriefSection
-                {
-                    Title = title ?? (sawHeading ? "In brief" : "Research brief"),
-                    Body = text
-                });
-            body.Clear();
-        }
-
-        foreach (var line in lines)
-        {
-            var m = HeadingLine.Match(line);
-            if (m.Success)
-            {
-                // Text above the first heading is flushed as the lead section once a heading shows.
-                sawHeading = true;
-                Flush();
-                title = m.Groups["t"].Value.Trim();
-                continue;
-            }
-            body.Add(line);
-        }
-        Flush();
-        return sections;
-    }
+    public static List<ResearchBriefSection> Parse(string? markdown) =>
+        MarkdownSections.Split(markdown, "In brief", "Research brief")
+            .Select(s => new ResearchBriefSection { Title = s.Title, Body = s.Body })
+            .ToList();
 
     /// <summary>
     /// A deep dive shows every section; a Survey shows the overview, findings and summary sections,
