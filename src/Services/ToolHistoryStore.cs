@@ -41,11 +41,12 @@ public static class ToolHistoryStore
 
     public static List<TestHistoryItem> LoadTests() => Load<TestHistoryItem>(TestsFile);
 
-    /// <summary>Recorded when a test starts, so an unfinished test still counts as recent.</summary>
-    public static void SaveTest(string topic, int durationMinutes, int totalMarks, string testTypeId) =>
+    /// <summary>Recorded when a test starts, so an unfinished test still counts as recent; the row
+    /// takes the test's own id, which its graded result is saved under.</summary>
+    public static void SaveTest(string topic, int durationMinutes, int totalMarks, string testTypeId, string testId) =>
         Prepend(TestsFile, new TestHistoryItem
         {
-            Id = NewId(),
+            Id = testId,
             Topic = topic,
             TestTypeId = testTypeId,
             DurationMinutes = durationMinutes,

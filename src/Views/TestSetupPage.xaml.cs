@@ -333,10 +333,9 @@ public sealed partial class TestSetupPage : Page
                 Foreground = new SolidColorBrush(StudioChrome.Muted)
             });
 
-            // The graded result is saved under "test_{id}", where the id is the start time taken a
-            // moment before SavedAt; a test without one shows its marks instead of a score.
-            var result = results.FirstOrDefault(r => r.Topic == item.Topic && r.Key.StartsWith("test_")
-                && long.TryParse(r.Key[5..], out var id) && id <= item.SavedAt && item.SavedAt - id < 5000);
+            // The graded result is saved under "test_{id}"; a test without one shows its marks
+            // instead of a score.
+            var result = results.FirstOrDefault(r => r.Key == $"test_{item.Id}");
             FrameworkElement ringGrid = result != null
                 ? StudioChrome.PercentRing((int)Math.Round(result.Score / Math.Max(1.0, result.MaxScore) * 100), "Score", TestTeal)
                 : new TextBlock
@@ -411,7 +410,7 @@ public sealed partial class TestSetupPage : Page
             null, null, _bridgeLanguage, marks);
         // History is saved before navigation, so a test counts as recent once it has started, even
         // if it is never finished.
-        ToolHistoryStore.SaveTest(topic, _durationMinutes, questions, _testTypeId);
+        ToolHistoryStore.SaveTest(topic, _durationMinutes, questions, _testTypeId, testId);
         _shell.GoTestExam(testId);
     }
 
