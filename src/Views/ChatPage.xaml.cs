@@ -674,9 +674,9 @@ public sealed partial class ChatPage : Page
             RecallGuruChipsPanel.Visibility = Visibility.Collapsed;
             InputBar.IsInputLocked = false;
             // Any other chat gets the plain chat's texts back, replacing those a Recall Guru chat set.
-            InputBar.PlaceholderText = "Type a message…";
-            EmptyTitleText.Text = "What can I help you with?";
-            EmptySubtitleText.Text = "Type a message or tap a suggestion to get started.";
+            InputBar.PlaceholderText = BellaLio.App.Copy.CopyStrings.Chat.Placeholder;
+            EmptyTitleText.Text = BellaLio.App.Copy.CopyStrings.Chat.EmptyTitle;
+            EmptySubtitleText.Text = BellaLio.App.Copy.CopyStrings.Chat.EmptySubtitle;
             return;
         }
 
