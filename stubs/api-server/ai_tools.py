@@ -1026,7 +1026,7 @@ def _parse_span(text, default):
 
 
 def _list(text):
-    return [_clean(x, 60) for x in re.split(r"[,;\n]", text or "") if _clean(x, 60)]
+    return [c for c in (_clean(x, 60) for x in re.split(r"[,;\n]", text or "")) if c]
 
 
 def habit(r):
