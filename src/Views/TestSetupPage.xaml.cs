@@ -28,7 +28,7 @@ public sealed partial class TestSetupPage : Page
     {
         InitializeComponent();
         _shell = (MainWindow)App.MainWindowInstance!;
-        BrandHeader.Apply("Exam Studio");
+        BrandHeader.Apply("Exam Studio", backAction: () => Back_Click(this, new RoutedEventArgs()));
         PageHost.SizeChanged += (_, _) =>
         {
             // Before the first layout pass ActualWidth is 0, so a 1200 pixel width is assumed to

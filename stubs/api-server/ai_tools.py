@@ -977,7 +977,7 @@ def supervisor(r):
     sents = [s for s in re.split(r"[.!?]+", sub) if s.strip()]
     avg = len(words) / max(1, len(sents))
     rubric = [x.strip() for x in re.split(r"[,;\n]", r.p.get("rubric", "")) if x.strip()]
-    covered = [x for x in rubric if any(w.lower() in sub.lower() for w in _keywords(x, 3))]
+    covered = [x for x in rubric if any(w.lower() in sub.lower() for w in _keywords(x, 3) or _words(x))]
     share = len(covered) / len(rubric) if rubric else 0.5
     score = min(10, 2 + min(3, len(words) // 80) + (1 if 8 <= avg <= 25 else 0) + round(4 * share))
     md = [f"## Supervisor review — {task}", "", "## Strengths",
@@ -1176,9 +1176,10 @@ def interview_feedback(r, role, name):
     technical = max(30, min(95, 45 + 8 * examples + 5 * role_hits))
     communication = max(30, min(95, int((clarity + confidence) / 2)))
     who = name or "The candidate"
+    answered = r.num("interview_q", len(answers), 1, 10)
     return (f"# Interview feedback — {role}\n\n| Area | Score |\n|---|---|\n| Clarity | {clarity}% |\n"
             f"| Confidence | {confidence}% |\n| Technical depth | {technical}% |\n| Communication | {communication}% |\n\n"
-            f"## Overall impression\n{who} answered {len(answers)} question{'s' if len(answers) != 1 else ''} "
+            f"## Overall impression\n{who} answered {answered} question{'s' if answered != 1 else ''} "
             f"with about {avg:.0f} words per answer. "
             + ("Answers used concrete examples, which made them convincing. " if examples else
                "Answers would be stronger with concrete examples and results. ")
@@ -1196,12 +1197,11 @@ def career_launch(r):
     fields = dict((k.strip().lower(), v.strip()) for k, v in re.findall(r"(?m)^([A-Za-z ]{3,30}):\s*(.+)$", resume))
     if mode == "resume_polish" or r.cmd == "/polish":
         def bullets(v):
-            return "\n".join(f"- {_cap(x.strip())}" for x in re.split(r"[;,\n]|\s•\s", v) if x.strip())
-        skills = sorted({x.strip().upper() if len(x.strip()) <= 3 else _cap(x.strip())
-                         for x in re.split(r"[;,]", fields.get("skills", "")) if x.strip()}, key=str.lower)
+            return "\n".join(f"- {_cap(x.strip())}" for x in re.split(r"[;\n]|\s•\s", v) if x.strip())
+        skills = sorted({x.strip() for x in re.split(r"[;,]", fields.get("skills", "")) if x.strip()}, key=str.lower)
         years = fields.get("years of experience", "")
         out = ["## SUMMARY",
-               f"{_cap(role)} candidate" + (f" with {years} years of experience" if years else "")
+               f"{_cap(role)} candidate" + (f" with {years} year{'' if years == '1' else 's'} of experience" if years else "")
                + (f", skilled in {', '.join(skills[:4])}" if skills else "")
                + ". " + (_cap(fields.get("professional summary", "")).rstrip(".") + "." if fields.get("professional summary") else
                          f"Focused on delivering reliable results as a {role}.")]
