@@ -723,8 +723,17 @@ public sealed partial class ChatInputBar : UserControl
         // message.
         if (AppServices.Speech.Dictation.IsListening)
         {
-            var text = await AppServices.Speech.Dictation.StopAsync();
-            Text = text;
+            try
+            {
+                var text = await AppServices.Speech.Dictation.StopAsync();
+                Text = text;
+            }
+            catch (Exception ex)
+            {
+                SpeechError?.Invoke(this, ApiErrorMessages.FromException(ex));
+                UpdateListeningUi(AppServices.Speech.Dictation.IsListening);
+                return;
+            }
         }
 
         // The sent text is trimmed. A message with only an attachment is still sent, with empty
