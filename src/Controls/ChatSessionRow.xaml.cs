@@ -135,8 +135,9 @@ public sealed partial class ChatSessionRow : UserControl
             Text = "Delete chat",
             Icon = new FontIcon { Glyph = "\uE74D" },
         };
-        // Session is read when the item is clicked, not when the menu opens.
-        delete.Click += (_, _) => AppServices.Chat.DeleteChat(Session.Id);
+        // The session id is taken when the menu opens, not when the item is clicked.
+        var sessionId = Session.Id;
+        delete.Click += (_, _) => AppServices.Chat.DeleteChat(sessionId);
         flyout.Items.Add(delete);
         flyout.ShowAt(RootBorder, e.GetPosition(RootBorder));
     }
