@@ -187,8 +187,9 @@ namespace BellaLio.App.Controls
 
         private void Save_Click(object sender, RoutedEventArgs e)
         {
-            Persist();
-            RunOutput.Text = "Saved locally.";
+            RunOutput.Text = _session == null || CoderProjectStore.Save(_storeKey, _language, EditorBox.Text)
+                ? "Saved locally."
+                : "Could not save locally.";
             RunOutputPanel.Visibility = Visibility.Visible;
         }
 

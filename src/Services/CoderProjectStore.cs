@@ -9,9 +9,9 @@ public static class CoderProjectStore
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BellaLio", "coder");
 
     /// <summary>
-    /// Every failure is swallowed, so a caller never learns whether the autosave reached disk.
+    /// Every failure is swallowed; the result tells whether the save reached disk.
     /// </summary>
-    public static void Save(string problemId, string language, string code)
+    public static bool Save(string problemId, string language, string code)
     {
         try
         {
@@ -27,10 +27,12 @@ public static class CoderProjectStore
             // Serialized with default options, so property names are PascalCase; the loaders also
             // accept camelCase.
             File.WriteAllText(path, JsonSerializer.Serialize(record));
+            return true;
         }
         catch
         {
             // offline / best effort
+            return false;
         }
     }
 
