@@ -520,6 +520,8 @@ public sealed partial class StudyUnitySessionHost : UserControl
 
             await DismissLoadingOverlayAsync(session, fast: true);
             await NudgeUnityPresentationAsync(session);
+            if (!IsActiveLoadingSession(session))
+                return;
             // Readiness is marked only after the overlay is gone and Unity is presented, so talk
             // logic waiting on this generation sees a visible avatar.
             StudyUnityTalkReadiness.MarkReady(_talkSessionGen);
