@@ -102,8 +102,7 @@ public sealed partial class TalkChatOverlay : UserControl
         InputBar.PlaceholderText = "Type a message…";
         InputBar.UseDarkSurfaceDisclaimer();
 
-        // Subscribed in the constructor but removed in OnUnloaded, so after one unload and reload
-        // the drawer no longer activates sessions through this handler.
+        // Subscribed in the constructor, removed in OnUnloaded and attached again in OnLoaded.
         ChatSessionRow.SessionActivated += OnDrawerSessionActivated;
     }
 
@@ -133,6 +132,8 @@ public sealed partial class TalkChatOverlay : UserControl
         AppServices.Chat.StateChanged += Refresh;
         AppServices.Speech.Dictation.ListeningStateChanged += OnDictationListeningChanged;
         AppServices.Speech.SpeakingStateChanged += OnSpeakingStateChanged;
+        ChatSessionRow.SessionActivated -= OnDrawerSessionActivated;
+        ChatSessionRow.SessionActivated += OnDrawerSessionActivated;
         ApplyLayoutMode();
         UpdateLanguageChip();
         AppServices.Chat.LoadSessions();
@@ -414,16 +415,16 @@ public sealed partial class TalkChatOverlay : UserControl
             // On failure the flag is reset so the Start button shows again and the user can retry;
             // the error text replaces the instruction.
             _conversationStarted = false;
+            Refresh();
             var message = ex.Message;
             if (ex is InvalidOperationException)
                 message += "\n\nLog: %LocalAppData%\\BellaLio\\speech.log";
             InstructionText.Text = message;
-            ExternalVoiceBar?.ApplyState(BuildVoiceUiState(AppServices.Chat, AppServices.Chat.Messages.Count));
+            ExternalVoiceBar?.ShowInstruction(message);
+            return;
         }
-        finally
-        {
-            Refresh();
-        }
+
+        Refresh();
     }
 
     private async Task HeroMic_ClickAsync()
