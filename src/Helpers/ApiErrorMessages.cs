@@ -9,10 +9,10 @@ namespace BellaLio.App.Helpers;
 public static class ApiErrorMessages
 {
     /// <summary>
-    /// Lowercase start, then only lowercase letters, digits and underscores, so any space, dash or
-    /// capital marks the text as prose.
+    /// Lowercase letter or underscore start, then only lowercase letters, digits and underscores, so
+    /// any space, dash or capital marks the text as prose.
     /// </summary>
-    private static readonly Regex SnakeOrPhpCode = new(@"^[a-z][a-z0-9_]*$", RegexOptions.Compiled);
+    private static readonly Regex SnakeOrPhpCode = new(@"^[a-z_][a-z0-9_]*$", RegexOptions.Compiled);
 
     /// <summary>True when <paramref name="text"/> is an internal code, not learner prose.</summary>
     public static bool IsInternalCode(string? text)
