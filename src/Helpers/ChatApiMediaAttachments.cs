@@ -111,7 +111,7 @@ public static class ChatApiMediaAttachments
                     Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
                     Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,
                     transform,
-                    Windows.Graphics.Imaging.ExifOrientationMode.IgnoreExifOrientation,
+                    Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation,
                     Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage);
 
                 try {
