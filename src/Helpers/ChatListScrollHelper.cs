@@ -251,14 +251,24 @@ public static class ChatListScrollHelper
             if (maxOffset > 0)
             {
                 // Flagged so ViewChanged events raised by this jump do not count as a user scroll.
-                BeginProgrammaticScroll(extrasSync, true);
+                // The flag stays set until the viewer reports the final view change of this jump.
+                var needsMove = Math.Abs(maxOffset - sv.VerticalOffset) >= 0.01;
+                var accepted = false;
+                if (needsMove)
+                {
+                    BeginProgrammaticScroll(extrasSync, true);
+                }
+
                 try
                 {
-                    sv.ChangeView(null, maxOffset, null, disableAnimation: disableAnimation);
+                    accepted = sv.ChangeView(null, maxOffset, null, disableAnimation: disableAnimation);
                 }
                 finally
                 {
-                    BeginProgrammaticScroll(extrasSync, false);
+                    if (needsMove && !accepted)
+                    {
+                        BeginProgrammaticScroll(extrasSync, false);
+                    }
                 }
 
                 return;
@@ -346,8 +356,18 @@ public static class ChatListScrollHelper
 
         void OnAnyScrollViewerChanged(object? sender, ScrollViewerViewChangedEventArgs e)
         {
+            if (extras.ProgrammaticScroll)
+            {
+                if (!e.IsIntermediate)
+                {
+                    BeginProgrammaticScroll(extras, false);
+                }
+
+                return;
+            }
+
             // Without a bound viewer there is nothing to measure.
-            if (extras.ProgrammaticScroll || extras.BoundScrollViewer is null)
+            if (extras.BoundScrollViewer is null)
             {
                 return;
             }
