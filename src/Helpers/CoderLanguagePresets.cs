@@ -92,7 +92,7 @@ public static class CoderLanguagePresets
             "SQL" =>
                 c + " BellaLio Practice — run the query in your DB client",
             "Java" =>
-                $"{c} BellaLio Practice — run:\n{c}   javac {file}\n{c}   java Solution",
+                $"{c} BellaLio Practice — run:\n{c}   java {file}",
             "Go" =>
                 $"{c} BellaLio Practice — run:\n{c}   go run {file}",
             "Kotlin" =>
@@ -213,7 +213,7 @@ public static class CoderLanguagePresets
             "SQL" =>
                 "Practice: write the query in the editor; run it in your DB client (sqlite3 / psql / mysql).",
             "Java" =>
-                $"Practice commands:\n  javac {file}\n  java Solution",
+                $"Practice commands:\n  java {file}",
             "Go" =>
                 $"Practice commands:\n  go run {file}",
             "Kotlin" =>

@@ -282,7 +282,7 @@ public class ToolsCTests
 
         Assert.False(ok);
         Assert.StartsWith("No local runner for Java on this PC.", output);
-        Assert.Contains("javac practice.java", output);
+        Assert.Contains("java practice.java", output);
     }
 
     // ------------------------------------------------------------------ Habit Craft
