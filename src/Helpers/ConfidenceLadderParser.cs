@@ -51,7 +51,7 @@ public static class ConfidenceLadderParser
     /// the SCALES stop, the scales block would be read as a last task.
     /// </summary>
     private static readonly Regex TasksRegex = new(@"TASKS:\s*(.+?)(?:\||SCALES:|$)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
-    private static readonly Regex ScalesRegex = new(@"SCALES:\s*(.+?)(?:\||$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex ScalesRegex = new(@"SCALES:\s*(.+?)(?:\||\n|$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
     /// Returns null for empty text, for text without "STEPS:" or "step1", and when neither steps

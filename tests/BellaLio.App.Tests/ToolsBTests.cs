@@ -394,6 +394,7 @@ public class ToolsBTests
     [InlineData("STEPS: Speak to a mirror -> Speak to a friend | TASKS: Breathe slowly; Smile | SCALES: positive=6, calm=7", 2, 2, 6, 7)]
     [InlineData("Intro text\nSTEPS: One -> Two -> Three\nTASKS: Plan it;\nPractise it\nSCALES: confidence=4", 3, 2, 4, null)]
     [InlineData("TASKS: Only tasks; here\nstep1 mentioned", 0, 2, null, null)]
+    [InlineData("STEPS: One -> Two | TASKS: Plan it | SCALES: positive=6, calm=7\n\nWhich rung feels doable today?", 2, 1, 6, 7)]
     public void ConfidenceLadderIsReadFromStepsTasksAndScales(string reply, int steps, int tasks, int? positive, int? calm)
     {
         var ladder = ConfidenceLadderParser.TryParse(reply)!;
