@@ -960,6 +960,7 @@ public static class DashboardUiBuilder
             Height = 72,
             Value = suffix == "" ? Math.Min(100, value) : value,
             Maximum = suffix == "" ? Math.Max(100, value) : 100,
+            IsIndeterminate = false,
             Foreground = new SolidColorBrush(arcColor)
         });
         donutGrid.Children.Add(new TextBlock
