@@ -517,7 +517,7 @@ public static class LogicBoosterGenerator
         // Example: value 100, divisor 7, extra 3 gives rem 2 and an answer of 5.
         int rem = value % divisor;
         return new Puzzle(
-            Text: $"What is the remainder when {value} is divided by {divisor}? Then, what is ({value} + {extra}) mod {divisor}?",
+            Text: $"First find the remainder when {value} is divided by {divisor}. Then use it to answer: what is ({value} + {extra}) mod {divisor}?",
             Hint: $"Find n mod m, then add a and reduce modulo m again.",
             Answer: $"{(rem + extra) % divisor}",
             Accept: new[] { $"{(rem + extra) % divisor}" },
