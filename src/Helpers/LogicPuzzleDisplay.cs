@@ -434,11 +434,11 @@ public static class LogicPuzzleDisplay
         // Roughly half the user's tokens, rounded up, must appear in the expected answer: 1 token
         // needs 1, 3 tokens need 2, 4 tokens need 2. The Math.Max keeps this at 1 or more.
         var needed = Math.Max(1, (userToks.Count + 1) / 2);
-        // Matching needs at least two shared tokens unless the expected answer has two tokens or
-        // fewer. With user {red, house} and expected {the, red, house}: common = 2 and needed = 1,
+        // Matching needs at least two shared tokens unless the expected answer has a single token.
+        // With user {red, house} and expected {the, red, house}: common = 2 and needed = 1,
         // so it matches. With user {blue, house}: common = 1 and the expected answer has 3 tokens,
         // so it fails.
-        return common >= needed && (common >= 2 || expToks.Count <= 2);
+        return common >= needed && (common >= 2 || expToks.Count <= 1);
     }
 
     /// <summary>True if text reads like the model talking to itself instead of an answer to the child.</summary>

@@ -79,6 +79,7 @@ public class ToolsCTests
     [InlineData("CORRECT: yes\nEXPLANATION: Each step adds 2.", "12", false)]
     [InlineData("CORRECT: <yes or no>\nANSWER: 12", "12", true)]
     [InlineData("CORRECT: yes | ANSWER: Mango | EXPLANATION: The letters spell mango.", "a mango!", true)]
+    [InlineData("ANSWER: Red house\nEXPLANATION: Only the red house has a garden.", "blue house", false)]
     public void GradeVerdictFollowsTheExpectedAnswer(string raw, string answer, bool expected)
     {
         var prior = new LogicPuzzleData { Puzzle = "A number sequence follows one fixed rule: 2, 4, 6, 8, 10. Which number comes next?" };
