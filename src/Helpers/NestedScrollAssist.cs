@@ -248,6 +248,10 @@ public static class NestedScrollAssist
             // Elements inside list or text hosts get no guard, so their own wheel handling wins.
             if (IsEmbeddedInNestedScrollingHost(child))
                 return;
+            // Elements inside a nested vertical scroller are left to that scroller.
+            if (FindNearestScrollViewerAncestor(child) is { } owner && !ReferenceEquals(owner, d)
+                && owner.VerticalScrollBarVisibility != ScrollBarVisibility.Disabled)
+                return;
             if (!IsFrameworkWheelTarget(child))
                 return;
             AttachedInteractiveGuards.Add(child, S_present);
