@@ -34,10 +34,9 @@ public static class RecallGuruLogic
     {
         var t = (input ?? "").Trim();
         if (t.Length < 20) return false;
-        // Any text that mentions words such as "text", "paste" or "generate" is rejected here as a
-        // command.
-        if (IsWorkflowCommand(t)) return false;
         var words = t.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        // Only a short reply is checked as a command; a longer passage may mention any word.
+        if (words.Length < 10 && IsWorkflowCommand(t)) return false;
         return words.Length >= 4;
     }
 

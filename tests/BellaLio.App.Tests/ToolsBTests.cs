@@ -337,6 +337,7 @@ public class ToolsBTests
         Assert.Equal("", RecallGuruLogic.ExtractPassage(words + " The sea is pulled by the"));
         Assert.Equal("", RecallGuruLogic.ExtractPassage("The service is temporarily unavailable. " + words));
         Assert.False(RecallGuruLogic.IsValidMemorizePassage("please generate a passage for me now"));
+        Assert.True(RecallGuruLogic.IsValidMemorizePassage("Here is the key idea: plants create their own food from sunlight, water and air."));
     }
 
     [Fact]
