@@ -26,9 +26,9 @@ public static class ShareHelper
 
     public static void ShareText(string text, nint windowHandle)
     {
-        var iid = typeof(DataTransferManager).GUID;
+        var iid = new Guid(0xa5caee9b, 0x8708, 0x49d1, 0x8d, 0x36, 0x67, 0xd2, 0x5a, 0x8d, 0xa0, 0x0c);
         var interop = (IDataTransferManagerInterop)Activator.CreateInstance(Type.GetTypeFromCLSID(DataTransferManagerClsid)!)!;
-        // Requests the DataTransferManager for this window, using the managed type's GUID as the
+        // Requests the DataTransferManager for this window, using the IDataTransferManager
         // interface id.
         var dtm = Marshal.GetObjectForIUnknown(interop.GetForWindow(windowHandle, ref iid)) as DataTransferManager;
         if (dtm == null)
