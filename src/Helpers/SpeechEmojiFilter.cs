@@ -53,7 +53,7 @@ public static class SpeechEmojiFilter
                 : text[i];
 
             if (!IsEmojiCodePoint(cp))
-                sb.Append(char.ConvertFromUtf32(cp));
+                sb.Append(cp <= 0xFFFF ? ((char)cp).ToString() : char.ConvertFromUtf32(cp));
         }
 
         return sb.ToString();
