@@ -251,7 +251,7 @@ public static class StudioChrome
         {
             Stroke = new SolidColorBrush(color),
             StrokeThickness = 7,
-            StrokeDashArray = new DoubleCollection { percent * 0.88, 100 },
+            StrokeDashArray = new DoubleCollection { percent / 100.0 * Math.PI * (72 - 7) / 7, 100 },
             RenderTransformOrigin = new Point(.5, .5),
             RenderTransform = new RotateTransform { Angle = -90 }
         };
