@@ -238,8 +238,8 @@ public static class StudyCodingTopicDetect
         }
 
         // Takes only the first fenced block; the lazy body stops at the next triple backtick. The
-        // tag allows letters, digits, _, + and -, so "c++" is captured but "c#" is not.
-        var match = Regex.Match(markdown, @"```([a-zA-Z0-9_+-]*)\s*\n([\s\S]*?)```");
+        // tag allows letters, digits, _, +, # and -, so both "c++" and "c#" are captured.
+        var match = Regex.Match(markdown, @"```([a-zA-Z0-9_+#-]*)\s*\n([\s\S]*?)```");
         if (!match.Success)
         {
             return null;
