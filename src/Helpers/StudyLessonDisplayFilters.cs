@@ -41,7 +41,7 @@ public static class StudyLessonDisplayFilters
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Multiline);
 
     private static readonly Regex SpokenSsmlTrailingStrip = new(
-        @"(?is)[*_~`]*\s*---+\s*SPOKEN(?:[_\s-]*SSML)?\s*-*.*$",
+        @"(?is)[*_~`]*\s*---+[^\S\n]*SPOKEN(?:[_\s-]*SSML)?\s*-*.*$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
 
     private static readonly Regex LanguageCourseModeLineEn = new(
