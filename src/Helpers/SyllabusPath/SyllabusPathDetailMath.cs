@@ -45,13 +45,15 @@ internal static class SyllabusPathDetailMath
     }
 
     /// <summary>
-    /// This takes the already lowered name. "math" and "statistics" match only as the whole name,
+    /// This takes the already lowered name. "math", "maths" and "statistics" match only as the whole
+    /// name, though "maths" may also be followed by a part number,
     /// while "algebra", "geometry" and "mathematic" match anywhere inside it. So "Business
     /// Mathematics" passes, but "Statistics Paper" does not.
     /// </summary>
     private static bool IsMathSubject(string lower) =>
         lower.Contains("algebra") || lower.Contains("geometry") ||
         lower.Contains("mathematic") || lower == "math" ||
+        lower == "maths" || lower.StartsWith("maths part ") ||
         lower == "statistics" || lower.Contains("applied mathematics");
 
     /// <summary>
