@@ -1108,15 +1108,15 @@ public static class TalkWithAiResponses
 
     static string StripSectionLabelLines(string text)
     {
-        // Removes lines that hold only a section label, in English or Hindi; blank lines are also
-        // dropped, so paragraphs merge unless rejoined.
+        // Removes lines that hold only a section label, in English or Hindi; blank lines are
+        // kept, so paragraphs stay separate.
         var sectionLabel = new Regex(@"(?im)^\s*(OPENING|MIDDLE|CLOSING|MAIN\s*BUBBLE|DETAIL|spoken_ssml|प्रारंभ|शुरुआत|मध्य|अंत|समापन|उद्घाटन|मुख्य\s*भाग)\s*[:\-]?\s*$");
         var lines = text.Replace("\r\n", "\n").Replace('\r', '\n')
             .Split('\n')
             .Where(line =>
             {
                 var t = line.Trim();
-                return t.Length > 0 && !sectionLabel.IsMatch(t);
+                return t.Length == 0 || !sectionLabel.IsMatch(t);
             });
 
         // Runs of blank lines are capped at one.
