@@ -109,11 +109,11 @@ public static class TeachersArtifactUi
                     : Visibility.Visible;
         };
 
-        // Stores a "switch to preview" callback on the editor so SetContent can flip the mode
-        // without holding the local state.
+        // Stores a mode callback on the editor so SetContent can switch to preview (or to source
+        // when the text is blank) without holding the local state.
         editor.Tag = new Action(() =>
         {
-            editingSource = false;
+            editingSource = string.IsNullOrWhiteSpace(editor.Text);
             Refresh();
         });
 
