@@ -353,15 +353,27 @@ public sealed class ChatService
         MergeConversationSummaryParam(parameters);
         MergeChatLoggingParams(parameters);
 
-        var encoded = await ChatApiMediaAttachments.EncodeForApiAsync(imagePath, filePath, ct);
-        if (!string.IsNullOrWhiteSpace(encoded))
-            parameters["images"] = encoded;
-
         var hasAttachment = !string.IsNullOrWhiteSpace(imagePath) || !string.IsNullOrWhiteSpace(filePath);
-        // The gate lets only one reply fetch run at a time, so two fast sends cannot interleave
-        // their assistant messages. The cancellation token applies to the wait as well, so a
-        // cancelled send never enters FetchAssistantReplyAsync.
-        await _sendGate.WaitAsync(ct);
+        try
+        {
+            var encoded = await ChatApiMediaAttachments.EncodeForApiAsync(imagePath, filePath, ct);
+            if (!string.IsNullOrWhiteSpace(encoded))
+                parameters["images"] = encoded;
+
+            // The gate lets only one reply fetch run at a time, so two fast sends cannot interleave
+            // their assistant messages. The cancellation token applies to the wait as well, so a
+            // cancelled send never enters FetchAssistantReplyAsync.
+            await _sendGate.WaitAsync(ct);
+        }
+        catch
+        {
+            if (IsReplyContextValid(replyContext))
+            {
+                IsLoading = false;
+                Notify();
+            }
+            throw;
+        }
         try
         {
             await FetchAssistantReplyAsync(
@@ -683,7 +695,10 @@ public sealed class ChatService
     {
         // An unknown route id is used as its own API tool name.
         var toolName = AppConstants.ToolApiNames.GetValueOrDefault(toolRouteId, toolRouteId);
+        var talkMode = TalkWithAiMode;
         NewChat(toolRouteId);
+        TalkWithAiMode = talkMode;
+        var toolChatId = CurrentChatId;
         CurrentToolDisplayName = toolName;
         // Tool starts persist straight away, even though NewChat may have set a delay for
         // recall_guru.
@@ -892,6 +907,8 @@ public sealed class ChatService
 
             // A tool start replaces the message list with just its opening message, dropping the
             // fixed greeting that NewChat may have added.
+            if (!string.Equals(CurrentChatId, toolChatId, StringComparison.Ordinal))
+                return;
             Messages = new List<ChatMessage> { assistantMessage };
             UpsertSession(
                 CurrentChatId!,
@@ -921,12 +938,16 @@ public sealed class ChatService
         }
         catch (Exception ex)
         {
-            Error = ApiErrorMessages.FromException(ex);
+            if (string.Equals(CurrentChatId, toolChatId, StringComparison.Ordinal))
+                Error = ApiErrorMessages.FromException(ex);
         }
         finally
         {
-            IsLoading = false;
-            Notify();
+            if (string.Equals(CurrentChatId, toolChatId, StringComparison.Ordinal))
+            {
+                IsLoading = false;
+                Notify();
+            }
         }
     }
 

@@ -154,6 +154,26 @@ public class HomeChatTests
         Assert.DoesNotContain(chat.Sessions, s => s.Id == first);
     }
 
+    [Fact]
+    public async Task AToolStartThatLandsAfterAChatSwitchLeavesThatChatsMessages()
+    {
+        await StandIn.SignInNewUserAsync();
+        var chat = AppServices.Chat;
+        chat.NewChat(null);
+        var first = chat.CurrentChatId!;
+        await chat.SendMessageAsync("What is a prime number?");
+        var turns = chat.Messages.Select(m => m.Content).ToList();
+        await Task.Delay(2); // chat ids are creation milliseconds
+
+        // A drawer row is pressed while the tool's opening message is still on its way.
+        var start = chat.StartToolSessionAsync("be_my", StandIn.LaunchPayload("University professor"));
+        chat.SelectChat(first);
+        await start;
+
+        Assert.Equal(turns, chat.Messages.Select(m => m.Content));
+        Assert.Equal(turns, chat.GetMessages(first).Select(m => m.Content));
+    }
+
     // ── Home grid: tiles into the tool flows, and their locks ───────────────────
 
     public static TheoryData<string> ToolFlowTileIds() => new(AppConstants.HomeApps
