@@ -44,9 +44,17 @@ public static class CodeHubHandoff
 
         using var res = await http.SendAsync(msg, ct);
         var json = await res.Content.ReadAsStringAsync(ct);
-        // An empty body parses as "{}" so the error and URL lookups below see an empty object
-        // rather than throwing.
-        using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
+        // An empty or non-JSON body is read as "{}" so the error and URL lookups below see an empty
+        // object rather than throwing.
+        JsonDocument? parsed = null;
+        try
+        {
+            parsed = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
+        }
+        catch (JsonException)
+        {
+        }
+        using var doc = parsed ?? JsonDocument.Parse("{}");
         var root = doc.RootElement;
 
         if (!res.IsSuccessStatusCode)
