@@ -31,14 +31,11 @@ public static class CoderRunService
 
         try
         {
-            // Java is started with no arguments; every other language gets the quoted temp file
-            // path.
+            // Every language, Java included, gets the quoted temp file path.
             var psi = new ProcessStartInfo
             {
                 FileName = command,
-                Arguments = language == "Java"
-                    ? ""
-                    : $"\"{tempFile}\"",
+                Arguments = $"\"{tempFile}\"",
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -48,6 +45,7 @@ public static class CoderRunService
             using var proc = Process.Start(psi);
             if (proc is null)
                 return (false, $"{command} was not found. Install it or ask your lab admin.");
+            using var killOnCancel = ct.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
 
             // Both streams are read before waiting for exit so a full pipe buffer cannot block the
             // child and deadlock the wait.
