@@ -190,7 +190,7 @@ public sealed class DeviceSessionStore
 						_auth.SignOutWithMessage(SessionReplacedMessage);
 				}
 			}
-			catch (OperationCanceledException)
+			catch (OperationCanceledException) when (ct.IsCancellationRequested)
 			{
 				break;
 			}
