@@ -103,6 +103,9 @@ internal static class FirestoreUsers
             return;
         }
 
+        if (!await IsUserDocumentMissingAsync(config, token, user.Uid, ct))
+            return;
+
         AppServices.ToolAccess.NotifyLocalProfileWrite(8000L);
         var fields = BuildPendingProfileFields(email);
 
@@ -154,6 +157,23 @@ internal static class FirestoreUsers
             return;
 
         await PatchDocumentAsync(config, token, $"users/{uid}", fieldsToSet, ct);
+    }
+
+    private static async Task<bool> IsUserDocumentMissingAsync(
+        AppConfig config,
+        string token,
+        string uid,
+        CancellationToken ct)
+    {
+        var projectId = config.Firebase.ProjectId;
+        if (string.IsNullOrWhiteSpace(projectId))
+            return false;
+
+        var url = $"{config.Firebase.FirestoreBaseUrl.TrimEnd('/')}/v1/projects/{projectId}/databases/(default)/documents/users/{uid}";
+        using var req = new HttpRequestMessage(HttpMethod.Get, url);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        using var res = await Http.SendAsync(req, ct);
+        return res.StatusCode == System.Net.HttpStatusCode.NotFound;
     }
 
     private static Dictionary<string, object?> BuildPendingProfileFields(string email)
