@@ -42,7 +42,7 @@ public static class GoalAchieverStore
             UpdatedAtMillis = now,
         };
 
-        var list = Load();
+        var list = LoadCore(forWrite: true);
         list.Insert(0, entry);
         Persist(list.Take(40).ToList());
         return entry;
@@ -54,7 +54,7 @@ public static class GoalAchieverStore
         if (string.IsNullOrWhiteSpace(existingId))
             return Save(goalText, planMarkdown);
 
-        var list = Load();
+        var list = LoadCore(forWrite: true);
         var current = list.FirstOrDefault(g => g.Id == existingId);
         if (current == null)
             return Save(goalText, planMarkdown);
@@ -82,7 +82,7 @@ public static class GoalAchieverStore
     /// </summary>
     public static void UpdateChecklist(string goalId, IReadOnlyList<bool> flags)
     {
-        var list = Load();
+        var list = LoadCore(forWrite: true);
         var index = list.FindIndex(g => g.Id == goalId);
         if (index < 0)
             return;
@@ -94,7 +94,9 @@ public static class GoalAchieverStore
         Persist(list);
     }
 
-    public static List<GoalAchieverGoalEntry> Load()
+    public static List<GoalAchieverGoalEntry> Load() => LoadCore(forWrite: false);
+
+    private static List<GoalAchieverGoalEntry> LoadCore(bool forWrite)
     {
         if (!System.IO.File.Exists(StorePath))
             return new List<GoalAchieverGoalEntry>();
@@ -109,10 +111,10 @@ public static class GoalAchieverStore
                 .OrderByDescending(e => e.UpdatedAtMillis > 0 ? e.UpdatedAtMillis : e.CreatedAtMillis)
                 .ToList();
         }
-        catch
+        catch (Exception ex) when (!forWrite || ex is JsonException)
         {
-            // A corrupt or unreadable file reads as empty, and the next save then overwrites it
-            // with only the new entry.
+            // A corrupt or unreadable file reads as empty; a save replaces a malformed file but
+            // lets a read failure surface instead of overwriting the file.
             return new List<GoalAchieverGoalEntry>();
         }
     }
