@@ -24,9 +24,15 @@ public static class SchedulerStore
             Blocks      = blocks,
             SavedAtMillis = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
         };
-        // Newest plan goes first, so trimming to twenty below drops the oldest; if the file is
-        // unreadable, Load returns empty and the save starts a fresh list.
-        var all = Load();
+        // Newest plan goes first, so trimming to twenty below drops the oldest; if the file holds
+        // invalid JSON the save starts a fresh list, while a read failure throws and leaves the file as is.
+        var all = new List<SavedSchedulerPlan>();
+        if (File.Exists(StorePath))
+        {
+            var json = File.ReadAllText(StorePath);
+            try { all = JsonSerializer.Deserialize<List<SavedSchedulerPlan>>(json) ?? new(); }
+            catch (JsonException) { }
+        }
         all.Insert(0, plan);
         Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
         // Only the first 20 entries are written, so a 21st save discards the oldest plan on disk.
