@@ -370,7 +370,7 @@ public sealed class SpeechDictationSession
             if (IsNearRevision(lastSeg, c))
             {
                 var basePart = committed.Length > lastSeg.Length
-                    ? committed[..^lastSeg.Length].TrimEnd()
+                    ? committed[..committed.LastIndexOf(lastSeg, StringComparison.Ordinal)].TrimEnd()
                     : "";
                 _committed = string.IsNullOrEmpty(basePart) ? c : basePart + " " + c;
                 return;
@@ -413,7 +413,7 @@ public sealed class SpeechDictationSession
             var diffs = 0;
             for (var i = 0; i < wa.Count; i++)
                 if (!wa[i].Equals(wb[i], StringComparison.OrdinalIgnoreCase)) diffs++;
-            return diffs <= 2;
+            return diffs <= 2 && diffs < wa.Count;
         }
 
         return false;
