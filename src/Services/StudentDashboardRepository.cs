@@ -122,7 +122,7 @@ public sealed class StudentDashboardRepository
             TotalExamsTaken = totalExams,
             AverageExamPercent = avg,
             StrongestSubjects = ranked.Where(x => x.Avg >= 70).Take(5).Select(x => x.Name).ToList(),
-            NeedsAttentionSubjects = ranked.Where(x => x.Avg < 60).Take(5).Select(x => x.Name).ToList(),
+            NeedsAttentionSubjects = ranked.Where(x => x.Avg < 60).OrderBy(x => x.Avg).Take(5).Select(x => x.Name).ToList(),
             WeakTopics = weakTopics
         };
     }
