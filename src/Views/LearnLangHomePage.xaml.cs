@@ -453,6 +453,13 @@ public sealed partial class LearnLangHomePage : Page
 
         _bridgeBox = _ui.CreatePicker(bridgeLabels, _bridgePickerLabel, v =>
         {
+            // Swapping the list in place clears the selection; the picker then reports the label it
+            // was built with, which would overwrite the bridge chosen since.
+            if (_bridgeBox?.SelectedItem is null)
+            {
+                return;
+            }
+
             _bridgePickerLabel = v;
             _bridgeLanguage = DisplayNameForPicker(v);
         });
