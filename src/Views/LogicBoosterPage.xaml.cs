@@ -129,6 +129,7 @@ public sealed partial class LogicBoosterPage : Page
 
         _loadCts = null;
         _loadGeneration++;
+        _loading = false;
     }
 
     private double ContentWidth => PageLayoutMetrics.ContentWidth(PageHost.ActualWidth > 0 ? PageHost.ActualWidth : 1100);
