@@ -91,20 +91,28 @@ public sealed partial class TeachersLessonPage
 
         // Session setup must happen before the chat session starts and before navigating to the
         // Unity view.
-        UnityTalkSpeechCoordinator.BeginSession();
-        AppServices.Chat.TalkWithAiMode = true;
-        var p = TeachersApiHelper.BuildParams(ctx, "demo_lesson");
-        p["model"] = "Talretec AI";
-        p["talk_with_ai"] = "1";
-        // Params go out with the demo_lesson kind, the talk flag and the START stage.
-        p["stage"] = "START";
-        await AppServices.Chat.StartToolSessionAsync("teachers", p);
-        _shell.GoToolUnity(new ToolUnityNav
+        try
         {
-            ToolRouteId = "teachers",
-            UnityMode = "actraa",
-            Model = "Talretec AI",
-        });
+            UnityTalkSpeechCoordinator.BeginSession();
+            AppServices.Chat.TalkWithAiMode = true;
+            var p = TeachersApiHelper.BuildParams(ctx, "demo_lesson");
+            p["model"] = "Talretec AI";
+            p["talk_with_ai"] = "1";
+            // Params go out with the demo_lesson kind, the talk flag and the START stage.
+            p["stage"] = "START";
+            await AppServices.Chat.StartToolSessionAsync("teachers", p);
+            _shell.GoToolUnity(new ToolUnityNav
+            {
+                ToolRouteId = "teachers",
+                UnityMode = "actraa",
+                Model = "Talretec AI",
+            });
+        }
+        catch (Exception ex)
+        {
+            AppServices.Chat.TalkWithAiMode = false;
+            await ShowDialog("Could not start demo", ApiErrorMessages.FromException(ex));
+        }
     }
 
     private async void Pdf_Click(object sender, RoutedEventArgs e)
@@ -143,7 +151,7 @@ public sealed partial class TeachersLessonPage
         _shell.GoTeachersWorksheet();
     }
 
-    private void Back_Click(object sender, RoutedEventArgs e) => _shell.GoTeachersUnitPlan();
+    private void Back_Click(object sender, RoutedEventArgs e) { Persist(); _shell.GoTeachersUnitPlan(); }
 
     /// <summary>
     /// Never shows a modal; the title wording alone decides error versus info, so titles containing
