@@ -392,6 +392,7 @@ public sealed partial class ToolFlowPage
                 }
 
                 _writeTaskTypeId = match.Id;
+                _taskTitle = form.Children.OfType<TextBox>().FirstOrDefault()?.Text ?? _taskTitle;
                 // Rebuilding is what shows or hides the citation style picker for the new type.
                 RenderStep();
             },
