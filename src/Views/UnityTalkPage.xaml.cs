@@ -36,9 +36,9 @@ public sealed partial class UnityTalkPage : Page
         _shell = (MainWindow)App.MainWindowInstance;
         VoiceBar.UseCompactChrome = true;
         ChatOverlay.IsWindowsFixedLayout = true;
-        ChatOverlay.RequestHome += (_, _) => FinishToolSessionAsync();
-        ToolChat.RequestHome += (_, _) => FinishToolSessionAsync();
-        ToolChat.RequestBack += (_, _) => FinishToolSessionBackAsync();
+        ChatOverlay.RequestHome += (_, _) => RunFinishAsync(FinishToolSessionAsync);
+        ToolChat.RequestHome += (_, _) => RunFinishAsync(FinishToolSessionAsync);
+        ToolChat.RequestBack += (_, _) => RunFinishAsync(FinishToolSessionBackAsync);
         ToolChat.RequestDebateSummary += (_, chatId) => FinishDebateWithSummaryAsync(chatId);
 
         Loaded += (_, _) =>
@@ -585,6 +585,16 @@ public sealed partial class UnityTalkPage : Page
         var y = Math.Max(0, (int)(offset.Y * scale));
         AppServices.Unity.SetHostBounds(hwnd, x, y, width, height);
         UnityAvatarBridge.SetWindowsEmbedPortrait(false);
+    }
+
+    private async Task RunFinishAsync(Func<Task> finish)
+    {
+        try { await finish(); }
+        catch (Exception ex)
+        {
+            try { await ShowErrorAndExit(_loadingSession, ApiErrorMessages.FromException(ex)); }
+            catch { try { _shell!.GoHome(); } catch { } }
+        }
     }
 
     private async Task FinishDebateWithSummaryAsync(string chatId)
