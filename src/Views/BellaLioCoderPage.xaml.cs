@@ -241,20 +241,20 @@ public sealed partial class BellaLioCoderPage : Page
         LoadEditorForCurrent();
     }
 
-    private void SaveCurrent()
+    private bool SaveCurrent()
     {
-        CoderProjectStore.Save(_problem.Id, _language, EditorBox.Text);
+        var saved = CoderProjectStore.Save(_problem.Id, _language, EditorBox.Text);
         // Every save (Save, Run, AI assist, a switch of problem or language) keeps the pending code
         // in step with the editor, because LoadEditorForCurrent prefers pending code over the
         // store for the generated project.
         if (string.Equals(_problem.Id, GeneratedProjectId, StringComparison.OrdinalIgnoreCase))
             _pendingIdeCode = EditorBox.Text;
+        return saved;
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        SaveCurrent();
-        RunOutputText.Text = "Saved locally.";
+        RunOutputText.Text = SaveCurrent() ? "Saved locally." : "Could not save locally.";
         RefreshIdeChrome();
     }
 
