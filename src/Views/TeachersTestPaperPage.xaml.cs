@@ -100,7 +100,7 @@ public sealed partial class TeachersTestPaperPage
         UiNotice.ShowInfo(_shell.RootFrame.Content as FrameworkElement, "Session complete. Your teaching pack is saved locally. PDF and Excel files are in Documents\\BellaLio\\Teachers.");
     }
 
-    private void Back_Click(object sender, RoutedEventArgs e) => _shell.GoTeachersWorksheet();
+    private void Back_Click(object sender, RoutedEventArgs e) { Persist(); _shell.GoTeachersWorksheet(); }
 
     /// <summary>
     /// Error or info is chosen by keywords in the title, not by the content.

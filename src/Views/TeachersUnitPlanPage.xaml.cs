@@ -124,7 +124,7 @@ public sealed partial class TeachersUnitPlanPage : Page
         _shell.GoTeachersLesson();
     }
 
-    private void Back_Click(object sender, RoutedEventArgs e) => _shell.GoTeachersHome();
+    private void Back_Click(object sender, RoutedEventArgs e) { Persist(); _shell.GoTeachersHome(); }
 
     private Task ShowDialog(string title, string content)
     {

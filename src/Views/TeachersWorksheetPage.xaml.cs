@@ -114,7 +114,7 @@ public sealed partial class TeachersWorksheetPage : Page
         _shell.GoTeachersTestPaper();
     }
 
-    private void Back_Click(object sender, RoutedEventArgs e) => _shell.GoTeachersLesson();
+    private void Back_Click(object sender, RoutedEventArgs e) { Persist(); _shell.GoTeachersLesson(); }
 
     private Task ShowDialog(string title, string content)
     {
