@@ -275,6 +275,7 @@ public sealed partial class UnityTalkPage : Page
             // Dismissed before the greeting, so the avatar is visible when it starts speaking.
             await DismissLoadingOverlayAsync(session, fast: true);
             await NudgeUnityPresentationAsync(session);
+            if (!IsActiveLoadingSession(session)) return;
             UnityAvatarBridge.PreferTalkChromeInput();
             FocusTalkChrome();
             _ = UnityAvatarBridge.BurstReleaseMouseCaptureAsync();
