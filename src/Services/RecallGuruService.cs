@@ -75,6 +75,7 @@ public sealed class RecallGuruService
 
         Clear(chat.CurrentChatId);
         chat.NewChat("recall_guru");
+        chat.TalkWithAiMode = talkWithAi;
         chat.SetToolDisplayName("Recall Guru");
         SetState(new RecallGuruState.AwaitingRecallTopic());
         Persist(chat.CurrentChatId);
