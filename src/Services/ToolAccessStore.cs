@@ -261,7 +261,7 @@ public sealed class ToolAccessStore
                     continue;
                 ApplyDocument(doc, isRemoteSnapshot: true);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 break;
             }
