@@ -2187,7 +2187,7 @@ public static class TalkWithAiResponses
     }
 
     static readonly Regex SpokenSsmlMarker = new(
-        @"(?i)---+?\s*SPOKEN(?:[_\s-]*SSML)?\s*-*",
+        @"(?i)---+?[^\S\n]*SPOKEN(?:[_\s-]*SSML)?\s*-*",
         RegexOptions.Compiled);
 
     static readonly Regex SsmlBlockMarker = new(
@@ -2199,7 +2199,7 @@ public static class TalkWithAiResponses
     /// characters and dash-framed /speak tails.
     /// </summary>
     static readonly Regex StageMarkerNoise = new(
-        @"(?i)[*_~`]*\s*---+?\s*(?:END[_\s-]*)?(?:SPOKEN(?:[_\s-]*SSML)?|SSML)\s*-*\s*[*_~`]*|[*_~`]*\s*---+?\s*DETAIL\s*---+?\s*[*_~`]*|\*{0,2}---ENDSPOKENSSML---\*{0,2}|-{1,6}\s*/\s*speak\b\s*-{0,6}",
+        @"(?i)[*_~`]*\s*---+?[^\S\n]*(?:END[_\s-]*)?(?:SPOKEN(?:[_\s-]*SSML)?|SSML)\s*-*\s*[*_~`]*|[*_~`]*\s*---+?\s*DETAIL\s*---+?\s*[*_~`]*|\*{0,2}---ENDSPOKENSSML---\*{0,2}|-{1,6}\s*/\s*speak\b\s*-{0,6}",
         RegexOptions.Compiled);
 
     /// <summary>

@@ -310,6 +310,10 @@ public class StudyTests
     }
 
     [Fact]
+    public void ARuleBeforeAParagraphStartingWithSpokenKeepsTheRestOfTheLesson() =>
+        Assert.Contains("Spoken English uses short forms.", TalkWithAiResponses.StudyLessonFromRaw("## Greetings\n\nSay hello to the class.\n\n---\n\nSpoken English uses short forms.").DisplayText);
+
+    [Fact]
     public void LessonSpeechReadsEveryCodeSpanInPlaceAndTheImagesAltText()
     {
         var spans = Enumerable.Range(0, 11).Select(i => $"k{i}z").ToList();
