@@ -60,12 +60,13 @@ internal static class SyllabusPathBooksMaharashtra
         ?? SyllabusPathDetailSocial.Resolve(classNum, subject);
 
     /// <summary>
-    /// "math" and "statistics" must match exactly, while "mathematic" catches "Mathematics" and
-    /// "Applied Mathematics" by substring.
+    /// "math", "maths" and "statistics" must match exactly ("maths" may also be followed by a part
+    /// number), while "mathematic" catches "Mathematics" and "Applied Mathematics" by substring.
     /// </summary>
     static bool IsMath(string s) =>
         s.Contains("algebra") || s.Contains("geometry") || s.Contains("mathematic") ||
-        s == "math" || s == "statistics" || s.Contains("applied mathematics");
+        s == "math" || s == "maths" || s.StartsWith("maths part ") ||
+        s == "statistics" || s.Contains("applied mathematics");
 
     /// <summary>
     /// Any name containing "science" matches, so "History & Political Science" is tested for
