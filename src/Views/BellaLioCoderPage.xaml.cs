@@ -406,7 +406,7 @@ public sealed partial class BellaLioCoderPage : Page
         if (string.IsNullOrWhiteSpace(markdown)) return null;
         var m = System.Text.RegularExpressions.Regex.Match(
             markdown,
-            @"```(?:[a-zA-Z0-9_+-]*)\s*\n([\s\S]*?)```");
+            @"```(?:[a-zA-Z0-9_+#-]*)\s*\n([\s\S]*?)```");
         if (!m.Success) return null;
         var code = m.Groups[1].Value.Trim();
         return code.Length > 0 ? code : null;
