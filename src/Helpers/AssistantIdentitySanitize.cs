@@ -28,7 +28,7 @@ public static class AssistantIdentitySanitize
         @"\bAs\s+ChatGPT\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
-    private static readonly Regex OtherVendorA = new(
+    private static readonly Regex OtherVendorClaim = new(
         @"\bI(?:'m| am)\s+(?:Google'?s\s+)?(?:Gemini|Claude|Bard|Copilot)\b[^.!?\n]*\.?",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
@@ -42,7 +42,7 @@ public static class AssistantIdentitySanitize
         var t = ExplicitChatGptClaim.Replace(text, BellaLioIntro);
         t = OpenAiDeveloperClaim.Replace(t, BellaLioIntro);
         t = AsChatGpt.Replace(t, "As BellaLio");
-        t = OtherVendorA.Replace(t, BellaLioIntro);
+        t = OtherVendorClaim.Replace(t, BellaLioIntro);
         return t;
     }
 }

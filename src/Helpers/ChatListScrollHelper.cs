@@ -114,20 +114,20 @@ public static class ChatListScrollHelper
         }
 
         // Force clears the scrolled-away flag so an explicit request restarts following the end.
-        var e = _extras.GetOrCreateValue(list);
+        var extras = _extras.GetOrCreateValue(list);
         if (force)
         {
-            e.UserScrolledAway = false;
+            extras.UserScrolledAway = false;
         }
-        else if (e.UserScrolledAway)
+        else if (extras.UserScrolledAway)
         {
             return;
         }
 
         // Each new request bumps the token, so older pending passes see a stale token and stop.
-        var token = Interlocked.Increment(ref e.ScrollToken);
-        EnsureContentLayoutStickHooked(list, e);
-        _ = RunScheduleScrollToEndAsync(list, token, e, force);
+        var token = Interlocked.Increment(ref extras.ScrollToken);
+        EnsureContentLayoutStickHooked(list, extras);
+        _ = RunScheduleScrollToEndAsync(list, token, extras, force);
     }
 
     /// <summary>

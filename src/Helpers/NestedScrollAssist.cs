@@ -18,7 +18,7 @@ public static class NestedScrollAssist
     /// A shared marker value for the weak tables. Only whether a key is present matters, and
     /// entries go away when the element is collected.
     /// </summary>
-    private static readonly object S_present = new();
+    private static readonly object PresentMarker = new();
     private static readonly ConditionalWeakTable<ScrollViewer, object> AttachedHorizontal = new();
     private static readonly ConditionalWeakTable<ScrollViewer, object> AttachedVertical = new();
     private static readonly ConditionalWeakTable<UIElement, object> AttachedContentGuards = new();
@@ -31,7 +31,7 @@ public static class NestedScrollAssist
         // their own scrolling.
         if (AttachedHorizontal.TryGetValue(horizontal, out _) || IsEmbeddedInNestedScrollingHost(horizontal))
             return;
-        AttachedHorizontal.Add(horizontal, S_present);
+        AttachedHorizontal.Add(horizontal, PresentMarker);
         horizontal.VerticalScrollMode = ScrollMode.Disabled;
         horizontal.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
         horizontal.HorizontalScrollMode = ScrollMode.Enabled;
@@ -139,7 +139,7 @@ public static class NestedScrollAssist
             return;
         // The viewer is recorded before hooks are added. Because of this a later call never
         // attaches handlers twice, even if hooking throws partway through.
-        AttachedVertical.Add(vertical, S_present);
+        AttachedVertical.Add(vertical, PresentMarker);
         // A single handler instance is used for the viewer, its content and the inner elements.
         // Each of them applies the wheel to this same viewer.
         var handler = new PointerEventHandler((_, e) => OnVerticalViewerWheel(vertical, e));
@@ -233,7 +233,7 @@ public static class NestedScrollAssist
             return;
         if (AttachedContentGuards.TryGetValue(uie, out _))
             return;
-        AttachedContentGuards.Add(uie, S_present);
+        AttachedContentGuards.Add(uie, PresentMarker);
         uie.AddHandler(UIElement.PointerWheelChangedEvent, handler, handledEventsToo: true);
     }
 
@@ -254,7 +254,7 @@ public static class NestedScrollAssist
                 return;
             if (!IsFrameworkWheelTarget(child))
                 return;
-            AttachedInteractiveGuards.Add(child, S_present);
+            AttachedInteractiveGuards.Add(child, PresentMarker);
             try
             {
                 child.AddHandler(UIElement.PointerWheelChangedEvent, handler, handledEventsToo: true);
@@ -277,7 +277,7 @@ public static class NestedScrollAssist
                 return;
             if (!IsFrameworkWheelTarget(child))
                 return;
-            AttachedManipulationGuards.Add(child, S_present);
+            AttachedManipulationGuards.Add(child, PresentMarker);
             // ManipulationMode System lets touch panning on these elements chain to the enclosing
             // viewer.
             child.ManipulationMode = ManipulationModes.System;
@@ -302,7 +302,7 @@ public static class NestedScrollAssist
         // once no matter which path reaches it first.
         if (AttachedInteractiveGuards.TryGetValue(editor, out _))
             return;
-        AttachedInteractiveGuards.Add(editor, S_present);
+        AttachedInteractiveGuards.Add(editor, PresentMarker);
         var handler = new PointerEventHandler(OnEditorPointerWheel);
         try
         {

@@ -154,15 +154,15 @@ public static class StudyEntryHelper
             }
             // The filter is applied before Take, so up to eight matching courses are shown, not
             // matches among the first eight.
-            var history2 = history.Take(8).ToList();
+            var recent = history.Take(8).ToList();
 
-            if (history2.Count == 0)
+            if (recent.Count == 0)
             {
                 return;
             }
 
             host.Children.Add(ui.SectionTitle("Recent courses"));
-            foreach (var item in history2)
+            foreach (var item in recent)
             {
                 var preview =
                     string.IsNullOrWhiteSpace(item.Preview) ? "Study in " + item.Language : item.Preview;

@@ -94,22 +94,22 @@ public static class TestQuestionPrompt
             if (left.Count == 0 || right.Count == 0)
             {
                 q.Type = "SHORT";
-                var base0 = string.IsNullOrWhiteSpace(q.Prompt)
+                var basePrompt = string.IsNullOrWhiteSpace(q.Prompt)
                     ? "Match related items and write your pairs."
                     : q.Prompt.Trim();
                 if (left.Count > 0 || right.Count > 0)
                 {
                     // Left items are numbered from 1 and right items lettered from A, for example
                     // "1. Cell" and "A. Unit of life".
-                    q.Prompt = base0
+                    q.Prompt = basePrompt
                         + (left.Count > 0 ? "\n\nColumn A:\n" + string.Join("\n", left.Select((s, i) => $"{i + 1}. {s}")) : "")
                         + (right.Count > 0 ? "\n\nColumn B:\n" + string.Join("\n", right.Select((s, i) => $"{(char)('A' + i)}. {s}")) : "");
                 }
-                else if (!base0.Contains('\n') && base0.Contains("Match", StringComparison.OrdinalIgnoreCase))
+                else if (!basePrompt.Contains('\n') && basePrompt.Contains("Match", StringComparison.OrdinalIgnoreCase))
                 {
                     // The hint is added only to a single-line prompt that mentions matching, so a
                     // text that already has several lines is not extended further.
-                    q.Prompt = base0 + "\n\n(The generated match lists were incomplete. Write any correct keyword→description pairs you know for this topic.)";
+                    q.Prompt = basePrompt + "\n\n(The generated match lists were incomplete. Write any correct keyword→description pairs you know for this topic.)";
                 }
             }
             else if (string.IsNullOrWhiteSpace(q.Prompt))

@@ -88,10 +88,10 @@ namespace BellaLio.App.Helpers
 		{
 			// True while audio is speaking, being synthesized or paused by the user; a tap then
 			// toggles pause instead of acting as a click.
-			bool num = AppServices.Speech.IsSpeaking || AppServices.Speech.IsSynthesizing || AppServices.Speech.IsUserPaused;
+			bool audioActive = AppServices.Speech.IsSpeaking || AppServices.Speech.IsSynthesizing || AppServices.Speech.IsUserPaused;
 			if (LockTalkChromeInput)
 			{
-				if (num)
+				if (audioActive)
 				{
 					AppServices.Unity.SetUnityHitTestTransparent(transparent: true);
 					UnityAvatarAudio.RequestUserTapPauseOrResume();
@@ -103,7 +103,7 @@ namespace BellaLio.App.Helpers
 					AppServices.Unity.SetStudyChromeSafeInput();
 				}
 			}
-			else if (num)
+			else if (audioActive)
 			{
 				AppServices.Unity.SetTalkChromeInputMode(chromeActive: true);
 				AppServices.Unity.ReleaseMouseCaptureOnly();

@@ -213,17 +213,16 @@ public sealed partial class StudentDashboardPage : Page
 
         // True on the four steps that take input. On these steps the form is shown, and progress
         // appears through the primary button text instead of the ring.
-        var busy = _gateStep is DashboardGateStep.Setup or DashboardGateStep.SetupCode
+        var showForm = _gateStep is DashboardGateStep.Setup or DashboardGateStep.SetupCode
             or DashboardGateStep.Unlock or DashboardGateStep.ResetCode;
 
         // The ring shows only on Loading, or while busy on a step without a form, such as a Try
         // again from Error.
-        LockBusyRing.Visibility = (_gateStep == DashboardGateStep.Loading || _gateBusy) && !busy
+        LockBusyRing.Visibility = (_gateStep == DashboardGateStep.Loading || _gateBusy) && !showForm
             ? Visibility.Visible
             : Visibility.Collapsed;
         LockBusyRing.IsActive = LockBusyRing.Visibility == Visibility.Visible;
 
-        var showForm = busy;
         LockFormPanel.Visibility = showForm ? Visibility.Visible : Visibility.Collapsed;
         LockEmailBox.Visibility = _gateStep == DashboardGateStep.Setup ? Visibility.Visible : Visibility.Collapsed;
         // Setup and ResetCode ask for a PIN and a confirmation. Unlock asks for one PIN. SetupCode
