@@ -19,7 +19,7 @@ namespace BellaLio.App.Helpers
 
 		private const string TogglePauseResumeMethod = "TogglePauseResume";
 
-		private static readonly string[] Receivers = new string[2] { "AndroidTTSToFile", "AndroidTTSReceiver" };
+		private static readonly string[] Receivers = new string[2] { TtsToFileReceiver, TtsReceiver };
 
 		private static string? lastWavFileUrl;
 
@@ -90,11 +90,10 @@ namespace BellaLio.App.Helpers
 
 		public static void StopAssistantPlaybackAndClear()
 		{
-			string[] array = Receivers;
-			foreach (string text in array)
+			foreach (string receiverName in Receivers)
 			{
 				// Stop goes to both receivers, since either may be the one playing.
-				_ = AppServices.Unity.SendMessageAsync(text, StopPlaybackMethod, "");
+				_ = AppServices.Unity.SendMessageAsync(receiverName, StopPlaybackMethod, "");
 			}
 			try
 			{
@@ -108,8 +107,7 @@ namespace BellaLio.App.Helpers
 
 		public static void TogglePauseResume()
 		{
-			string[] array = Receivers;
-			foreach (string receiverName in array)
+			foreach (string receiverName in Receivers)
 			{
 				_ = AppServices.Unity.SendMessageAsync(receiverName, TogglePauseResumeMethod, "");
 			}

@@ -114,14 +114,9 @@ namespace BellaLio.App.Helpers
 				AppServices.Unity.SetTalkChromeInputMode(chromeActive: false);
 				AppServices.Unity.ReleaseMouseCaptureOnly();
 				// A click is forwarded only when both coordinates are given.
-				if (clickX.HasValue)
+				if (clickX.HasValue && clickY.HasValue)
 				{
-					int valueOrDefault = clickX.GetValueOrDefault();
-					if (clickY.HasValue)
-					{
-						int valueOrDefault2 = clickY.GetValueOrDefault();
-						AppServices.Unity.ForwardUnityClick(valueOrDefault, valueOrDefault2);
-					}
+					AppServices.Unity.ForwardUnityClick(clickX.Value, clickY.Value);
 				}
 			}
 		}
@@ -168,8 +163,7 @@ namespace BellaLio.App.Helpers
 			{
 				AppServices.Unity.ReleaseMouseCaptureOnly();
 				await Task.Delay(delayMs).ConfigureAwait(continueOnCapturedContext: false);
-				int num2 = num + 1;
-				num = num2;
+				num++;
 			}
 		}
 
