@@ -19,7 +19,7 @@ namespace BellaLio.App.Extensions
 		{
 			// The current thread's queue is used first; the main window's queue is the fallback
 			// when called from a thread that has none.
-			DispatcherQueue dispatcher = DispatcherQueue.GetForCurrentThread() ?? (global::BellaLio.App.App.MainWindowInstance as global::BellaLio.App.MainWindow)?.DispatcherQueue;
+			DispatcherQueue dispatcher = DispatcherQueue.GetForCurrentThread() ?? global::BellaLio.App.App.MainWindowInstance?.DispatcherQueue;
 			// With no dispatcher at all, or when already on the UI thread, the work runs inline.
 			if (dispatcher == null || dispatcher.HasThreadAccess)
 			{

@@ -475,9 +475,7 @@ public static class DashboardUiBuilder
             // above 1. For example, counts 1 and 99 (total 100) give weights 0.08 and 0.99.
             var pct = Math.Max(0.08, (double)count / total);
             barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(pct, GridUnitType.Star) });
-            // The cast requires LightShadeBrush to return a SolidColorBrush for this key. Any
-            // other brush type throws InvalidCastException.
-            var brush = (SolidColorBrush)ToolTheme.LightShadeBrush(toolKey);
+            var brush = ToolTheme.LightShadeBrush(toolKey);
             var segment = new Border { Background = brush };
             Grid.SetColumn(segment, col++);
             barGrid.Children.Add(segment);
@@ -492,7 +490,7 @@ public static class DashboardUiBuilder
                 Width = 10,
                 Height = 10,
                 CornerRadius = new CornerRadius(5),
-                Background = (SolidColorBrush)ToolTheme.LightShadeBrush(item.ToolKey),
+                Background = ToolTheme.LightShadeBrush(item.ToolKey),
                 VerticalAlignment = VerticalAlignment.Center
             });
             chip.Children.Add(new TextBlock

@@ -507,8 +507,8 @@ public static class MarkdownRenderer
                         r == 0 ? 1 : 0,
                         1, 1),
                     Background = r == 0
-                        ? (Brush)new SolidColorBrush(Windows.UI.Color.FromArgb(32, 59, 130, 246))
-                        : (Brush)new SolidColorBrush(Windows.UI.Color.FromArgb(12, 0, 0, 0)),
+                        ? new SolidColorBrush(Windows.UI.Color.FromArgb(32, 59, 130, 246))
+                        : new SolidColorBrush(Windows.UI.Color.FromArgb(12, 0, 0, 0)),
                     Padding = new Thickness(10, 8, 10, 8),
                     Child = new TextBlock
                     {

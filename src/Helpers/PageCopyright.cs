@@ -92,7 +92,7 @@ public static class PageCopyright
             case ContentControl cc when cc.Content is DependencyObject dep:
                 return HasFooter(dep);
             // ScrollViewer is a ContentControl, so the case above normally matches first.
-            case ScrollViewer sv when ((ContentControl)sv).Content is DependencyObject dep:
+            case ScrollViewer sv when sv.Content is DependencyObject dep:
                 return HasFooter(dep);
             case UserControl uc:
             {

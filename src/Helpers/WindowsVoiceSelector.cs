@@ -12,7 +12,7 @@ public static class WindowsVoiceSelector
     {
         try
         {
-            return SpeechSynthesizer.AllVoices ?? (IReadOnlyList<VoiceInformation>)Array.Empty<VoiceInformation>();
+            return SpeechSynthesizer.AllVoices ?? Array.Empty<VoiceInformation>();
         }
         catch (Exception ex)
         {

@@ -1723,7 +1723,7 @@ public sealed class ChatService
         SyncReferenceImagesFromMessages();
         // When called from a background thread, StateChanged is marshalled onto the main window's
         // dispatcher. If there is no window, it is raised on the current thread.
-        var dq = (App.MainWindowInstance as MainWindow)?.DispatcherQueue;
+        var dq = App.MainWindowInstance?.DispatcherQueue;
         if (dq is not null && !dq.HasThreadAccess)
         {
             dq.TryEnqueue(() => StateChanged?.Invoke());

@@ -291,7 +291,7 @@ public sealed class FirebaseAuthService
                 {
                     // The force-update UI is queued onto the main window's dispatcher because this
                     // method can resume on a background thread.
-                    var dq = (App.MainWindowInstance as MainWindow)?.DispatcherQueue;
+                    var dq = App.MainWindowInstance?.DispatcherQueue;
                     dq?.TryEnqueue(() => ForceUpdateCoordinator.Handle(force.Info));
                 }
                 catch { }

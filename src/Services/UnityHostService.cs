@@ -756,7 +756,7 @@ public sealed class UnityHostService
         Win32.EnumWindows((hwnd, _) =>
         {
             Win32.GetWindowThreadProcessId(hwnd, out var windowPid);
-            if ((long)windowPid != processId)
+            if (windowPid != processId)
             {
                 return true;
             }

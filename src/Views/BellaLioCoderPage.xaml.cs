@@ -38,10 +38,10 @@ public sealed partial class BellaLioCoderPage : Page
     {
         base.OnNavigatedTo(e);
         PageHost.Background = ToolTheme.PageGradient("BellaLio Coder");
-        ((Button)RunBtn).Background = ToolTheme.CtaBrush("BellaLio Coder");
-        ((Button)GenerateBtn).Background = ToolTheme.CtaBrush("BellaLio Coder");
+        RunBtn.Background = ToolTheme.CtaBrush("BellaLio Coder");
+        GenerateBtn.Background = ToolTheme.CtaBrush("BellaLio Coder");
         if (OpenIdeBtn != null)
-            ((Button)OpenIdeBtn).Background = ToolTheme.CtaBrush("BellaLio Coder");
+            OpenIdeBtn.Background = ToolTheme.CtaBrush("BellaLio Coder");
         GenerateLanguagePicker.ItemsSource = CoderLanguagePresets.Languages.ToList();
         GenerateLanguagePicker.SelectedItem = _language;
         LanguagePicker.ItemsSource = CoderLanguagePresets.Languages.ToList();
@@ -55,7 +55,7 @@ public sealed partial class BellaLioCoderPage : Page
     {
         GenerateView.Visibility = _showWorkspace ? Visibility.Collapsed : Visibility.Visible;
         WorkspaceView.Visibility = _showWorkspace ? Visibility.Visible : Visibility.Collapsed;
-        ((Button)WorkspaceToggleBtn).Content = _showWorkspace ? "Generate" : "Workspace";
+        WorkspaceToggleBtn.Content = _showWorkspace ? "Generate" : "Workspace";
         if (ProjectSectionLabel != null)
             ProjectSectionLabel.Text = string.Equals(_problem.Id, GeneratedProjectId, StringComparison.OrdinalIgnoreCase)
                 ? "YOUR PROJECT"

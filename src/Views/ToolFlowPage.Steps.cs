@@ -302,7 +302,7 @@ public sealed partial class ToolFlowPage
             IsActive = true,
             Width = 44,
             Height = 44,
-            Foreground = (Microsoft.UI.Xaml.Media.Brush)ToolTheme.CtaBrush(_config.DisplayName)
+            Foreground = ToolTheme.CtaBrush(_config.DisplayName)
         });
         stack.Children.Add(new TextBlock
         {
