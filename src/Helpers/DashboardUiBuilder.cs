@@ -394,9 +394,7 @@ public static class DashboardUiBuilder
             });
             tile.Child = inner;
             btn.Content = tile;
-            // Each handler keeps the tool id of its own tile.
-            var capturedId = id;
-            btn.Click += (_, _) => onToolId(capturedId);
+            btn.Click += (_, _) => onToolId(id);
             // Four actions fill a 2×2 grid: index 0 is row 0 col 0, 1 is row 0 col 1, 2 is row 1
             // col 0, and 3 is row 1 col 1.
             Grid.SetColumn(btn, i % 2);
@@ -745,9 +743,7 @@ public static class DashboardUiBuilder
                     TextWrapping = TextWrapping.Wrap
                 }
             };
-            // Each handler keeps the topic of its own chip.
-            var topic = item;
-            btn.Click += (_, _) => onClick(topic);
+            btn.Click += (_, _) => onClick(item);
             row.Children.Add(btn);
         }
 

@@ -271,15 +271,14 @@ public sealed partial class LogicBoosterPage : Page
                 BorderThickness = new Thickness(active ? 2 : 1),
                 Foreground = new SolidColorBrush(StudioChrome.Ink),
             };
-            var captured = diff;
             pill.Click += (_, _) =>
             {
-                if (string.Equals(_difficulty, captured, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(_difficulty, diff, StringComparison.OrdinalIgnoreCase))
                 {
                     return;
                 }
 
-                _difficulty = captured;
+                _difficulty = diff;
                 ScheduleRender();
             };
             diffPills.Children.Add(pill);

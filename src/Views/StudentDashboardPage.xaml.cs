@@ -874,16 +874,15 @@ public sealed partial class StudentDashboardPage : Page
 
         foreach (var course in courses)
         {
-            var captured = course;
             panel.Children.Add(DashboardUiBuilder.BuildCourseProgressCard(
-                captured,
-                onResume: () => WeakTopicNavigationHelper.ResumeCourse(_shell, captured.SessionId),
-                onCertificate: captured.HasCertificate
+                course,
+                onResume: () => WeakTopicNavigationHelper.ResumeCourse(_shell, course.SessionId),
+                onCertificate: course.HasCertificate
                     ? () =>
                     {
                         // The certificate is taken from the cache. If no cached certificate exists
                         // for this tool type and session, the click does nothing.
-                        var cert = CertificateStore.GetCached(certToolType, captured.SessionId);
+                        var cert = CertificateStore.GetCached(certToolType, course.SessionId);
                         if (cert is not null)
                             _ = EmailCertificateAsync(cert);
                     }
@@ -1197,12 +1196,11 @@ public sealed partial class StudentDashboardPage : Page
         }
         foreach (var cert in data.Certificates.Take(12))
         {
-            var captured = cert;
             panel.Children.Add(
                 DashboardUiBuilder.BuildClickableListCard(
-                    captured.CourseTitle,
-                    $"{captured.ToolType} · {captured.TotalTopics} topics · {StudentDashboardRepository.FormatDate(captured.IssuedAtMillis)}",
-                    onClick: () => _ = EmailCertificateAsync(captured),
+                    cert.CourseTitle,
+                    $"{cert.ToolType} · {cert.TotalTopics} topics · {StudentDashboardRepository.FormatDate(cert.IssuedAtMillis)}",
+                    onClick: () => _ = EmailCertificateAsync(cert),
                     trailingGlyph: "\uE7C0"));
         }
     }
@@ -1212,12 +1210,11 @@ public sealed partial class StudentDashboardPage : Page
         var panel = new StackPanel { Spacing = 8 };
         foreach (var cert in data.Certificates.Take(6))
         {
-            var captured = cert;
             panel.Children.Add(
                 DashboardUiBuilder.BuildClickableListCard(
-                    captured.CourseTitle,
-                    $"{captured.ToolType} · issued {StudentDashboardRepository.FormatDate(captured.IssuedAtMillis)}",
-                    onClick: () => _ = EmailCertificateAsync(captured),
+                    cert.CourseTitle,
+                    $"{cert.ToolType} · issued {StudentDashboardRepository.FormatDate(cert.IssuedAtMillis)}",
+                    onClick: () => _ = EmailCertificateAsync(cert),
                     trailingGlyph: "\uE7C0"));
         }
         return panel;

@@ -79,10 +79,8 @@ public sealed partial class StudyModelSelectPage : Page
 
         var modePanel = new StackPanel { Spacing = 6 };
         var ctaBrush = ToolTheme.CtaBrush(_config.DisplayName);
-        foreach (var model in ToolFlows.ModelsFor(_config.ModelFilter))
+        foreach (var modelOption in ToolFlows.ModelsFor(_config.ModelFilter))
         {
-            // Copied per iteration so each card's click handler launches its own model.
-            var modelOption = model;
             modePanel.Children.Add(ToolModelCards.CreateButton(
                 modelOption,
                 (_, _) => LaunchLesson(modelOption.Id, modelOption.UnityMode),

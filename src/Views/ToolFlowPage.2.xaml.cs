@@ -227,10 +227,8 @@ public sealed partial class ToolFlowPage : Page
         briefStack.Children.Add(fieldBox);
 
         var chipRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        foreach (var t in CopyStrings.Researcher.TopicChips)
+        foreach (var label in CopyStrings.Researcher.TopicChips)
         {
-            // The loop variable is copied so each chip's click handler keeps its own label.
-            var label = t;
             var (_, accent2, _) = CourseTopicSuggestions.VisualFor(label);
             var chip = new Button
             {

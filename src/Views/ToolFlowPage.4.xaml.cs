@@ -287,14 +287,12 @@ namespace BellaLio.App.Views
                     BorderBrush = new SolidColorBrush(selected ? accent : StudioChrome.CardBorder),
                     BorderThickness = new Thickness(selected ? 2.5 : 1),
                 };
-                // Copies the loop value into its own local for the click handler.
-                var captured = id;
                 btn.Click += (_, _) =>
                 {
-                    _stageProScenario = captured;
+                    _stageProScenario = id;
                     // A scenario change may not offer the current role, so the role is coerced
                     // before the redraw.
-                    _stageProRole = CoerceStageProRole(captured, _stageProRole);
+                    _stageProRole = CoerceStageProRole(id, _stageProRole);
                     RenderStep();
                 };
                 items.Add(btn);
@@ -357,13 +355,12 @@ namespace BellaLio.App.Views
                     BorderThickness = new Thickness(0),
                     Foreground = new SolidColorBrush(StudioChrome.Ink),
                 };
-                var captured = topic;
                 chip.Click += (_, _) =>
                 {
-                    _topic = captured;
+                    _topic = topic;
                     // Setting Text fires both TextChanged handlers, so _topic is set again
                     // (trimmed) and the start button's dim state is refreshed.
-                    topicBox.Text = captured;
+                    topicBox.Text = topic;
                 };
                 row.Children.Add(chip);
             }
@@ -413,10 +410,9 @@ namespace BellaLio.App.Views
                     BorderBrush = new SolidColorBrush(selected ? StudioChrome.StageRed : StudioChrome.CardBorder),
                     BorderThickness = new Thickness(selected ? 2 : 1.5),
                 };
-                var captured = id;
                 btn.Click += (_, _) =>
                 {
-                    _stageProRole = captured;
+                    _stageProRole = id;
                     RenderStep();
                 };
                 row.Children.Add(btn);

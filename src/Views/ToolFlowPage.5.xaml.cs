@@ -186,18 +186,15 @@ namespace BellaLio.App.Views
         {
             var talkUnity = TalkModeHelper.NormalizeUnityMode(unityMode);
             // Recall Guru has its own session start and never receives the extra fields built
-            // below. Its unity mode and model are copied into locals before the dispatcher
-            // callback.
+            // below.
             if (_config!.Id == "recall_guru")
             {
                 await AppServices.Chat.RecallGuru.StartSessionAsync(AppServices.Chat, model, talkUnity != null);
-                var unity = talkUnity;
-                var modelId = model;
                 _shell.DispatcherQueue.TryEnqueue(() =>
                 {
-                    if (unity != null)
+                    if (talkUnity != null)
                     {
-                        GoToolUnity(modelId, unity);
+                        GoToolUnity(model, talkUnity);
                     }
                     else
                     {

@@ -147,11 +147,8 @@ public sealed partial class ToolFlowPage
         var ui = new ToolStepUi(_config);
         var form = ui.BeginForm();
         form.Children.Add(new TextBlock { Text = "Quick start (optional)", FontSize = 18, FontWeight = FontWeights.SemiBold });
-        foreach (var ex in WellnessExercisePresets.All)
+        foreach (var item in WellnessExercisePresets.All)
         {
-            // The loop variable is copied into its own local so each click handler refers to its
-            // own exercise.
-            var item = ex;
             var btn = new Button
             {
                 Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["ToolOptionRowButton"],
