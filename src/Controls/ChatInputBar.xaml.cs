@@ -253,9 +253,7 @@ public sealed partial class ChatInputBar : UserControl
         SetBrush("TextControlPlaceholderForeground", placeholder);
         SetBrush("TextControlPlaceholderForegroundPointerOver", placeholder);
         SetBrush("TextControlPlaceholderForegroundFocused", placeholder);
-        SetBrush("TextControlSelectionHighlightColor", talkDark
-            ? new SolidColorBrush(Color.FromArgb(180, 59, 130, 246))
-            : new SolidColorBrush(Color.FromArgb(180, 59, 130, 246)));
+        SetBrush("TextControlSelectionHighlightColor", new SolidColorBrush(Color.FromArgb(180, 59, 130, 246)));
         // The TextBox template reads these theme keys on hover and focus. Overriding them in the
         // control's own resources keeps the borderless look in every visual state.
         MessageBox.Resources["TextControlBorderThemeThickness"] = new Thickness(0);

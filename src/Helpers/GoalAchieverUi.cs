@@ -311,7 +311,7 @@ public static class GoalAchieverUi
             var actionStack = new StackPanel { Spacing = 4 };
             actionStack.Children.Add(new TextBlock
             {
-                Text = $"{"Progress Checklist"} · {completedN}/{entry.ChecklistItems.Count}",
+                Text = $"Progress Checklist · {completedN}/{entry.ChecklistItems.Count}",
                 FontWeight = FontWeights.SemiBold,
                 FontSize = 15,
                 Foreground = new SolidColorBrush(ToolTheme.PrimaryText),

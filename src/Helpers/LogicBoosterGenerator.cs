@@ -651,7 +651,7 @@ public static class LogicBoosterGenerator
             $"1. {a} likes {valA}.",
             $"2. {b} does not like {valC}.",
         };
-        string catText = category.Category == "colour" ? "colour" : category.Category;
+        string catText = category.Category;
         string statement =
             $"Three friends — {a}, {b} and {c} — each have a different favourite {catText} " +
             $"({valA}, {valB}, {valC}).\n\n" + string.Join("\n", clues) +
@@ -691,7 +691,7 @@ public static class LogicBoosterGenerator
             $"2. {b} does not like {z} or {w}.",
             $"3. {c} does not like {w}.",
         };
-        string catText = item.Category == "colour" ? "colour" : item.Category;
+        string catText = item.Category;
         string statement =
             $"Four friends — {a}, {b}, {c} and {d} — each have a different favourite {catText} " +
             $"({x}, {y}, {z}, {w}).\n\n" + string.Join("\n", clues) +

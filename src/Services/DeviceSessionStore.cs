@@ -110,7 +110,6 @@ public sealed class DeviceSessionStore
 				request.Headers.TryAddWithoutValidation("X-BellaLio-App-Key", appKey);
 
 			using var response = await _http.SendAsync(request, ct);
-			_ = response.IsSuccessStatusCode;
 		}
 		catch
 		{

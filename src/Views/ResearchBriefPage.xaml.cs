@@ -53,7 +53,7 @@ public sealed partial class ResearchBriefPage : Page
         var badge = new Border
         {
             Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(
-                Windows.UI.Color.FromArgb(255, survey ? (byte)219 : (byte)191, survey ? (byte)234 : (byte)219, survey ? (byte)254 : (byte)254)),
+                Windows.UI.Color.FromArgb(255, survey ? (byte)219 : (byte)191, survey ? (byte)234 : (byte)219, 254)),
             CornerRadius = new CornerRadius(999),
             Padding = new Thickness(12, 6, 12, 6),
             HorizontalAlignment = HorizontalAlignment.Left,

@@ -95,12 +95,12 @@ public sealed partial class ToolFlowPage
             // A word is any run of characters between spaces, tabs or line breaks, so "a  b\nc"
             // counts 3 and an empty draft counts 0.
             var wc = notes.Text.Split(new[] { ' ', '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries).Length;
-            wordCountText.Text = $"{wc} {"words"}";
+            wordCountText.Text = $"{wc} words";
         };
         // The count is set once up front as well, because a draft restored from _draft would
         // otherwise show "0 words" until the first edit.
         var wc0 = notes.Text.Split(new[] { ' ', '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries).Length;
-        wordCountText.Text = $"{wc0} {"words"}";
+        wordCountText.Text = $"{wc0} words";
 
         form.Children.Add(notes);
         form.Children.Add(wordCountText);
