@@ -25,7 +25,7 @@ public static class AppBranding
 
     /// <summary>Always shows app name + version so you can confirm which build is running.</summary>
     public static string WindowTitle =>
-        $"{DisplayName} · 1.0.23 (23)";
+        $"{DisplayName} · {AppReleaseInfo.VersionName} ({AppReleaseInfo.VersionCode})";
 
     /// <summary>
     /// Icon handles are kept in statics for the life of the process while the window uses them.

@@ -8,11 +8,11 @@ public static class UnityLayoutHelper
 
     /// <summary>16:9 inside host (letterbox / pillarbox).</summary>
     public static (int X, int Y, int Width, int Height) Letterbox16x9(int hostWidth, int hostHeight) =>
-        Fit(hostWidth, hostHeight, 16.0 / 9.0);
+        Fit(hostWidth, hostHeight, AspectWidth / AspectHeight);
 
     /// <summary>Legacy 9:16 portrait letterbox.</summary>
     public static (int X, int Y, int Width, int Height) LetterboxPortrait9x16(int hostWidth, int hostHeight) =>
-        Fit(hostWidth, hostHeight, 9.0 / 16.0);
+        Fit(hostWidth, hostHeight, AspectHeight / AspectWidth);
 
     /// <summary>
     /// Clamps both sides to at least 1 so a collapsed host never divides by zero. Example: host

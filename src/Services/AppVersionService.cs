@@ -12,8 +12,8 @@ namespace BellaLio.App.Services;
 public sealed class AppVersionService
 {
     private const string _platformName = "windows";
-    private const int _versionCode = 23;
-    private const string _versionName = "1.0.23";
+    private const int _versionCode = Helpers.AppReleaseInfo.VersionCode;
+    private const string _versionName = Helpers.AppReleaseInfo.VersionName;
 
     /// <summary>The compiled-in build, as the version gate reports it.</summary>
     public static string Current => _versionName;

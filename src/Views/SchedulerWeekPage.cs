@@ -117,7 +117,7 @@ public sealed class SchedulerWeekPage : Page
         _hoursText.Text = $"Wake {nav.WakeTime} · Sleep {nav.SleepTime} · ~{saved.TotalHoursPerDay:0.#}h busiest day";
 
         // Strictly above 14, so a busiest day of exactly 14 hours gets no warning.
-        if (saved.TotalHoursPerDay > 14)
+        if (saved.TotalHoursPerDay > SchedulerStore.MaxHoursWarning)
         {
             // Never collapsed again in this method, so once shown the warning stays visible on
             // later arrivals even for lighter plans.
