@@ -49,30 +49,37 @@ internal static class FirestoreUsers
         AppConfig config,
         string token,
         string uid,
+        CancellationToken ct) =>
+        (await FetchUserDocumentAsync(config, token, uid, ct)).Document;
+
+    private static async Task<(bool Missing, FirestoreUserDocument? Document)> FetchUserDocumentAsync(
+        AppConfig config,
+        string token,
+        string uid,
         CancellationToken ct)
     {
         var projectId = config.Firebase.ProjectId;
         if (string.IsNullOrWhiteSpace(projectId))
-            return null;
+            return (false, null);
 
         var url = $"{config.Firebase.FirestoreBaseUrl.TrimEnd('/')}/v1/projects/{projectId}/databases/(default)/documents/users/{uid}";
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-        // Every non-success status, 404 included, yields null, so callers cannot tell a missing
-        // profile from a failed request.
+        // Every non-success status yields no document; only a 404 marks the profile as missing,
+        // so a failed request is not taken for a new user.
         using var res = await Http.SendAsync(req, ct);
         if (res.StatusCode == System.Net.HttpStatusCode.NotFound)
-            return null;
+            return (true, null);
         if (!res.IsSuccessStatusCode)
-            return null;
+            return (false, null);
 
         var json = await res.Content.ReadAsStringAsync(ct);
         if (string.IsNullOrWhiteSpace(json))
-            return null;
+            return (false, null);
 
         using var doc = JsonDocument.Parse(json);
-        return Parse(doc.RootElement);
+        return (false, Parse(doc.RootElement));
     }
 
     /// <summary>
@@ -93,7 +100,7 @@ internal static class FirestoreUsers
         if (string.IsNullOrEmpty(token))
             return;
 
-        var existing = await GetUserDocumentAsync(config, token, user.Uid, ct);
+        var (missing, existing) = await FetchUserDocumentAsync(config, token, user.Uid, ct);
         if (existing != null)
         {
             // Called before each write path with the same 8000 value, ahead of the profile change
@@ -103,7 +110,7 @@ internal static class FirestoreUsers
             return;
         }
 
-        if (!await IsUserDocumentMissingAsync(config, token, user.Uid, ct))
+        if (!missing)
             return;
 
         AppServices.ToolAccess.NotifyLocalProfileWrite(8000L);
@@ -157,23 +164,6 @@ internal static class FirestoreUsers
             return;
 
         await PatchDocumentAsync(config, token, $"users/{uid}", fieldsToSet, ct);
-    }
-
-    private static async Task<bool> IsUserDocumentMissingAsync(
-        AppConfig config,
-        string token,
-        string uid,
-        CancellationToken ct)
-    {
-        var projectId = config.Firebase.ProjectId;
-        if (string.IsNullOrWhiteSpace(projectId))
-            return false;
-
-        var url = $"{config.Firebase.FirestoreBaseUrl.TrimEnd('/')}/v1/projects/{projectId}/databases/(default)/documents/users/{uid}";
-        using var req = new HttpRequestMessage(HttpMethod.Get, url);
-        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        using var res = await Http.SendAsync(req, ct);
-        return res.StatusCode == System.Net.HttpStatusCode.NotFound;
     }
 
     private static Dictionary<string, object?> BuildPendingProfileFields(string email)
