@@ -59,7 +59,6 @@ public sealed class RecallGuruService
 
     public async Task StartSessionAsync(ChatService chat, string? model, bool talkWithAi = false, CancellationToken ct = default)
     {
-        SelectedModel = model;
         chat.TalkWithAiMode = talkWithAi;
 
         // Reusing an existing Recall Guru chat skips the intro bubble, so only a fresh chat gets
@@ -67,6 +66,8 @@ public sealed class RecallGuruService
         if (chat.TrySelectReusableRecallGuruSession())
         {
             Clear(chat.CurrentChatId);
+            // Set after Clear, which resets it, so generation uses the chosen model.
+            SelectedModel = model;
             SetState(new RecallGuruState.AwaitingRecallTopic());
             Persist(chat.CurrentChatId);
             await Task.CompletedTask;
@@ -74,6 +75,7 @@ public sealed class RecallGuruService
         }
 
         Clear(chat.CurrentChatId);
+        SelectedModel = model;
         chat.NewChat("recall_guru");
         chat.TalkWithAiMode = talkWithAi;
         chat.SetToolDisplayName("Recall Guru");

@@ -71,6 +71,7 @@ public class ToolsBTests
         await chat.SendMessageAsync(topic);
         await chat.SendMessageAsync("generate");
         await chat.SendMessageAsync("5");
+        Assert.Equal("Texiq AI", guru.SelectedModel);
 
         var showing = Assert.IsType<RecallGuruState.ShowingText>(guru.State);
         Assert.Equal(5, showing.TotalSeconds);
