@@ -111,9 +111,10 @@ public sealed partial class BellaLioCoderPage : Page
     private void GenerateLanguage_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (GenerateLanguagePicker.SelectedItem is not string lang) return;
-        _language = lang;
+        // The workspace picker is synced first: its handler saves under the old language.
         if (LanguagePicker.SelectedItem as string != lang)
             LanguagePicker.SelectedItem = lang;
+        _language = lang;
         RefreshIdeChrome();
     }
 
@@ -137,12 +138,17 @@ public sealed partial class BellaLioCoderPage : Page
             _lastGenerateMarkdown = markdown;
             GenerateResult.Markdown = markdown;
             CoderSessionsStore.Save("Generate", _language, "generate", markdown);
-            // The extracted code is held back and only placed in the editor by Open in IDE or when
-            // the generated project is loaded.
+            // Saves under the outgoing problem before _problem changes, as a picker switch does.
+            SaveCurrent();
+            // The extracted code is held as pending code, which the editor shows for the
+            // generated project.
             _pendingIdeCode = ExtractFirstCodeFence(markdown)
                               ?? $"# {prompt}\n\n{CoderLanguagePresets.StarterCode(_language, null)}";
             _problem = CreateGeneratedProject(TruncateTitle(prompt, 48), $"Generated idea: {prompt}");
-            // Do not load the full solution into the editor yet — user should build in IDE.
+            // The picker and the editor follow the new project, so a later Save or Run files the
+            // code under it.
+            RefreshProblemPicker(GeneratedProjectId);
+            LoadEditorForCurrent();
         }
         catch (Exception ex)
         {
