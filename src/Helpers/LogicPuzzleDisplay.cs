@@ -573,10 +573,12 @@ public static class LogicPuzzleDisplay
             }
         }
 
-        // A single word for a long multi-clue mystery = placeholder echo
+        // A single word for a long multi-clue mystery is rejected only as a placeholder echo,
+        // since a name or other one-word answer can be right.
         if (Regex.Split(a, @"\s+").Count(w => w.Length > 0) <= 1
             && puzzle.Contains("Clue", StringComparison.OrdinalIgnoreCase)
-            && puzzle.Length > 120)
+            && puzzle.Length > 120
+            && LooksLikePlaceholder(a))
             return true;
 
         return false;

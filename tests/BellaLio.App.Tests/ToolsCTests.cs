@@ -99,6 +99,17 @@ public class ToolsCTests
         Assert.Equal(message, LogicPuzzleDisplay.InvalidAnswerUserMessage(answer));
     }
 
+    [Fact]
+    public void AOneWordAnswerToALongCluePuzzleIsNotTakenForNonsense()
+    {
+        const string puzzle = "Clue 1: Ana, Ben and Cy each keep one pet: a cat, a dog or a fish. " +
+            "Clue 2: Ben's pet barks. Clue 3: Cy cannot keep a pet out of water. Who keeps the cat?";
+
+        Assert.False(LogicPuzzleDisplay.LooksLikeNonsenseAnswer("Ana", puzzle));
+        Assert.True(LogicPuzzleDisplay.LooksLikeNonsenseAnswer("<name>", puzzle));
+        Assert.True(LogicPuzzleDisplay.LooksLikeNonsenseAnswer("hello", puzzle));
+    }
+
     /// <summary>Streak: +1 when the last solve was yesterday, unchanged the same day, back to 1 after a gap.</summary>
     [Theory]
     [InlineData(null, 0, 0, 1)]
