@@ -186,7 +186,8 @@ public sealed partial class TestSetupPage : Page
         FormFieldChrome.ApplyLight(durationBox);
         durationBox.ValueChanged += (_, _) =>
         {
-            _durationMinutes = (int)durationBox.Value;
+            // A cleared box gives NaN, which the cast turns into 0, so the value is kept to 5–180.
+            _durationMinutes = Math.Clamp((int)durationBox.Value, 5, 180);
         };
 
         var questionsBox = new NumberBox
