@@ -312,8 +312,10 @@ public sealed class UnityHostService
                 await WaitForAvatarReadyAsync(launchedAt, TimeSpan.FromSeconds(20)).ConfigureAwait(false);
             }
 
-            // Hidden once more after the wait, since the window may have appeared during it.
-            SetUnityWindowVisible(false);
+            // Hidden once more after the wait, since the window may have appeared during it, unless
+            // a caller revealed it meanwhile.
+            if (!_unityWindowVisible)
+                SetUnityWindowVisible(false);
             if (IsRunning)
             {
                 CancelSalsaReadyWait();
