@@ -34,12 +34,10 @@ public static class StudyTalkSpeech
         using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(10));
         try
         {
-            // Speech is started before waiting on Unity, so SSML preparation overlaps the avatar's
-            // startup.
-            var speakTask = AppServices.Speech.SpeakTalkMessageAsync(msg, cts.Token);
+            // Speech starts only after the wait on Unity, so the avatar is ready for its start.
             if (waitForUnity && !AppServices.Unity.IsRunning)
                 await StudyUnityTalkReadiness.WaitUntilReadyAsync(cts.Token).ConfigureAwait(false);
-            await speakTask.ConfigureAwait(false);
+            await AppServices.Speech.SpeakTalkMessageAsync(msg, cts.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
